@@ -5,10 +5,11 @@ using System.Threading;
 using System.Linq;
 using MidaRa.Indexing.Models;
 using MediaBrowser.Model.Logging;
-using B;
+using MidaRa.Helpers;
+using MidaRa.Services.Search.Models;
 using na;
 
-namespace A;
+namespace MidaRa.Search;
 
 class MetadataCache
 {
@@ -17,7 +18,7 @@ class MetadataCache
     private const int MetadataFormatVersion = 4; // Version 4: includes InternalId
     private const int PreviousMetadataFormatVersion = 3; // Version 3: without InternalId
     
-    private readonly Dictionary<string, C> _metadata = [];
+    private readonly Dictionary<string, SourceContentDto> _metadata = [];
     private readonly SortedDictionary<string, string> _pathIndex = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, HashSet<string>> _normalizedNameIndex = []; // Maps normalized name to item IDs
     private readonly ReaderWriterLockSlim _lock = new(LockRecursionPolicy.NoRecursion);
@@ -57,9 +58,9 @@ class MetadataCache
     /// </summary>
     public void AddOrUpdate(MediaItem item)
     {
-        var normalizedName = b.B(item.Name);
-        var normalizedOriginalTitle = b.B(item.OriginalTitle);
-        var record = new x
+        var normalizedName = TextHelper.Normalize(item.Name);
+        var normalizedOriginalTitle = TextHelper.Normalize(item.OriginalTitle);
+        var record = new SearchableContentDto
         {
             Type = string.Intern(item.Type),
             Path = item.Path,
@@ -78,11 +79,11 @@ class MetadataCache
             {
                 if (!string.IsNullOrEmpty(oldRecord.Path))
                 {
-                    var oldNormalized = b.C(oldRecord.Path);
+                    var oldNormalized = TextHelper.NormalizeTmdbPath(oldRecord.Path);
                     _pathIndex.Remove(oldNormalized);
                 }
                 // Remove from normalized name indexes
-                if (oldRecord is x oldMetaRecord)
+                if (oldRecord is SearchableContentDto oldMetaRecord)
                 {
                     RemoveFromNameIndex(item.Id, oldMetaRecord.NormalizedName, oldMetaRecord.NormalizedOriginalTitle);
                 }
@@ -94,7 +95,7 @@ class MetadataCache
             // Update path index
             if (!string.IsNullOrEmpty(item.Path))
             {
-                var normalizedPath = b.C(item.Path);
+                var normalizedPath = TextHelper.NormalizeTmdbPath(item.Path);
                 _pathIndex[normalizedPath] = item.Id;
             }
 
@@ -124,12 +125,12 @@ class MetadataCache
                 // Remove path index
                 if (!string.IsNullOrEmpty(record.Path))
                 {
-                    var normalizedPath = b.C(record.Path);
+                    var normalizedPath = TextHelper.NormalizeTmdbPath(record.Path);
                     _pathIndex.Remove(normalizedPath);
                 }
 
                 // Remove from normalized name indexes
-                if (record is x metaRecord)
+                if (record is SearchableContentDto metaRecord)
                 {
                     RemoveFromNameIndex(itemId, metaRecord.NormalizedName, metaRecord.NormalizedOriginalTitle);
                 }
@@ -151,7 +152,7 @@ class MetadataCache
     /// <summary>
     /// Gets all metadata records as a snapshot.
     /// </summary>
-    public KeyValuePair<string, C>[] GetAll()
+    public KeyValuePair<string, SourceContentDto>[] GetAll()
     {
         _lock.EnterReadLock();
         try
@@ -171,9 +172,9 @@ class MetadataCache
     /// <summary>
     /// Gets metadata records by batch for given item IDs.
     /// </summary>
-    public Dictionary<string, C> GetBatch(IReadOnlyList<string> itemIds)
+    public Dictionary<string, SourceContentDto> GetBatch(IReadOnlyList<string> itemIds)
     {
-        Dictionary<string, C> results = new(itemIds.Count);
+        Dictionary<string, SourceContentDto> results = new(itemIds.Count);
 
         _lock.EnterReadLock();
         try
@@ -200,9 +201,9 @@ class MetadataCache
     /// Gets all items with matching normalized name from the index (O(1) lookup).
     /// Queries against both name and originalTitle indexes.
     /// </summary>
-    public List<(string ItemId, C Record)>? GetByNormalizedName(string normalizedName, ICollection<string> excludeIds)
+    public List<(string ItemId, SourceContentDto Record)>? GetByNormalizedName(string normalizedName, ICollection<string> excludeIds)
     {
-        List<(string ItemId, C Record)>? results = null;
+        List<(string ItemId, SourceContentDto Record)>? results = null;
 
         _lock.EnterReadLock();
         try
@@ -260,7 +261,7 @@ class MetadataCache
     {
         List<string> results = [];
 
-        var normalizedPath = b.C(directoryPath);
+        var normalizedPath = TextHelper.NormalizeTmdbPath(directoryPath);
         var normalizedPathWithSep = normalizedPath.EndsWith(are.bY())
             ? normalizedPath
             : normalizedPath + are.bY();
@@ -362,7 +363,7 @@ class MetadataCache
         var cacheFilePath = Path.Combine(cacheDirectory, are.fD());
 
         // Create a snapshot under read lock for safe serialization
-        KeyValuePair<string, C>[] snapshot;
+        KeyValuePair<string, SourceContentDto>[] snapshot;
         _lock.EnterReadLock();
         try
         {
@@ -390,7 +391,7 @@ class MetadataCache
                 writer.Write(kvp.Value.InternalId); // V4: Write InternalId
 
                 // Write name fields when the record carries them
-                if (kvp.Value is x metadataRecord)
+                if (kvp.Value is SearchableContentDto metadataRecord)
                 {
                     writer.Write(true); // hasMetadata flag
                     writer.Write(metadataRecord.Name ?? string.Empty);
@@ -463,31 +464,31 @@ class MetadataCache
                     var name = string.IsNullOrEmpty(nameStr) ? null : nameStr;
                     var originalTitle = string.IsNullOrEmpty(originalTitleStr) ? null : originalTitleStr;
 
-                    _metadata[itemId] = new x
+                    _metadata[itemId] = new SearchableContentDto
                     {
                         Type = type,
                         Path = path,
                         InternalId = internalId,
                         Name = name,
                         OriginalTitle = originalTitle,
-                        NormalizedName = b.B(name),
-                        NormalizedOriginalTitle = b.B(originalTitle)
+                        NormalizedName = TextHelper.Normalize(name),
+                        NormalizedOriginalTitle = TextHelper.Normalize(originalTitle)
                     };
                 }
                 else
                 {
-                    _metadata[itemId] = new C { Type = type, Path = path, InternalId = internalId };
+                    _metadata[itemId] = new SourceContentDto { Type = type, Path = path, InternalId = internalId };
                 }
 
                 // Build path index
                 if (!string.IsNullOrEmpty(path))
                 {
-                    var normalized = b.C(path);
+                    var normalized = TextHelper.NormalizeTmdbPath(path);
                     _pathIndex[normalized] = itemId;
                 }
 
                 // Build normalized name indexes
-                if (_metadata[itemId] is x metaRecord)
+                if (_metadata[itemId] is SearchableContentDto metaRecord)
                 {
                     AddToNameIndex(itemId, metaRecord.NormalizedName, metaRecord.NormalizedOriginalTitle);
                 }

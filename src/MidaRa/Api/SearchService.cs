@@ -272,7 +272,7 @@ namespace MidaRa.Api
                 var hasParent = !string.IsNullOrWhiteSpace(parentId);
                 var includeSeerr = !hasParent
                     && typesToSearch.Count > 0
-                    && typesToSearch.Contains(MidaRa.Constants.ItemType.Collection);
+                    && typesToSearch.Contains(SeerrStyleConstants.RequestableItemType);
                 LaunchSeerrFeed(activePlugin, validatedSearchTerm);
                 var seerrResults = new List<SearchResult>();
                 var seerrFeedPending = false;
@@ -285,7 +285,7 @@ namespace MidaRa.Api
                             Task.Delay(SeerrFeedWait, cancellationToken)).ConfigureAwait(false);
                         seerrFeedPending = !seerrFeedTask.IsCompleted;
                     }
-                    seerrResults = MidaRa.Services.Seerr.SeerrFeedStore.ReadFresh(validatedSearchTerm, seerrOptions.MaxResults);
+                    seerrResults = MidaRa.Search.CrossServerIndex.FindForQuery(validatedSearchTerm, seerrOptions.MaxResults);
                     Logger?.Debug($"[MidaRa] Seerr feed for '{validatedSearchTerm}': returned {seerrResults.Count} results");
 
                     // Pre-warm poster and detail caches for the Seerr results
@@ -461,7 +461,7 @@ namespace MidaRa.Api
             
             foreach (var r in resultsToConvert)
             {
-                if (r.Type == MidaRa.Constants.ItemType.Collection)
+                if (r.Type == SeerrStyleConstants.RequestableItemType)
                     collections.Add(r);
                 else
                     others.Add(r);
@@ -474,7 +474,7 @@ namespace MidaRa.Api
             int otherIdx = 0, colIdx = 0;
             foreach (var r in resultsToConvert)
             {
-                if (r.Type == MidaRa.Constants.ItemType.Collection)
+                if (r.Type == SeerrStyleConstants.RequestableItemType)
                 {
                     if (colIdx < collectionDtos.Length) combinedDtos.Add(collectionDtos[colIdx++]);
                 }
@@ -552,7 +552,7 @@ namespace MidaRa.Api
             // Pass 1: Resolve the uncached IDs to library items in one batch
             if (missingConversionIds.Count > 0)
             {
-                var resolvedMissingItems = SearchAccessFilter.ResolveMany(libraryManager, missingConversionIds, cancellationToken);
+                var resolvedMissingItems = SearchAccessFilter.ResolveInternalIds(libraryManager, missingConversionIds, cancellationToken);
 
                 for (var i = 0; i < missingConversionIds.Count; i++)
                 {
@@ -565,7 +565,7 @@ namespace MidaRa.Api
                         // Retry once with a fresh lookup when the batch id does not resolve to an item.
                         if (item == null && resolvedMissingItems[i] != 0)
                         {
-                            var repeatedItemId = SearchAccessFilter.ResolveBatchItemId(
+                            var repeatedItemId = SearchAccessFilter.ResolveAndRemember(
                                 libraryManager,
                                 missingConversionIds[i],
                                 cancellationToken);

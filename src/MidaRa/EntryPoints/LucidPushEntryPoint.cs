@@ -548,7 +548,7 @@ namespace MidaRa.EntryPoints
 
             // Prefer the live user entity, via the shared context factory.
             User liveUser = _userManager.GetUsers(new UserQuery()).Items
-                .FirstOrDefault(u => u.Id.ToString("D").Equals(dto.Id, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(u => u.Id.ToString("N").Equals(dto.Id, StringComparison.OrdinalIgnoreCase));
             if (liveUser != null)
             {
                 LucidPushContextFactory.AddUser(ctx, liveUser);
@@ -575,7 +575,7 @@ namespace MidaRa.EntryPoints
         private long? ResolveUserInternalId(UserDto dto)
         {
             User user = _userManager.GetUsers(new UserQuery()).Items
-                .FirstOrDefault(u => u.Id.ToString("D").Equals(dto.Id, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(u => u.Id.ToString("N").Equals(dto.Id, StringComparison.OrdinalIgnoreCase));
             return user?.InternalId;
         }
         #endregion

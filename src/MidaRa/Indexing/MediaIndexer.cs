@@ -149,11 +149,11 @@ public class MediaIndexer
         var originalValues = items.Select(x => (x.Name, x.OriginalTitle)).ToList();
         while (true)
         {
-            var generation = Configuration.TitleGeneration;
+            var generation = IndexOperationGate.TitleGeneration;
 
             await resolver.ApplyAsync(items, CancellationToken.None, forceRefresh: false).ConfigureAwait(false);
 
-            bool committed = await Configuration.WithTitleGenerationAsync(generation, commit).ConfigureAwait(false);
+            bool committed = await IndexOperationGate.TryCommitTitleAsync(generation, commit).ConfigureAwait(false);
 
             if (committed) break;
 

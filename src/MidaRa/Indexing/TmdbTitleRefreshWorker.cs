@@ -55,12 +55,12 @@ namespace MidaRa.Indexing
             bool gated = false;
             try
             {
-                await IndexingGate.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await IndexOperationGate.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
                 gated = true;
 
                 if (!recentOnly)
                 {
-                    await IndexingGate.AcquireBulkResolveAsync(cancellationToken).ConfigureAwait(false);
+                    await IndexOperationGate.IncrementTitleGenerationAsync(cancellationToken).ConfigureAwait(false);
                 }
 
                 int total = libraryManager.GetItemsResult(BuildQuery(null, 0, recentOnly)).TotalRecordCount;
@@ -124,7 +124,7 @@ namespace MidaRa.Indexing
             }
             finally
             {
-                if (gated) IndexingGate.Gate.Release();
+                if (gated) IndexOperationGate.Gate.Release();
             }
         }
 

@@ -27,6 +27,40 @@ public class SeerrUser
 {
     [JsonPropertyName("id")]
     public int Id { get; set; }
+    [JsonPropertyName("jellyfinUserId")]
+    public string? JellyfinUserId { get; set; }
+    [JsonPropertyName("plexId")]
+    public string? PlexId { get; set; }
+}
+
+public class MediaDetails
+{
+    [JsonPropertyName("originalTitle")]
+    public string? OriginalTitle { get; set; }
+    [JsonPropertyName("originalName")]
+    public string? OriginalName { get; set; }
+    [JsonPropertyName("overview")]
+    public string? Overview { get; set; }
+    [JsonPropertyName("releaseDate")]
+    public string? ReleaseDate { get; set; }
+    [JsonPropertyName("firstAirDate")]
+    public string? FirstAirDate { get; set; }
+    [JsonPropertyName("originalLanguage")]
+    public string? OriginalLanguage { get; set; }
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+    [JsonPropertyName("tagline")]
+    public string? Tagline { get; set; }
+    [JsonPropertyName("genres")]
+    public List<Genre>? Genres { get; set; }
+    [JsonPropertyName("productionCompanies")]
+    public List<ProductionCompany>? ProductionCompanies { get; set; }
+    [JsonPropertyName("networks")]
+    public List<Network>? Networks { get; set; }
+    [JsonPropertyName("watchProviders")]
+    public List<WatchProviderRegion>? WatchProviders { get; set; }
+    [JsonPropertyName("keywords")]
+    public System.Text.Json.JsonElement? Keywords { get; set; }
 }
 
 public class SeerrRadarrDto

@@ -44,3 +44,16 @@ public class WebhookMedia
     [JsonPropertyName("tmdbId")]
     public string? TmdbId { get; set; }
 }
+
+[DataContract]
+public class WebhookRequestInfo
+{
+    [DataMember(Name = "request_id")]
+    [JsonPropertyName("request_id")]
+    public string? RequestId { get; set; }
+}
+
+[DataContract]
+public class WebhookExtra
+{
+}

@@ -143,7 +143,7 @@ namespace MidaRa.Patching
                 string userId = PatchingHelpers.GetPropertyValue(request, "UserId") as string;
                 if (string.IsNullOrEmpty(userId))
                 {
-                    userId = PatchingHelpers.TryGetSessionInfo(request, pluginLogger).UserId;
+                    userId = PatchingHelpers.TryGetSession(request, pluginLogger).UserId;
                 }
 
                 var plugin = Plugin.Instance;
@@ -271,20 +271,20 @@ namespace MidaRa.Patching
                         bool hasData = false;
                         switch (config.Type)
                         {
-                            case VirtualSectionType.TmdbOnDeckShows:
+                            case VirtualSectionType.UserRecommendation:
                                 hasData = true;
                                 break;
-                            case VirtualSectionType.TmdbNowPlayingMovies:
-                            case VirtualSectionType.TmdbOnTheAirTvShows:
-                            case VirtualSectionType.TmdbUpcomingMovies:
-                            case VirtualSectionType.TmdbPopularMovies:
-                            case VirtualSectionType.TmdbPopularTvShows:
+                            case VirtualSectionType.TmdbTrendingAllWeekly:
+                            case VirtualSectionType.TmdbTrendingAllDaily:
+                            case VirtualSectionType.UsersRecentlyWatched:
+                            case VirtualSectionType.TmdbPopular:
+                            case VirtualSectionType.TmdbPopularTv:
                             case VirtualSectionType.TmdbTopRatedMovies:
-                            case VirtualSectionType.TmdbTopRatedTvShows:
-                            case VirtualSectionType.TmdbTopMoviesWeek:
-                            case VirtualSectionType.TmdbTopTvShowsWeek:
-                            case VirtualSectionType.TmdbTopMoviesDay:
-                            case VirtualSectionType.TmdbTopTvShowsDay:
+                            case VirtualSectionType.TmdbTopRatedTv:
+                            case VirtualSectionType.TmdbTrendingWeekly:
+                            case VirtualSectionType.TmdbTrendingTvWeekly:
+                            case VirtualSectionType.TmdbTrendingDaily:
+                            case VirtualSectionType.TmdbTrendingTvDaily:
                                 var tmdbIds = dataStore.GetTmdbSection(config.Type);
                                 hasData = tmdbIds != null && tmdbIds.Count > 0;
                                 break;

@@ -307,3 +307,10 @@ public class TmdbImageInfo
     public string? TmdbId { get; set; }
     public DateTime LastAccessed { get; set; } = DateTime.UtcNow;
 }
+
+public class CachedImageData
+{
+    public byte[] Data { get; set; } = Array.Empty<byte>();
+    public DateTime CachedAt { get; set; }
+    public DateTime LastAccessed { get; set; }
+}

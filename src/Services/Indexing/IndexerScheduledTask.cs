@@ -90,7 +90,7 @@ namespace MidaRa.Indexing
                 if (libraryManager is null)
                 {
                     failureAlreadyLogged = true;
-                    _logger.Error(ScheduledTaskStrings.LogSearchEngineNotAvailable);
+                    _logger.Error(ScheduledTaskStrings.LibraryManagerNotAvailable);
                     throw new InvalidOperationException(ScheduledTaskStrings.LibraryManagerNotAvailable);
                 }
 

@@ -1,3 +1,5 @@
+using MidaRa.Services.Tmdb;
+
 namespace MidaRa.Services.Seerr
 {
     /// <summary>
@@ -5,8 +7,8 @@ namespace MidaRa.Services.Seerr
     /// </summary>
     public static class TmdbHelper
     {
-        private const string PosterBaseUrl = "https://image.tmdb.org/t/p/w342";
-        private const string BackdropBaseUrl = "https://image.tmdb.org/t/p/w1280";
+        private static string PosterBaseUrl => TmdbEndpoints.ImageBase + "/w342";
+        private static string BackdropBaseUrl => TmdbEndpoints.ImageBase + "/w1280";
 
         /// <summary>
         /// Gets the full TMDB poster URL from a path.

@@ -39,13 +39,13 @@ namespace MidaRa.Search
 
                 foreach (var item in items)
                 {
-                    var normalized = NameSimilarity.Normalize(item.Name);
+                    var normalized = TextHelper.Normalize(item.Name);
                     if (string.IsNullOrEmpty(normalized))
                     {
                         continue;
                     }
 
-                    var normalizedOriginal = NameSimilarity.Normalize(item.OriginalTitle);
+                    var normalizedOriginal = TextHelper.Normalize(item.OriginalTitle);
                     var entry = new IndexedItem(Clone(item), normalized, normalizedOriginal, now);
 
                     if (_items.TryGetValue(item.Id, out var existing))
@@ -78,7 +78,7 @@ namespace MidaRa.Search
         /// </summary>
         public static List<SearchResult> FindForQuery(string query, int limit)
         {
-            var normalizedQuery = NameSimilarity.NormalizeQuery(query);
+            var normalizedQuery = TextHelper.Normalize(query) ?? string.Empty;
             if (normalizedQuery.Length == 0)
             {
                 return new List<SearchResult>();
@@ -127,7 +127,7 @@ namespace MidaRa.Search
         /// Scores a normalized name against a normalized query: 100 for an exact match,
         /// 80 for a prefix match, 50 for a substring match, otherwise 0.
         /// </summary>
-        private static float ScoreNormalized(string normalizedName, string normalizedQuery)
+        internal static float ScoreNormalized(string normalizedName, string normalizedQuery)
         {
             if (normalizedName.Equals(normalizedQuery, StringComparison.OrdinalIgnoreCase))
             {

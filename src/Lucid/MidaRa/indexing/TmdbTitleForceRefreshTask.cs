@@ -13,6 +13,7 @@ namespace MidaRa.Indexing
     /// </summary>
     public class TmdbTitleForceRefreshTask : IScheduledTask, IConfigurableScheduledTask
     {
+        private const string TmdbLogPrefix = "MidaRa TMDB";
         private readonly ILogger _logger;
 
         public TmdbTitleForceRefreshTask(ILogManager logManager)

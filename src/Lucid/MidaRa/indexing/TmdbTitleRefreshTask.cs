@@ -14,6 +14,7 @@ namespace MidaRa.Indexing
     /// </summary>
     public class TmdbTitleRefreshTask : IScheduledTask, IConfigurableScheduledTask
     {
+        private const string TmdbLogPrefix = "MidaRa TMDB";
         private readonly ILogger _logger;
 
         public TmdbTitleRefreshTask(ILogManager logManager)

@@ -50,11 +50,8 @@ public sealed class SeerrClient : IDisposable
         _apiKey = apiKey;
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
-        // Ensure base URL ends with a trailing slash
-        if (!baseUrl.EndsWith("/"))
-        {
-            baseUrl += "/";
-        }
+        // The API lives under /api/v1 of the Seerr origin
+        baseUrl = baseUrl.TrimEnd('/') + "/api/v1/";
 
         // Create HTTP client with cookie support for authentication
         var handler = new HttpClientHandler

@@ -194,7 +194,7 @@ namespace MidaRa.EntryPoints
 
             _logger.Debug("MidaRa: Startup reconciliation ({0} items currently indexed)", indexedStats.DocumentCount);
 
-            await IndexGate.Gate.WaitAsync().ConfigureAwait(false);
+            await IndexOperationGate.Gate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // 1. Discover the index's actual ItemId set.
@@ -357,7 +357,7 @@ namespace MidaRa.EntryPoints
             }
             finally
             {
-                IndexGate.Gate.Release();
+                IndexOperationGate.Gate.Release();
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using MidaRa.Models;
 
 namespace MidaRa.Services.Seerr.Models
 {

@@ -25,7 +25,7 @@ namespace MidaRa.Patching
     /// </summary>
     public class HomeSectionItemsPatcher
     {
-        private static readonly string[] RowItemTypes = { "Movie", "Series" };
+        private static readonly string[] RowItemTypes = { "Movie", "Series", "Episode" };
 
         internal static readonly (string TypeName, string MethodName, string RequestTypeName) Target =
             ("Emby.Api.UserLibrary.ContentService",
@@ -250,8 +250,8 @@ namespace MidaRa.Patching
                     }
 
                     if (sectionConfig != null
-                        && sectionConfig.MediaTypeFilter != TmdbMediaTypeFilter.All
-                        && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Movie && item is Movie)
+                        && sectionConfig.MediaTypeFilter != TmdbMediaTypeFilter.Both
+                        && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Movies && item is Movie)
                         && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Series && item is Series))
                     {
                         continue;

@@ -193,7 +193,7 @@ namespace MidaRa.Services.Seerr
                 Name = year.HasValue
                     ? string.Format("{0} [{1}]", displayName, year)
                     : displayName,
-                Type = "Movie",
+                Type = MidaRa.Services.Core.SeerrStyleConstants.RequestableItemType,
                 Score = RelevanceScore(query, displayName) * 100,
                 ProductionYear = year,
                 ServerId = serverId,

@@ -1,0 +1,11 @@
+namespace MidaRa.Configuration.Enums
+{
+    public enum IconAlignment
+    {
+        TopLeft,
+        TopCenter,
+        TopRight,
+        BottomLeft,
+        BottomRight
+    }
+}

@@ -1,0 +1,28 @@
+namespace MidaRa.EntryPoints;
+
+internal static class NPSLoggerMessages
+{
+    public static string BootstrapSkipped() => "LucidPush: plugin instance not available, events not wired";
+    public static string EntryPointStarted() => "LucidPush entry point started";
+    public static string RunFailed() => "LucidPush entry point failed to start";
+    public static string AuthLoginFailed() => "LucidPush login handler failed: ";
+    public static string AuthPlaybackStartFailed() => "LucidPush playback-start handler failed: ";
+    public static string AuthItemAddedFailed() => "LucidPush item-added handler failed: ";
+    public static string AuthSessionSnapshotFailed() => "LucidPush session snapshot failed: ";
+    public static string AuthSessionConnectFailed() => "LucidPush session-connect handler failed: ";
+    public static string FireEventFailed() => "LucidPush event fire failed: ";
+    public static string MarkerAuthSucceededFailed() => "LucidPushEntryPoint.AuthenticationSucceeded";
+    public static string MarkerPlaybackStartFailed() => "LucidPushEntryPoint.PlaybackStart";
+    public static string MarkerItemAddedFailed() => "LucidPushEntryPoint.ItemAdded";
+    public static string MarkerSessionStartedFailed() => "LucidPushEntryPoint.SessionStarted";
+    public static string MarkerCapabilitiesChangedFailed() => "LucidPushEntryPoint.CapabilitiesChanged";
+    public static string MarkerSessionSnapshotFailed() => "LucidPushEntryPoint.SessionSnapshot";
+    public static string MarkerSessionResolveFailed() => "LucidPushEntryPoint.SnapshotTick";
+    public static string MarkerSessionConnectFailed() => "LucidPushEntryPoint.SessionConnect";
+    public static string MarkerSessionConnectUserNotFound() => "LucidPush session connect: user not found";
+    public static string MarkerFireUserLogin() => "LucidPushEntryPoint.Fire.UserLogin";
+    public static string MarkerFirePlaybackStart() => "LucidPushEntryPoint.Fire.PlaybackStart";
+    public static string MarkerFireItemAdded() => "LucidPushEntryPoint.Fire.ItemAdded";
+    public static string MarkerFireSessionConnect() => "LucidPushEntryPoint.Fire.SessionConnect";
+    public static string MarkerFireUnknown() => "LucidPushEntryPoint.Fire.Other";
+}

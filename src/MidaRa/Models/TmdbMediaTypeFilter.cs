@@ -1,0 +1,8 @@
+namespace MidaRa.Models;
+
+public enum TmdbMediaTypeFilter
+{
+    Both,
+    Movies,
+    Series
+}

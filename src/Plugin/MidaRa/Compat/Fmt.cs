@@ -1,0 +1,7 @@
+namespace MidaRa.Compat
+{
+    internal static class Fmt
+    {
+        public const string Guid = "D";
+    }
+}

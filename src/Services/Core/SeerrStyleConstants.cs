@@ -1,0 +1,6 @@
+namespace MidaRa.Services.Core;
+
+public static class SeerrStyleConstants
+{
+    public const string RequestableItemType = "Requestable";
+}
