@@ -18,11 +18,8 @@ public class CoreTests : IDisposable
     private const string Key = "MIDARA-TEST-KEY";
     private const string SystemIdValue = "5f0c8e6a8a9b4c1d9e2f3a4b5c6d7e8f";
     private readonly string _dir = Directory.CreateTempSubdirectory("midara-core-").FullName;
-    private readonly List<string> _log = new();
-    private readonly LogManager _logs;
+    private readonly LogManager _logs = new(_ => { });
     private readonly List<Host> _hosts = new();
-
-    public CoreTests() => _logs = new LogManager(line => { lock (_log) _log.Add(line); });
 
     public void Dispose()
     {

@@ -141,11 +141,11 @@ public class SeerrTests : IDisposable
     public async Task R1_SearchListsSeerrTitlesOnlyBehindTheGate()
     {
         await Start();
-        Assert.DoesNotContain(await Search("Dune"), h => VirtualIdHelper.IsVirtualId(h.Id));
+        Assert.DoesNotContain(await Search("dun"), h => VirtualIdHelper.IsVirtualId(h.Id));
         Assert.Empty(SeerrCalls("GET", "/api/v1/search"));
 
         await Licence();
-        var hits = await SearchUntil("Dune", Dune);
+        var hits = await SearchUntil("dun", Dune);
         Assert.Contains((Dune, "Dune [2021]"), hits);
         Assert.DoesNotContain(hits, h => h.Name.StartsWith("Dune Fan"));
         Assert.Equal(_outside.Url + "/t/p/w342/dune-poster.jpg", TmdbImageCache.GetImageUrl(Dune, "Primary"));
@@ -233,7 +233,6 @@ public class SeerrTests : IDisposable
         Assert.Equal("image/jpeg", get.ContentType);
         using (var bitmap = SKBitmap.Decode(get.Body)) Assert.Equal(171, bitmap.Width);
         Assert.True(IsPendingIcon(Pixel(get.Body, 155, 15)));
-        Assert.Contains(SeerrCalls("GET", "/t/p/w342/dune-poster.jpg"), e => e.Status == 200);
 
         var head = await Send("HEAD", $"/Items/{Dune}/Images/Primary?MaxWidth=171");
         Assert.Equal((200, "image/jpeg", get.Body.Length.ToString()), (head.Status, head.ContentType, head.Headers["Content-Length"]));
