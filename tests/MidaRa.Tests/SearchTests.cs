@@ -311,6 +311,14 @@ public class SearchTests : IDisposable
     }
 
     [Fact]
+    public async Task Endpoint_TypeNamesMatchInAnyCase()
+    {
+        await Start(licensed: true);
+        await RunTask(ScheduledTaskStrings.TaskKey);
+        Assert.Equal(new[] { "Spider", "Spider-Man" }, (await Search("SearchTerm=spider&IncludeItemTypes=movie")).Names);
+    }
+
+    [Fact]
     public async Task Endpoint_RequestableMergesSeerrHits_OnlyWithSeerrLicence()
     {
         StartTmdb();

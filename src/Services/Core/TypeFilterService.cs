@@ -52,9 +52,9 @@ public class TypeFilterService
         foreach (var part in parts)
         {
             var trimmed = part.Trim();
-            if (ValidTypes.Contains(trimmed))
+            if (ValidTypes.TryGetValue(trimmed, out var validType))
             {
-                parsed.Add(trimmed);
+                parsed.Add(validType);
             }
             else if (trimmed.Equals(requestable, StringComparison.OrdinalIgnoreCase))
             {
