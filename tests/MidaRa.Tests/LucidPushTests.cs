@@ -383,6 +383,7 @@ public class LucidPushTests : IDisposable
             OfficialRating = "R", PremiereDate = new DateTimeOffset(2021, 3, 1, 0, 0, 0, TimeSpan.Zero) });
         foreach (var c in new[] { If("year", ConditionOperator.Equals, "1995"), If("genre", ConditionOperator.Contains, "Action"),
                      If("type", ConditionOperator.Equals, "Movie"), If("communityRating", ConditionOperator.GreaterOrEqual, "7"),
+                     If("communityRating", ConditionOperator.Equals, "7.9"), If("communityRating", ConditionOperator.LessOrEqual, "7.9"),
                      If("releaseDate", ConditionOperator.GreaterThan, "2020-01-01"), If("officialRating", ConditionOperator.In, "PG-13,R") })
             Assert.True(ConditionEvaluator.Evaluate(new[] { c }, LucidPushLogic.And, ctx), c.Field);
     }

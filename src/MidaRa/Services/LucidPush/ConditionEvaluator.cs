@@ -281,7 +281,8 @@ namespace MidaRa.Services.LucidPush
                     value = d;
                     return true;
                 case float f:
-                    value = f;
+                    // Through its shortest text, so a rating of 7.9f compares as 7.9.
+                    value = double.Parse(f.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     return true;
                 case int i:
                     value = i;
