@@ -263,6 +263,39 @@ public class LucidTopTests : IDisposable
     }
 
     [Fact]
+    public async Task Restart_WestOfUtcKeepsARowFetchedWithinItsTtl()
+    {
+        Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            for (var run = 0; run < 2; run++)
+            {
+                if (run > 0) _host.Stop();
+                Start(Ticket(), tmdb: true);
+                Row(VirtualSectionType.TmdbTrendingDaily).Enabled = true;
+                await RunTask("LucidTopTmdbSections");
+            }
+
+            Assert.Single(_outside!.Log, e => e.Path == "/3/trending/movie/day");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
+    public async Task Store_ClearAllAlsoForgetsShownDays()
+    {
+        Start(Ticket());
+        Store.SetSectionData("popularMovies", [12], DateTime.UtcNow, new Dictionary<long, int> { [12] = 3 });
+        Store.ClearAll();
+        Assert.Null(Store.GetShownDays("popularMovies"));
+    }
+
+    [Fact]
     public async Task TestTmdbKey_AnswersFromTheStandIn()
     {
         Start(null, tmdb: true);

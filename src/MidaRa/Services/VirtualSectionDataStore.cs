@@ -99,7 +99,7 @@ namespace MidaRa.Services.VirtualSections
 
                     if (section.LastRefreshUtc.HasValue)
                     {
-                        _lastRefreshUtc[section.Id] = section.LastRefreshUtc.Value;
+                        _lastRefreshUtc[section.Id] = section.LastRefreshUtc.Value.ToUniversalTime();
                     }
 
                     if (section.ShownDays != null && section.ShownDays.Count > 0)
@@ -305,6 +305,7 @@ namespace MidaRa.Services.VirtualSections
         {
             _cache.Clear();
             _lastRefreshUtc.Clear();
+            _shownDays.Clear();
 
             lock (_dbLock)
             {
