@@ -265,6 +265,7 @@ public class LucidTopTests : IDisposable
     [Fact]
     public async Task Restart_WestOfUtcKeepsARowFetchedWithinItsTtl()
     {
+        var zone = Environment.GetEnvironmentVariable("TZ");
         Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
         TimeZoneInfo.ClearCachedData();
         try
@@ -281,7 +282,7 @@ public class LucidTopTests : IDisposable
         }
         finally
         {
-            Environment.SetEnvironmentVariable("TZ", null);
+            Environment.SetEnvironmentVariable("TZ", zone);
             TimeZoneInfo.ClearCachedData();
         }
     }
