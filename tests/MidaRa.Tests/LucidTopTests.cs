@@ -319,6 +319,20 @@ public class LucidTopTests : IDisposable
     }
 
     [Fact]
+    public async Task HomeSections_WithoutUserIdTakeTheCallersSession()
+    {
+        Start(Ticket());
+        Store.SetSectionData("popularMovies", [10]);
+        var request = new HostRequest();
+        request.Headers["X-Emby-Token"] = await _host.Login("alice", "alice");
+
+        var sections = (MediaBrowser.Model.Entities.ContentSection[])new Emby.Api.UserLibrary.ContentService(_host) { Request = request }
+            .Get(new Emby.Api.UserLibrary.GetHomeSections());
+
+        Assert.Equal("midara_TmdbPopular_" + Alice.Replace("-", ""), sections.Last().Id);
+    }
+
+    [Fact]
     public async Task SectionItems_MediaFilterKeepsOnlyItsType()
     {
         Start(Ticket());

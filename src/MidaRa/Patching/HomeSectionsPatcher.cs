@@ -130,7 +130,7 @@ namespace MidaRa.Patching
             return method;
         }
 
-        public static void Postfix(ref object __result, object request)
+        public static void Postfix(ref object __result, object __instance, object request)
         {
             try
             {
@@ -143,7 +143,7 @@ namespace MidaRa.Patching
                 string userId = PatchingHelpers.GetPropertyValue(request, "UserId") as string;
                 if (string.IsNullOrEmpty(userId))
                 {
-                    userId = PatchingHelpers.TryGetSession(request, pluginLogger).UserId;
+                    userId = PatchingHelpers.TryGetSession(__instance, pluginLogger).UserId;
                 }
 
                 var plugin = Plugin.Instance;
