@@ -346,9 +346,12 @@ public class WebhookService : BaseApiService
             _logger.Debug($"MidaRa: Classification history write failed: {histEx.Message}");
         }
 
-        await plugin.FlowSeerrService.UpdateAndApproveRequest(
+        if (!await plugin.FlowSeerrService.UpdateAndApproveRequest(
             requestId, response, mediaType,
-            flowOptions.SeerrUrl, flowOptions.SeerrApiKey);
+            flowOptions.SeerrUrl, flowOptions.SeerrApiKey))
+        {
+            return;
+        }
 
         var statusMsg = response.AutoApprove ? "ApprovedNow" : "AwaitingApproval";
         _logger.Info($"MidaRa: Smart Sort complete for {mediaTitle} \u2014 {response.InstanceName}: {statusMsg}");

@@ -152,6 +152,24 @@ public class AdminFlowTests : IDisposable
     }
 
     [Fact]
+    public async Task FlowHistory_TimeIsGregorianWhateverTheServerCulture()
+    {
+        await StartHost();
+        _plugin.ClassificationHistoryStore!.Append(new ClassificationHistoryEntry { At = new DateTime(2025, 5, 2, 11, 30, 5), Title = "Dune" });
+        Licence();
+        var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            Assert.Equal("2025-05-02 11:30:05", (await Call("GET", "/MidaRa/FlowHistory")).GetProperty("Entries")[0].GetProperty("At").GetString());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task A7_Webhook_LicenceRefused_NoSeerrCall()
     {
         await StartHost();
@@ -299,6 +317,16 @@ public class AdminFlowTests : IDisposable
         Assert.Equal(new[] { 1, 2, 3 }, request.GetProperty("seasons").EnumerateArray().Select(s => s.GetProperty("seasonNumber").GetInt32()));
         Assert.Equal(1, request.GetProperty("status").GetInt32());
         Assert.False(Called("POST", $"/api/v1/request/{created.Id}/approve"));
+    }
+
+    [Fact]
+    public async Task FlowSeerr_ReportsWhetherSeerrTookTheMove()
+    {
+        using var client = Client();
+        var created = await client.CreateRequestAsync(1001, "movie");
+        var flow = new FlowSeerrService(_logs);
+        Assert.False(await flow.UpdateAndApproveRequest(created.Id, new ClassifyResponse { ServerID = 9, AutoApprove = true }, "movie", _outside.Url, ApiKey));
+        Assert.True(await flow.UpdateAndApproveRequest(created.Id, new ClassifyResponse { ServerID = 1, AutoApprove = true }, "movie", _outside.Url, ApiKey));
     }
 
     [Fact]

@@ -255,7 +255,7 @@ namespace MidaRa.Api
 
             resp.Entries = store.GetRecent(50).Select(e => new MidaRaFlowHistoryItem
             {
-                At          = e.At.ToString("yyyy-MM-dd HH:mm:ss"),
+                At          = e.At.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                 Title       = e.Title,
                 MediaType   = e.MediaType,
                 ServerName  = e.ServerName,

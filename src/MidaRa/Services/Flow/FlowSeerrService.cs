@@ -61,7 +61,7 @@ public class FlowSeerrService : IDisposable
     /// <summary>
     /// Update the Seerr request with selected Radarr/Sonarr server ID and root folder, then approve it
     /// </summary>
-    public async Task UpdateAndApproveRequest(int requestId, ClassifyResponse classification, string mediaType, string seerrUrl, string seerrApiKey)
+    public async Task<bool> UpdateAndApproveRequest(int requestId, ClassifyResponse classification, string mediaType, string seerrUrl, string seerrApiKey)
     {
         var serverId = classification.ServerID;
         var rootFolder = classification.RootFolder ?? "/";
@@ -87,7 +87,7 @@ public class FlowSeerrService : IDisposable
                 {
                     _logger.Warn("Could not fetch request details, skipping update");
                 }
-                return;
+                return false;
             }
         }
         catch (Exception ex)
@@ -96,7 +96,7 @@ public class FlowSeerrService : IDisposable
             {
                 _logger.Warn($"Error fetching request details: {ex.Message}");
             }
-            return;
+            return false;
         }
 
         // Update the request with correct server and rootFolder
@@ -152,7 +152,7 @@ public class FlowSeerrService : IDisposable
             {
                 _logger.Warn($"Error updating Seerr request {requestId}: {ex.Message}");
             }
-            return;
+            return false;
         }// Approve the request if auto-approve is enabled
         if (autoApprove)
         {
@@ -173,12 +173,14 @@ public class FlowSeerrService : IDisposable
                 {
                     _logger.Warn($"Error approving Seerr request {requestId}: {ex.Message}");
                 }
+                return false;
             }
         }
         else
         {
             _logger.Debug($"Request {requestId} updated but NOT approved (auto-approve disabled)");
         }
+        return true;
     }
 
     /// <summary>
