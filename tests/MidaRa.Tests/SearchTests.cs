@@ -373,6 +373,14 @@ public class SearchTests : IDisposable
     }
 
     [Fact]
+    public async Task Engine_SymbolBetweenWordsMatchesPlainWords()
+    {
+        var engine = new SearchEngineManager(new LogManager(_ => { }).GetLogger("test"), Path.Combine(_dir, "engine"));
+        await engine.IndexItemAsync(new MediaItem { Id = Id(1), Type = "Movie", Name = "Mission: Impossible - Fallout" });
+        Assert.Single(await engine.SearchAsync("Mission Impossible Fallout", 10, new() { "Movie" }, default));
+    }
+
+    [Fact]
     public void Cache_PersistsFormatsAndPathAndNameLookups()
     {
         var dir = Directory.CreateDirectory(Path.Combine(_dir, "cache")).FullName;

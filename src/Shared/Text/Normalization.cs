@@ -31,7 +31,7 @@ internal static class TextHelper
 
             foreach (var ch in text)
             {
-                if (char.IsLetterOrDigit(ch) || char.IsWhiteSpace(ch))
+                if (char.IsLetterOrDigit(ch) || (char.IsWhiteSpace(ch) && (result.Length == 0 || !char.IsWhiteSpace(result[^1]))))
                 {
                     result.Append(ch);
                 }
