@@ -142,7 +142,7 @@ public class WebhookService : BaseApiService
                 return;
             }
 
-            if (webhookData?.NotificationType == "MEDIA_AVAILABLE")
+            if (webhookData?.NotificationType == "MEDIA_PENDING")
             {
                 if (webhookData.Media != null && webhookData.Request != null)
                 {
@@ -152,7 +152,7 @@ public class WebhookService : BaseApiService
                 {
                     if (LogThrottle.ShouldLog("LucidFlow.MalformedPayload", TimeSpan.FromMinutes(10)))
                     {
-                        _logger.Warn("MidaRa: Received MEDIA_AVAILABLE payload that is missing 'media' or 'request' data.");
+                        _logger.Warn("MidaRa: Received MEDIA_PENDING payload that is missing 'media' or 'request' data.");
                     }
                 }
             }

@@ -78,7 +78,7 @@ public class AdminFlowTests : IDisposable
 
     private async Task<string> Secret() => (await Call("GET", "/MidaRa/Status")).GetProperty("WebhookSecret").GetString()!;
 
-    private const string Available = """{"notification_type":"MEDIA_AVAILABLE","media":{"media_type":"movie","tmdbId":"1001"},"request":{"request_id":"1"}}""";
+    private const string Pending = """{"notification_type":"MEDIA_PENDING","media":{"media_type":"movie","tmdbId":"1001"},"request":{"request_id":"1"}}""";
 
     private bool Printed(string text, int waitMs = 5000)
     {
@@ -174,11 +174,11 @@ public class AdminFlowTests : IDisposable
     {
         await StartHost();
         var secret = await Secret();
-        Assert.Equal(204, (await Webhook("Bearer " + secret, Available)).Status);
+        Assert.Equal(204, (await Webhook("Bearer " + secret, Pending)).Status);
         Assert.True(Printed("MidaRa: No license key configured"));
 
         Configure(c => c.General.LicenseKey = "MIDARA-TEST-KEY");
-        Assert.Equal(204, (await Webhook("Bearer " + secret, Available)).Status);
+        Assert.Equal(204, (await Webhook("Bearer " + secret, Pending)).Status);
         Assert.True(Printed("MidaRa: Smart Sort is not enabled for this license."));
         Assert.DoesNotContain(_outside.Log, e => e.Path.StartsWith("/api/v1/movie"));
     }
@@ -189,7 +189,7 @@ public class AdminFlowTests : IDisposable
         await StartHost();
         Configure(c => c.General.LicenseKey = "MIDARA-TEST-KEY");
         Licence();
-        Assert.Equal(204, (await Webhook("Bearer " + await Secret(), Available)).Status);
+        Assert.Equal(204, (await Webhook("Bearer " + await Secret(), Pending)).Status);
 
         for (var i = 0; i < 100 && !Called("GET", "/api/v1/movie/1001"); i++) Thread.Sleep(50);
         Assert.Contains(_outside.Log, e => e.Path == "/api/v1/movie/1001" && e.Actor == 1);
@@ -266,7 +266,7 @@ public class AdminFlowTests : IDisposable
 
         Assert.Equal(204, (await Webhook("Bearer " + secret, """{"media":{"media_type":"movie","tmdbId":"1001"}}""")).Status);
         Assert.True(Printed("MidaRa: Received webhook with missing notification type.", 0));
-        Assert.Equal(204, (await Webhook("Bearer " + secret, Available.Replace("\"request_id\":\"1\"", "\"request_id\":\"abc\""))).Status);
+        Assert.Equal(204, (await Webhook("Bearer " + secret, Pending.Replace("\"request_id\":\"1\"", "\"request_id\":\"abc\""))).Status);
         Assert.True(Printed("MidaRa: Invalid Request ID: abc"));
         Assert.Empty(_outside.Log);
     }
