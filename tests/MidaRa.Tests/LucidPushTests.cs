@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -218,6 +219,23 @@ public class LucidPushTests : IDisposable
 
         await Send("POST", "/LucidPush/ClearHistory", admin);
         Assert.Equal(0, (await Send("GET", "/LucidPush/History", admin)).Json.GetProperty("Total").GetInt64());
+    }
+
+    [Fact]
+    public async Task History_And_Sessions_PrintGregorianTimes_UnderAnyServerCulture()
+    {
+        Start(behindGate: false);
+        var (admin, _) = await Login("admin");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            await Send("POST", "/LucidPush/Test", admin, new { Rule = new { Name = "Try", TitleTemplate = "Hi" } });
+            var year = DateTime.UtcNow.Year + "-";
+            Assert.StartsWith(year, (await Send("GET", "/LucidPush/History", admin)).Json.GetProperty("Entries")[0].GetProperty("At").GetString());
+            Assert.StartsWith(year, (await Send("GET", "/LucidPush/Sessions", admin)).Json.GetProperty("Sessions")[0].GetProperty("LastActivity").GetString());
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

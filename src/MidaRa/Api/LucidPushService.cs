@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -382,7 +383,7 @@ public class LucidPushService : BaseApiService
             Skip = skip,
             Entries = rows.Select(r => new LucidPushHistoryItem
             {
-                At = r.At.ToString("yyyy-MM-dd HH:mm:ss"),
+                At = r.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                 RuleId = r.RuleId,
                 RuleName = r.RuleName,
                 UserName = r.UserName,
@@ -440,7 +441,7 @@ public class LucidPushService : BaseApiService
                 DeviceName = s.DeviceName,
                 DeviceId = s.DeviceId,
                 Client = s.Client,
-                LastActivity = s.LastActivityDate.ToString("yyyy-MM-dd HH:mm:ss")
+                LastActivity = s.LastActivityDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
             }).ToList()
         };
     }
