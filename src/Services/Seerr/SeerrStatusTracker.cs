@@ -112,8 +112,8 @@ namespace MidaRa.Services.Seerr
                     _statusCache[record.Id] = new SeerrItemInfo
                     {
                         ItemId = record.Id,
-                        RequestedAt = record.RequestedAt,
-                        LastUpdated = record.LastUpdated,
+                        RequestedAt = record.RequestedAt.ToUniversalTime(),
+                        LastUpdated = record.LastUpdated.ToUniversalTime(),
                         Status = record.Status
                     };
                 }
