@@ -481,6 +481,29 @@ public class SeerrTests : IDisposable
     }
 
     [Fact]
+    public void StatusTracker_WestOfUtcKeepsAFreshStatusAfterReopen()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            using (var tracker = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir))
+            {
+                tracker.MarkAsRequested("a", DateTime.UtcNow, 5);
+            }
+
+            using var reopened = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir);
+            Assert.Equal(0, reopened.Cleanup(TimeSpan.FromHours(1)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public async Task Enhancer_IconsFolderOverridesTheEmbeddedIcon()
     {
         await Start();
@@ -494,6 +517,20 @@ public class SeerrTests : IDisposable
             .EnhanceImageAsync(new Movie { Id = Guid.Parse(Dune) }, input, input + ".out", ImageType.Primary, 0, CancellationToken.None);
         var icon = Pixel(File.ReadAllBytes(input + ".out"), 181, 19);
         Assert.True(icon.Blue > 200 && icon.Red < 60, icon.ToString());
+    }
+
+    [Fact]
+    public async Task Enhancer_CacheKeyFollowsTheIconOpacityAndFolder()
+    {
+        await Start();
+        var enhancer = _host!.ImageEnhancers.OfType<SeerrLogoEnhancer>().Single();
+        var movie = new Movie { Id = Guid.Parse(Dune) };
+        var keys = new HashSet<string> { enhancer.GetConfigurationCacheKey(movie, ImageType.Primary) };
+        Configure(c => c.SeerrStyleOptions.LogoOpacity = 50);
+        keys.Add(enhancer.GetConfigurationCacheKey(movie, ImageType.Primary));
+        Configure(c => c.SeerrStyleOptions.StatusIconsPath = _dir);
+        keys.Add(enhancer.GetConfigurationCacheKey(movie, ImageType.Primary));
+        Assert.Equal(3, keys.Count);
     }
 
     [Fact]

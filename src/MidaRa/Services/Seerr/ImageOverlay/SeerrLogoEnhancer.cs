@@ -53,7 +53,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             // the cached thumbnail would persist forever after the first serve.
             int requestedState = Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemKey) ?? 0;
             var opts = Plugin.Instance?.GetSeerrStyleOptions();
-            return $"{itemKey}:r={requestedState}:c={opts?.OverlayAlignment}:e={opts?.EdgePadding}:l={opts?.LogoSize}";
+            return $"{itemKey}:r={requestedState}:c={opts?.OverlayAlignment}:e={opts?.EdgePadding}:l={opts?.LogoSize}:o={opts?.LogoOpacity}:p={opts?.StatusIconsPath}";
         }
 
         public bool Supports(BaseItem item, ImageType imageType)
