@@ -376,6 +376,11 @@ public class LucidTopTests : IDisposable
 
         Assert.Equal(["Dune"], await RowItems("alice", Alice, VirtualSectionType.TmdbPopular));
         Assert.Equal(["Game of Thrones", "Dark"], await RowItems("alice", Alice, VirtualSectionType.TmdbTrendingAllWeekly));
+
+        Store.SetSectionData("recentlyWatched", [14, 22, 11]);
+        Row(VirtualSectionType.UsersRecentlyWatched).Enabled = true;
+        Row(VirtualSectionType.UsersRecentlyWatched).MediaTypeFilter = TmdbMediaTypeFilter.Series;
+        Assert.Equal(["Secrets"], await RowItems("alice", Alice, VirtualSectionType.UsersRecentlyWatched));
     }
 
     [Fact]

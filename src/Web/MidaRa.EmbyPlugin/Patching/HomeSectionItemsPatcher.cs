@@ -14,6 +14,7 @@ using System.Linq;
 using System.Reflection;
 using Movie = MediaBrowser.Controller.Entities.Movies.Movie;
 using Series = MediaBrowser.Controller.Entities.TV.Series;
+using Episode = MediaBrowser.Controller.Entities.TV.Episode;
 using TmdbMediaTypeFilter = MidaRa.Models.TmdbMediaTypeFilter;
 using VirtualSectionType = MidaRa.Models.VirtualSectionType;
 
@@ -252,7 +253,7 @@ namespace MidaRa.Patching
                     if (sectionConfig != null
                         && sectionConfig.MediaTypeFilter != TmdbMediaTypeFilter.Both
                         && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Movies && item is Movie)
-                        && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Series && item is Series))
+                        && !(sectionConfig.MediaTypeFilter == TmdbMediaTypeFilter.Series && item is Series or Episode))
                     {
                         continue;
                     }
