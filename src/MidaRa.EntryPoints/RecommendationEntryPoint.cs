@@ -54,7 +54,7 @@ public class RecommendationEntryPoint : IServerEntryPoint
             // Initialize VirtualSectionDataStore if not already set
             if (plugin.VirtualSectionDataStore == null)
             {
-                var dataPath = Path.Combine(_applicationPaths.DataPath, "MidaRa", "virtual_sections.json");
+                var dataPath = Path.Combine(_applicationPaths.DataPath, "MidaRa");
                 var dataStore = new MidaRa.Services.VirtualSections.VirtualSectionDataStore(_logManager.GetLogger(nameof(MidaRa.Services.VirtualSections.VirtualSectionDataStore)), dataPath);
                 plugin.SetVirtualSectionDataStore(dataStore);
             }

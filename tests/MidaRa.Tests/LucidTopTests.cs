@@ -252,7 +252,7 @@ public class LucidTopTests : IDisposable
         Start(Ticket());
         var refreshed = new DateTime(2025, 5, 1, 0, 0, 0, DateTimeKind.Utc);
         Store.SetSectionData("popularMovies", [12, 10], refreshed, new Dictionary<long, int> { [12] = 3 });
-        Assert.True(File.Exists(Path.Combine(_host.Paths.DataPath, "MidaRa", "virtual_sections.json", "virtual_sections.db")));
+        Assert.True(File.Exists(Path.Combine(_host.Paths.DataPath, "MidaRa", "virtual_sections.db")));
         _host.Stop();
 
         Start(Ticket());
@@ -260,6 +260,17 @@ public class LucidTopTests : IDisposable
         Assert.Equal(3, Store.GetShownDays("popularMovies")![12]);
         Assert.Equal(refreshed, Store.GetLastRefreshUtc()["popularMovies"].ToUniversalTime());
         Assert.Throws<ArgumentException>(() => Store.GetTmdbSection(VirtualSectionType.None));
+    }
+
+    [Fact]
+    public async Task Start_MovesTheSectionsFileOfAnEarlierVersionIntoTheStore()
+    {
+        var legacy = Path.Combine(_dir, "run", "data", "MidaRa", "virtual_sections.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
+        File.WriteAllText(legacy, """{"Sections":{"popularMovies":{"ItemIds":[12,10]}}}""");
+        Start(Ticket());
+        Assert.Equal(["Interstellar", "The Matrix"], await RowItems("alice", Alice, VirtualSectionType.TmdbPopular));
+        Assert.False(File.Exists(legacy));
     }
 
     [Fact]
