@@ -427,4 +427,38 @@ public class LucidTopTests : IDisposable
 
         Assert.True(plain.IndexOf(17) > plain.IndexOf(16) && withTmdb.IndexOf(17) < withTmdb.IndexOf(16), $"{string.Join(",", plain)} -> {string.Join(",", withTmdb)}");
     }
+
+    [Fact]
+    public async Task Recommendations_TasteOutweighsReleaseRecencyAndTheTmdbBonus()
+    {
+        Start(Ticket(), tmdb: true);
+        _host.Library.GetItemById(14).PremiereDate = DateTimeOffset.UtcNow.AddDays(-30);
+        _host.Library.GetItemById(16).Genres = ["Science Fiction", "Romance"];
+        await RunTask(LucidTag.TaskKeyRecommendation);
+
+        Assert.Contains(Store.GetSectionData(LucidTag.SectionKeyPrefixRecommendation + Alice)![0], new long[] { 12, 13 });
+        Assert.Equal(16L, Store.GetSectionData(LucidTag.SectionKeyPrefixRecommendation + Bob)![0]);
+    }
+
+    [Fact]
+    public async Task Recommendations_GenreQuotaIgnoresTheCaseOfTheGenre()
+    {
+        Start(Ticket());
+        foreach (var id in new long[] { 12, 13, 16, 17 })
+        {
+            _host.Library.GetItemById(id).Genres = ["science fiction"];
+        }
+        Row(VirtualSectionType.UserRecommendation).MaxItems = 3;
+        await RunTask(LucidTag.TaskKeyRecommendation);
+
+        Assert.Equal([12L, 13L, 16L], Store.GetSectionData(LucidTag.SectionKeyPrefixRecommendation + Alice)!.Take(3));
+    }
+
+    [Fact]
+    public async Task RecommendationTask_CancelledRunIsNotReportedAsCompleted()
+    {
+        Start(Ticket());
+        var task = _host.Tasks.Tasks.OfType<RecommendationTask>().Single();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task.Execute(new CancellationToken(true), new Progress<double>()));
+    }
 }

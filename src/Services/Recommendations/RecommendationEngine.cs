@@ -1323,7 +1323,7 @@ namespace MidaRa.Services.Recommendations
                 {
                     double tau = RecencyHalfLife / Math.Log(2);
                     double recencyFactor = Math.Exp(-daysSinceRelease / tau);
-                    score += recencyFactor * RecencyWeight;
+                    score += recencyFactor * RecencyWeight / 100;
 
                     if (daysSinceRelease <= HighRatedRecentDays)
                     {
@@ -1332,7 +1332,7 @@ namespace MidaRa.Services.Recommendations
                         {
                             double ratingBoost = 1 + (rating - MinHighRating) / 3 * 0.5;
                             double freshness = 1 - daysSinceRelease / HighRatedRecentDays;
-                            score += HighRatedRecentBonus * ratingBoost * freshness;
+                            score += HighRatedRecentBonus * ratingBoost * freshness / 100;
                         }
                     }
                 }
@@ -1737,7 +1737,7 @@ namespace MidaRa.Services.Recommendations
                     string key = tmdbMediaType + ":" + externalId;
                     if (tmdbRecommendedIds.Contains(key))
                     {
-                        rec.Score += HighRatedRecentBonus;
+                        rec.Score += HighRatedRecentBonus / 100;
                     }
                 }
             }
@@ -2327,7 +2327,7 @@ namespace MidaRa.Services.Recommendations
         /// </summary>
         private Dictionary<string, int> CalculateGenreQuotas(UserPreferences preferences, int limit)
         {
-            var quotas = new Dictionary<string, int>();
+            var quotas = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             if (preferences.GenreWatchRatios.Count == 0)
             {
                 return quotas;

@@ -209,6 +209,10 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
                 concurrencyLimiter?.Dispose();
             }
         }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             _logger.ErrorException($"{Localization.RecoTaskException} - ", ex);
