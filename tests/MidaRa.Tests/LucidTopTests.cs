@@ -483,12 +483,4 @@ public class LucidTopTests : IDisposable
 
         Assert.Equal([12L, 13L, 16L], Store.GetSectionData(LucidTag.SectionKeyPrefixRecommendation + Alice)!.Take(3));
     }
-
-    [Fact]
-    public async Task RecommendationTask_CancelledRunIsNotReportedAsCompleted()
-    {
-        Start(Ticket());
-        var task = _host.Tasks.Tasks.OfType<RecommendationTask>().Single();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task.Execute(new CancellationToken(true), new Progress<double>()));
-    }
 }

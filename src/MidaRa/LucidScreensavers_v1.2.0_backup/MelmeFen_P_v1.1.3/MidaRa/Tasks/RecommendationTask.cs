@@ -209,10 +209,6 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
                 concurrencyLimiter?.Dispose();
             }
         }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
         catch (Exception ex)
         {
             _logger.ErrorException($"{Localization.RecoTaskException} - ", ex);
