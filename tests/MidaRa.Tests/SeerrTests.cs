@@ -297,10 +297,11 @@ public class SeerrTests : IDisposable
             $$"""{"tmdbId":{{5000 + i}},"mediaType":"movie","title":"Zorbly {{i:00}}","releaseDate":"2020-01-01"{{(i == 1 ? "" : $",\"posterPath\":\"/z{i}.jpg\"")}}}""");
         var data = Path.Combine(_dir, "zorbly.json");
         File.WriteAllText(data, $$"""
-            {"seerr":{"apiKey":"k","users":[{"id":1,"email":"a@b","password":"p","username":"a","admin":true}],"media":[{"tmdbId":5002,"mediaType":"movie","status":3}]},
+            {"seerr":{"apiKey":"k","users":[{"id":1,"email":"a@b","password":"p","username":"a","admin":true}],"media":[{"tmdbId":5002,"mediaType":"movie","status":3},{"tmdbId":5004,"mediaType":"movie","status":1}]},
              "titles":[{"tmdbId":5999,"mediaType":"person","name":"Zorbly 00 Fan"},{{string.Join(",", titles)}}]}
             """);
         await Start();
+        Tracker.MarkAsRequested(VirtualIdHelper.CreateVirtualId("5004"), DateTime.UtcNow); // declined in Seerr since
         using var zorbly = OutsideServer.Start(0, data);
         zorbly.Quiet = true;
         using var client = new SeerrClient(zorbly.Url, "a@b", "p", "k", _logs.GetLogger("Seerr"));
@@ -312,6 +313,7 @@ public class SeerrTests : IDisposable
         Assert.Equal(58, CrossServerIndex.FindForQuery("zorbly", 100).Count);
         Assert.Contains("tmdb:5002_status3", results[0].ImageTagsJson);
         Assert.Equal(3, Tracker.GetStatus(VirtualIdHelper.CreateVirtualId("5002")));
+        Assert.Equal(1, Tracker.GetStatus(VirtualIdHelper.CreateVirtualId("5004")));
 
         using var wrong = new SeerrClient(zorbly.Url, "a@b", "wrong", "k", _logs.GetLogger("Seerr"));
         Assert.Empty(await new SeerrSearchService(wrong, _logs.GetLogger("Seerr")).SearchAsync("zorbly", "srv"));

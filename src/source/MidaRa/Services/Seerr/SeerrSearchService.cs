@@ -181,7 +181,7 @@ namespace MidaRa.Services.Seerr
             TmdbImageCache.AddTmdbId(virtualId, tmdbId);
 
             var status = item.MediaInfo?.Status ?? (int)SeerrMediaStatus.Unknown;
-            if (status > (int)SeerrMediaStatus.Unknown)
+            if (item.MediaInfo != null)
             {
                 var statusTracker = Plugin.Instance?.GetSeerrStatusTracker();
                 statusTracker?.UpdateStatus(virtualId, status);
