@@ -201,12 +201,13 @@ public class CoreTests : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
         File.WriteAllText(ConfigFile, """
-            {"LucidTop":{"TmdbApiKey":"tmdb-legacy"},"LucidFlow":{"SeerrUrl":"http://seerr.local","SeerrApiKey":"seerr-legacy"}}
+            {"LucidTop":{"TmdbApiKey":"tmdb-legacy"},"LucidFlow":{"SeerrUrl":"http://seerr.local","SeerrApiKey":"seerr-legacy"},"LucidPush":{"ApiKey":"push-legacy"}}
             """);
         var store = NewStore(SystemIdValue);
         Assert.Equal("tmdb-legacy", store.GetGeneralOptions().TmdbApiKey);
         Assert.Equal("http://seerr.local", store.GetSeerrOptions().BaseUrl);
         Assert.Equal("seerr-legacy", store.GetSeerrOptions().ApiKey);
+        Assert.Equal("push-legacy", store.GetLucidPushOptions().ApiKey);
         var file = File.ReadAllText(ConfigFile);
         Assert.DoesNotContain("legacy", file);
         Assert.Contains("enc:v1:", file);

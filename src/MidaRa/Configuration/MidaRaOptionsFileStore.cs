@@ -173,6 +173,7 @@ namespace MidaRa.Configuration
             var changedGeneral = EncryptPlaintextSecrets(config.General);
             changedGeneral |= EncryptPlaintextSecrets(config.Seerr);
             changedGeneral |= EncryptPlaintextSecrets(config.LucidFlow);
+            changedGeneral |= EncryptPlaintextSecrets(config.LucidPush);
 
             if (changed || changedGeneral)
             {
