@@ -398,7 +398,8 @@ public class LucidPushTests : IDisposable
     {
         var ctx = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         LucidPushContextFactory.AddItem(ctx, new Movie { Name = "Heat", Genres = new[] { "Action", "Crime" }, ProductionYear = 1995, CommunityRating = 7.9f,
-            OfficialRating = "R", PremiereDate = new DateTimeOffset(2021, 3, 1, 0, 0, 0, TimeSpan.Zero) });
+            OfficialRating = "R", PremiereDate = new DateTimeOffset(2021, 3, 1, 0, 0, 0, TimeSpan.Zero), DateCreated = new DateTimeOffset(2024, 2, 3, 10, 0, 0, TimeSpan.Zero) });
+        Assert.Equal("added 2024-02-03, released 2021-03-01", ConditionEvaluator.Render("added {dateCreated}, released {releaseDate}", ctx));
         foreach (var c in new[] { If("year", ConditionOperator.Equals, "1995"), If("genre", ConditionOperator.Contains, "Action"),
                      If("type", ConditionOperator.Equals, "Movie"), If("communityRating", ConditionOperator.GreaterOrEqual, "7"),
                      If("communityRating", ConditionOperator.Equals, "7.9"), If("communityRating", ConditionOperator.LessOrEqual, "7.9"),

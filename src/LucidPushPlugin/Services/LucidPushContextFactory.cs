@@ -146,7 +146,7 @@ namespace MidaRa.Services.LucidPush
                 ? (int)(item.RunTimeTicks.Value / TimeSpan.TicksPerMinute)
                 : 0;
 
-            ctx[na.are.Ea()] = item.DateCreated;
+            ctx[na.are.Ea()] = item.DateCreated.UtcDateTime;
 
             if (item.PremiereDate.HasValue)
                 ctx[na.are.Eq()] = item.PremiereDate.Value.UtcDateTime;
