@@ -180,11 +180,10 @@ namespace MidaRa.Services.Seerr
             TmdbImageCache.AddMediaType(virtualId, item.MediaType);
             TmdbImageCache.AddTmdbId(virtualId, tmdbId);
 
-            var status = item.MediaInfo?.Status ?? (int)SeerrMediaStatus.Unknown;
             if (item.MediaInfo != null)
             {
                 var statusTracker = Plugin.Instance?.GetSeerrStatusTracker();
-                statusTracker?.UpdateStatus(virtualId, status);
+                statusTracker?.UpdateStatus(virtualId, item.MediaInfo.Status);
             }
 
             var result = new SearchResult
