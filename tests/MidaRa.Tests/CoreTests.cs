@@ -388,3 +388,21 @@ internal sealed class FakeHandler(Func<HttpRequestMessage, HttpResponseMessage> 
         return Task.FromResult(respond(request));
     }
 }
+
+/// <summary>Runs the process in another time zone until disposed, then puts back the one it found.</summary>
+internal sealed class TimeZoneScope : IDisposable
+{
+    private readonly string? _zone = Environment.GetEnvironmentVariable("TZ");
+
+    public TimeZoneScope(string zone)
+    {
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("TZ", _zone);
+        TimeZoneInfo.ClearCachedData();
+    }
+}

@@ -276,26 +276,16 @@ public class LucidTopTests : IDisposable
     [Fact]
     public async Task Restart_WestOfUtcKeepsARowFetchedWithinItsTtl()
     {
-        var zone = Environment.GetEnvironmentVariable("TZ");
-        Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
-        TimeZoneInfo.ClearCachedData();
-        try
+        using var zone = new TimeZoneScope("America/Los_Angeles");
+        for (var run = 0; run < 2; run++)
         {
-            for (var run = 0; run < 2; run++)
-            {
-                if (run > 0) _host.Stop();
-                Start(Ticket(), tmdb: true);
-                Row(VirtualSectionType.TmdbTrendingDaily).Enabled = true;
-                await RunTask("LucidTopTmdbSections");
-            }
+            if (run > 0) _host.Stop();
+            Start(Ticket(), tmdb: true);
+            Row(VirtualSectionType.TmdbTrendingDaily).Enabled = true;
+            await RunTask("LucidTopTmdbSections");
+        }
 
-            Assert.Single(_outside!.Log, e => e.Path == "/3/trending/movie/day");
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TZ", zone);
-            TimeZoneInfo.ClearCachedData();
-        }
+        Assert.Single(_outside!.Log, e => e.Path == "/3/trending/movie/day");
     }
 
     [Fact]

@@ -485,24 +485,14 @@ public class SeerrTests : IDisposable
     [Fact]
     public void StatusTracker_WestOfUtcKeepsAFreshStatusAfterReopen()
     {
-        var zone = Environment.GetEnvironmentVariable("TZ");
-        Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
-        TimeZoneInfo.ClearCachedData();
-        try
+        using var zone = new TimeZoneScope("America/Los_Angeles");
+        using (var tracker = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir))
         {
-            using (var tracker = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir))
-            {
-                tracker.MarkAsRequested("a", DateTime.UtcNow, 5);
-            }
+            tracker.MarkAsRequested("a", DateTime.UtcNow, 5);
+        }
 
-            using var reopened = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir);
-            Assert.Equal(0, reopened.Cleanup(TimeSpan.FromHours(1)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TZ", zone);
-            TimeZoneInfo.ClearCachedData();
-        }
+        using var reopened = new SeerrStatusTracker(_logs.GetLogger("Seerr"), _dir);
+        Assert.Equal(0, reopened.Cleanup(TimeSpan.FromHours(1)));
     }
 
     [Fact]
