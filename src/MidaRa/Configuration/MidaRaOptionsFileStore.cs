@@ -63,7 +63,7 @@ namespace MidaRa.Configuration
             _configFilePath = configFilePath;
             _systemId = systemId;
 
-            _logger.Debug(Log._7abe11ef, _configFilePath);
+            _logger.Debug(Log.ConfigFileLocation, _configFilePath);
 
             // Load configuration into memory immediately
             LoadConfigurationIntoMemory();
@@ -104,13 +104,13 @@ namespace MidaRa.Configuration
                     }
                     catch (Exception ex)
                     {
-                        _logger.ErrorException(Log._f273b0dd, ex, _configFilePath);
+                        _logger.ErrorException(Log.ConfigReadFailed, ex, _configFilePath);
                         _cachedConfig = new MidaRaConfig();
                     }
                 }
                 else
                 {
-                    _logger.Info(Log._6120e907);
+                    _logger.Info(Log.NoConfigFileYet);
                     _cachedConfig = new MidaRaConfig();
                 }
             }
@@ -125,7 +125,7 @@ namespace MidaRa.Configuration
             {
                 if (_isSaving)
                 {
-                    _logger.Debug(Log._0e337d78);
+                    _logger.Debug(Log.SaveAlreadyRunning);
                     return;
                 }
 
@@ -143,7 +143,7 @@ namespace MidaRa.Configuration
                 }
                 catch (Exception ex)
                 {
-                    _logger.ErrorException(Log._d23adfed, ex, _configFilePath);
+                    _logger.ErrorException(Log.ConfigSaveFailed, ex, _configFilePath);
                     throw;
                 }
                 finally
@@ -182,12 +182,12 @@ namespace MidaRa.Configuration
 
             if (changed)
             {
-                _logger.Info(Log._0f006f9d);
+                _logger.Info(Log.LegacySettingsMigrated);
             }
 
             if (changedGeneral)
             {
-                _logger.Info(Log._7574f68c);
+                _logger.Info(Log.PlaintextSecretsEncrypted);
             }
         }
 
@@ -273,8 +273,8 @@ namespace MidaRa.Configuration
             var general = _cachedConfig!.General;
             return new MidaRaGeneralUI
             {
-                LicenseKey = DecryptIncomingSecret(general.LicenseKey, Log._081f2b15),
-                TmdbApiKey = DecryptIncomingSecret(general.TmdbApiKey, Log._0a246144),
+                LicenseKey = DecryptIncomingSecret(general.LicenseKey, Log.LicenseKeySetting),
+                TmdbApiKey = DecryptIncomingSecret(general.TmdbApiKey, Log.TmdbApiKeySetting),
                 EnableLucidSearch = general.EnableLucidSearch,
                 EnableLucidTop = general.EnableLucidTop,
                 EnableLucidFlow = general.EnableLucidFlow,
@@ -307,13 +307,13 @@ namespace MidaRa.Configuration
 
             var anyChange = false;
 
-            if (TryEncryptPlaintext(options.LicenseKey, Log._081f2b15, out var encryptedLicenseKey))
+            if (TryEncryptPlaintext(options.LicenseKey, Log.LicenseKeySetting, out var encryptedLicenseKey))
             {
                 options.LicenseKey = encryptedLicenseKey;
                 anyChange = true;
             }
 
-            if (TryEncryptPlaintext(options.TmdbApiKey, Log._0a246144, out var encryptedTmdb))
+            if (TryEncryptPlaintext(options.TmdbApiKey, Log.TmdbApiKeySetting, out var encryptedTmdb))
             {
                 options.TmdbApiKey = encryptedTmdb;
                 anyChange = true;
@@ -329,7 +329,7 @@ namespace MidaRa.Configuration
         private string GetResolvedTmdbApiKey()
         {
             LoadConfigurationIntoMemory();
-            return DecryptIncomingSecret(_cachedConfig!.General.TmdbApiKey, Log._0a246144);
+            return DecryptIncomingSecret(_cachedConfig!.General.TmdbApiKey, Log.TmdbApiKeySetting);
         }
 
         #endregion
@@ -423,8 +423,8 @@ namespace MidaRa.Configuration
             {
                 BaseUrl = seerr.BaseUrl,
                 Email = seerr.Email,
-                Password = DecryptIncomingSecret(seerr.Password, Log._c564a601),
-                ApiKey = DecryptIncomingSecret(seerr.ApiKey, Log._19f38f41),
+                Password = DecryptIncomingSecret(seerr.Password, Log.SeerrPasswordSetting),
+                ApiKey = DecryptIncomingSecret(seerr.ApiKey, Log.SeerrApiKeySetting),
                 MaxResults = seerr.MaxResults,
                 HideItemsWithoutPoster = seerr.HideItemsWithoutPoster,
                 Enabled = seerr.Enabled,
@@ -519,7 +519,7 @@ namespace MidaRa.Configuration
             LoadConfigurationIntoMemory();
             var lf = _cachedConfig!.LucidFlow;
 
-            var plainSecret = DecryptIncomingSecret(lf.WebhookSecret, Log._27e286ce);
+            var plainSecret = DecryptIncomingSecret(lf.WebhookSecret, Log.WebhookSecretSetting);
 
             // Auto-generate webhook secret if empty (first admin access)
             if (string.IsNullOrEmpty(plainSecret))
@@ -533,7 +533,7 @@ namespace MidaRa.Configuration
                 lf.WebhookSecret = plainSecret;
                 EncryptPlaintextSecrets(lf);
                 SaveConfigurationToDisk();
-                _logger.Info(Log._a4d4b92f);
+                _logger.Info(Log.WebhookSecretGenerated);
             }
 
             // LucidFlow reads its Seerr credentials from the canonical Seerr options.
@@ -576,7 +576,7 @@ namespace MidaRa.Configuration
             LoadConfigurationIntoMemory();
             var lp = _cachedConfig!.LucidPush;
 
-            var plainApiKey = DecryptIncomingSecret(lp.ApiKey, Log._e30cbf26);
+            var plainApiKey = DecryptIncomingSecret(lp.ApiKey, Log.LucidPushApiKeySetting);
 
             var result = new LucidPushOptions
             {
@@ -591,7 +591,7 @@ namespace MidaRa.Configuration
                 var generated = Convert.ToHexString(bytes);
                 result.ApiKey = generated;
                 SetLucidPushOptions(new LucidPushOptions { ApiKey = generated, Rules = new List<Models.LucidPushRule>(result.Rules) });
-                _logger.Info(Log._da7ab5d9);
+                _logger.Info(Log.LucidPushApiKeyGenerated);
             }
 
             return result;
@@ -675,7 +675,7 @@ namespace MidaRa.Configuration
         {
             if (config == null)
             {
-                throw new ArgumentNullException(Log._b7a2bb2c);
+                throw new ArgumentNullException(Log.ConfigParameter);
             }
 
             // Restore "unchanged" (masked or empty) secrets, run the legacy migrations and
@@ -790,13 +790,13 @@ namespace MidaRa.Configuration
             }
 
             var anyChange = false;
-            if (TryEncryptPlaintext(options.Password, Log._c564a601, out var encryptedPassword))
+            if (TryEncryptPlaintext(options.Password, Log.SeerrPasswordSetting, out var encryptedPassword))
             {
                 options.Password = encryptedPassword;
                 anyChange = true;
             }
 
-            if (TryEncryptPlaintext(options.ApiKey, Log._19f38f41, out var encryptedApiKey))
+            if (TryEncryptPlaintext(options.ApiKey, Log.SeerrApiKeySetting, out var encryptedApiKey))
             {
                 options.ApiKey = encryptedApiKey;
                 anyChange = true;
@@ -812,7 +812,7 @@ namespace MidaRa.Configuration
                 return false;
             }
 
-            if (TryEncryptPlaintext(options.WebhookSecret, Log._27e286ce, out var encrypted))
+            if (TryEncryptPlaintext(options.WebhookSecret, Log.WebhookSecretSetting, out var encrypted))
             {
                 options.WebhookSecret = encrypted;
                 return true;
@@ -828,7 +828,7 @@ namespace MidaRa.Configuration
                 return false;
             }
 
-            if (TryEncryptPlaintext(options.ApiKey, Log._e30cbf26, out var encrypted))
+            if (TryEncryptPlaintext(options.ApiKey, Log.LucidPushApiKeySetting, out var encrypted))
             {
                 options.ApiKey = encrypted;
                 return true;
@@ -854,7 +854,7 @@ namespace MidaRa.Configuration
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(Log._ceb4c87c, ex, secretName);
+                _logger.ErrorException(Log.SecretEncryptFailed, ex, secretName);
                 return false;
             }
         }
@@ -876,7 +876,7 @@ namespace MidaRa.Configuration
                 _unreadableSecrets[secretName] = 0;
                 if (LogThrottle.ShouldLog("secret.skip.no_systemid." + secretName, TimeSpan.FromHours(1)))
                 {
-                    _logger.Error(Log._5bded962, secretName);
+                    _logger.Error(Log.SecretNeedsServerId, secretName);
                 }
 
                 return string.Empty;
@@ -894,7 +894,7 @@ namespace MidaRa.Configuration
                 _unreadableSecrets[secretName] = 0;
                 if (LogThrottle.ShouldLog("secret.unreadable." + secretName, TimeSpan.FromHours(1)))
                 {
-                    _logger.Warn(Log._4686c229, secretName, ex.Message);
+                    _logger.Warn(Log.SecretDecryptFailed, secretName, ex.Message);
                 }
 
                 return string.Empty;
