@@ -293,7 +293,7 @@ namespace MidaRa
         }
 
         /// <summary>The LucidPush entry point is gone: its engine is disposed.</summary>
-        public void NotifyBaseDisposed()
+        public void OnLucidPushEntryPointDisposed()
         {
             Interlocked.Exchange(ref _lucidPushEngine, null)?.Dispose();
             _pushEntryPointGone = true;

@@ -139,7 +139,7 @@ namespace MidaRa.EntryPoints
                 Plugin.Instance?.LucidPushEngine?.Flush();
             }
             catch { }
-            Plugin.Instance?.NotifyBaseDisposed();
+            Plugin.Instance?.OnLucidPushEntryPointDisposed();
         }
         #endregion
 
