@@ -51,11 +51,11 @@ namespace MidaRa.Patching
 
         internal static DtoOptions DtoOptions(object service, object request)
         {
-            var service2 = (BaseApiService)service;
+            var apiService = (BaseApiService)service;
             return Call<DtoOptions>(
                 DtoOptionsFor,
                 service,
-                service2.AuthorizationContext,
+                apiService.AuthorizationContext,
                 request) ?? new MediaBrowser.Controller.Dto.DtoOptions();
         }
 
