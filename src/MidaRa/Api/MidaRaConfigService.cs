@@ -39,15 +39,13 @@ namespace MidaRa.Api
             string version = plugin?.Version is { } v0
                 ? $"{v0.Major}.{v0.Minor}.{v0.Build}"
                 : "";
-            // cacheToken uses the same value.
-            string cacheToken = version;
 
-            var resp = new MidaRaStatusResponse
+            return new MidaRaStatusResponse
             {
                 LicenseValid        = licenseManager?.IsValid ?? false,
                 TierName            = licenseManager?.TierName ?? "",
                 Version             = version,
-                CacheToken          = cacheToken,
+                CacheToken          = version,
                 AutoUpdateEnabled   = licenseManager?.IsAutoUpdateEnabled ?? false,
                 UpdateAvailable     = updateInfo?.HasUpdate ?? false,
                 RemoteVersion       = updateInfo?.RemoteVersion ?? "",
@@ -79,8 +77,6 @@ namespace MidaRa.Api
                 // Any encrypted settings that couldn't be decrypted.
                 UnreadableSettings   = Plugin.Instance?.GetOptionsStore()?.UnreadableSecrets.ToList() ?? new List<string>()
             };
-
-            return resp;
         }
 
         // ───────────────────────────────────────────────────
