@@ -36,8 +36,8 @@ namespace MidaRa.Api
             var usage = licenseManager?.GetStatus() ?? new MidaRa.Services.License.LicenseStatus();
 
             // Three-part version (Major.Minor.Build) for the plugin page label.
-            string version = plugin?.Version is { } v0
-                ? $"{v0.Major}.{v0.Minor}.{v0.Build}"
+            string version = plugin?.Version is { } pluginVersion
+                ? $"{pluginVersion.Major}.{pluginVersion.Minor}.{pluginVersion.Build}"
                 : "";
 
             return new MidaRaStatusResponse
