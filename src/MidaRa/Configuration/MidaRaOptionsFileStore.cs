@@ -167,25 +167,25 @@ namespace MidaRa.Configuration
                 return;
             }
 
-            var changed =
+            var migrated =
                 MigrateTmdbApiKeyIntoSharedOptions(config)
                 | MigrateLegacyLucidFlowSecrets(config);
-            var changedGeneral = EncryptPlaintextSecrets(config.General);
-            changedGeneral |= EncryptPlaintextSecrets(config.Seerr);
-            changedGeneral |= EncryptPlaintextSecrets(config.LucidFlow);
-            changedGeneral |= EncryptPlaintextSecrets(config.LucidPush);
+            var encrypted = EncryptPlaintextSecrets(config.General);
+            encrypted |= EncryptPlaintextSecrets(config.Seerr);
+            encrypted |= EncryptPlaintextSecrets(config.LucidFlow);
+            encrypted |= EncryptPlaintextSecrets(config.LucidPush);
 
-            if (changed || changedGeneral)
+            if (migrated || encrypted)
             {
                 SaveConfigurationToDisk();
             }
 
-            if (changed)
+            if (migrated)
             {
                 _logger.Info(Log.LegacySettingsMigrated);
             }
 
-            if (changedGeneral)
+            if (encrypted)
             {
                 _logger.Info(Log.PlaintextSecretsEncrypted);
             }
