@@ -273,8 +273,8 @@ namespace MidaRa.Configuration
             var general = _cachedConfig!.General;
             return new MidaRaGeneralUI
             {
-                LicenseKey = DecryptIncomingSecret(general.LicenseKey, Log.LicenseKeySetting),
-                TmdbApiKey = DecryptIncomingSecret(general.TmdbApiKey, Log.TmdbApiKeySetting),
+                LicenseKey = DecryptStoredSecret(general.LicenseKey, Log.LicenseKeySetting),
+                TmdbApiKey = DecryptStoredSecret(general.TmdbApiKey, Log.TmdbApiKeySetting),
                 EnableLucidSearch = general.EnableLucidSearch,
                 EnableLucidTop = general.EnableLucidTop,
                 EnableLucidFlow = general.EnableLucidFlow,
@@ -329,7 +329,7 @@ namespace MidaRa.Configuration
         private string GetResolvedTmdbApiKey()
         {
             LoadConfigurationIntoMemory();
-            return DecryptIncomingSecret(_cachedConfig!.General.TmdbApiKey, Log.TmdbApiKeySetting);
+            return DecryptStoredSecret(_cachedConfig!.General.TmdbApiKey, Log.TmdbApiKeySetting);
         }
 
         #endregion
@@ -423,8 +423,8 @@ namespace MidaRa.Configuration
             {
                 BaseUrl = seerr.BaseUrl,
                 Email = seerr.Email,
-                Password = DecryptIncomingSecret(seerr.Password, Log.SeerrPasswordSetting),
-                ApiKey = DecryptIncomingSecret(seerr.ApiKey, Log.SeerrApiKeySetting),
+                Password = DecryptStoredSecret(seerr.Password, Log.SeerrPasswordSetting),
+                ApiKey = DecryptStoredSecret(seerr.ApiKey, Log.SeerrApiKeySetting),
                 MaxResults = seerr.MaxResults,
                 HideItemsWithoutPoster = seerr.HideItemsWithoutPoster,
                 Enabled = seerr.Enabled,
@@ -519,7 +519,7 @@ namespace MidaRa.Configuration
             LoadConfigurationIntoMemory();
             var lf = _cachedConfig!.LucidFlow;
 
-            var plainSecret = DecryptIncomingSecret(lf.WebhookSecret, Log.WebhookSecretSetting);
+            var plainSecret = DecryptStoredSecret(lf.WebhookSecret, Log.WebhookSecretSetting);
 
             // Auto-generate webhook secret if empty (first admin access)
             if (string.IsNullOrEmpty(plainSecret))
@@ -576,7 +576,7 @@ namespace MidaRa.Configuration
             LoadConfigurationIntoMemory();
             var lp = _cachedConfig!.LucidPush;
 
-            var plainApiKey = DecryptIncomingSecret(lp.ApiKey, Log.LucidPushApiKeySetting);
+            var plainApiKey = DecryptStoredSecret(lp.ApiKey, Log.LucidPushApiKeySetting);
 
             var result = new LucidPushOptions
             {
@@ -863,7 +863,7 @@ namespace MidaRa.Configuration
         public IReadOnlyList<string> UnreadableSecrets =>
             _unreadableSecrets.Keys.OrderBy(static s => s, StringComparer.Ordinal).ToList();
 
-        private string DecryptIncomingSecret(string? value, string secretName)
+        private string DecryptStoredSecret(string? value, string secretName)
         {
             if (!ConfigEncryption.IsEncrypted(value))
             {
@@ -922,7 +922,7 @@ namespace MidaRa.Configuration
         /// </summary>
         public string DecryptFromStorage(string? storedValue, string secretName)
         {
-            return DecryptIncomingSecret(storedValue, secretName);
+            return DecryptStoredSecret(storedValue, secretName);
         }
 
         private void NormalizeOwnerFields(MidaRaConfig config)
