@@ -33,7 +33,7 @@ namespace MidaRa.Api
             var seerrOpts = plugin?.GetSeerrOptions();
             var updateInfo = plugin?.CachedUpdateInfo;
             var flowOpts = plugin?.GetOptionsStore().GetLucidFlowOptions();
-            var usage = licenseManager?.GetStatus() ?? new MidaRa.Services.License.LicenseStatus();
+            var licenseStatus = licenseManager?.GetStatus() ?? new MidaRa.Services.License.LicenseStatus();
 
             // Three-part version (Major.Minor.Build) for the plugin page label.
             string version = plugin?.Version is { } pluginVersion
@@ -61,16 +61,16 @@ namespace MidaRa.Api
                 LucidPushLicensed   = licenseManager?.IsLucidPushEnabled ?? false,
 
                 // Live usage/limits from the license status.
-                LicenseKnown         = usage.HasTicket,
-                ServerUnreachable    = usage.ServerUnreachable,
-                LicenseMessage       = usage.Message,
-                UsageResetsAt        = usage.ResetsAt,
-                SeerrRequestsLimit   = usage.Limits.SeerrRequests,
-                SeerrRequestsUsed    = usage.Usage.SeerrRequests,
-                FlowSortsLimit       = usage.Limits.FlowSorts,
-                FlowSortsUsed        = usage.Usage.FlowSorts,
-                LucidTopRows         = usage.Limits.LucidTopRows,
-                LucidTopRecommendations = usage.Limits.LucidTopReco,
+                LicenseKnown         = licenseStatus.HasTicket,
+                ServerUnreachable    = licenseStatus.ServerUnreachable,
+                LicenseMessage       = licenseStatus.Message,
+                UsageResetsAt        = licenseStatus.ResetsAt,
+                SeerrRequestsLimit   = licenseStatus.Limits.SeerrRequests,
+                SeerrRequestsUsed    = licenseStatus.Usage.SeerrRequests,
+                FlowSortsLimit       = licenseStatus.Limits.FlowSorts,
+                FlowSortsUsed        = licenseStatus.Usage.FlowSorts,
+                LucidTopRows         = licenseStatus.Limits.LucidTopRows,
+                LucidTopRecommendations = licenseStatus.Limits.LucidTopReco,
 
                 WebhookSecret        = flowOpts?.WebhookSecret ?? "",
 
