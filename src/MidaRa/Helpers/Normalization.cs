@@ -76,7 +76,7 @@ internal static class TextHelper
             return result.ToString();
         }
 
-        public static string NormalizeTmdbPath(string path)
+        public static string NormalizePath(string path)
         {
             return path.Replace('\\', '/');
         }

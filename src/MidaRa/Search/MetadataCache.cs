@@ -79,7 +79,7 @@ class MetadataCache
             {
                 if (!string.IsNullOrEmpty(oldRecord.Path))
                 {
-                    var oldNormalized = TextHelper.NormalizeTmdbPath(oldRecord.Path);
+                    var oldNormalized = TextHelper.NormalizePath(oldRecord.Path);
                     _pathIndex.Remove(oldNormalized);
                 }
                 // Remove from normalized name indexes
@@ -95,7 +95,7 @@ class MetadataCache
             // Update path index
             if (!string.IsNullOrEmpty(item.Path))
             {
-                var normalizedPath = TextHelper.NormalizeTmdbPath(item.Path);
+                var normalizedPath = TextHelper.NormalizePath(item.Path);
                 _pathIndex[normalizedPath] = item.Id;
             }
 
@@ -125,7 +125,7 @@ class MetadataCache
                 // Remove path index
                 if (!string.IsNullOrEmpty(record.Path))
                 {
-                    var normalizedPath = TextHelper.NormalizeTmdbPath(record.Path);
+                    var normalizedPath = TextHelper.NormalizePath(record.Path);
                     _pathIndex.Remove(normalizedPath);
                 }
 
@@ -261,7 +261,7 @@ class MetadataCache
     {
         List<string> results = [];
 
-        var normalizedPath = TextHelper.NormalizeTmdbPath(directoryPath);
+        var normalizedPath = TextHelper.NormalizePath(directoryPath);
         var normalizedPathWithSep = normalizedPath.EndsWith(are.bY())
             ? normalizedPath
             : normalizedPath + are.bY();
@@ -483,7 +483,7 @@ class MetadataCache
                 // Build path index
                 if (!string.IsNullOrEmpty(path))
                 {
-                    var normalized = TextHelper.NormalizeTmdbPath(path);
+                    var normalized = TextHelper.NormalizePath(path);
                     _pathIndex[normalized] = itemId;
                 }
 
