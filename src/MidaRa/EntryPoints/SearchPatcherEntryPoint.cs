@@ -52,7 +52,7 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 
             var featuresApplied = new System.Collections.Generic.List<string>();
 
-            // Patch 1: ItemTypesEndpointPatcher — only when LucidSearch is enabled
+            // ItemTypesEndpointPatcher — only when LucidSearch is enabled
             if (searchEnabled)
             {
                 _patcher = new ItemTypesEndpointPatcher(_logManager.GetLogger(nameof(ItemTypesEndpointPatcher)));
@@ -62,21 +62,21 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
                 }
             }
 
-            // Patch 2: ItemImagesPatcher — shared by LucidSearch AND LucidTop
+            // ItemImagesPatcher — shared by LucidSearch AND LucidTop
             if (searchEnabled || topEnabled)
             {
                 _imagePatcher = new ItemImagesPatcher(_logger);
                 _imagePatcher.ApplyPatches(); // Non-critical, don't fail if it fails
             }
             
-            // Patch 3: ItemDetailsPatcher — only needed by LucidSearch
+            // ItemDetailsPatcher — only needed by LucidSearch
             if (searchEnabled)
             {
                 _detailsPatcher = new ItemDetailsPatcher(_logger);
                 _detailsPatcher.ApplyPatches(); // Non-critical, don't fail if it fails
             }
             
-            // Patch 5: HomeSectionsPatcher + HomeSectionItemsPatcher — both tied to LucidTop
+            // HomeSectionsPatcher + HomeSectionItemsPatcher — both tied to LucidTop
             if (topEnabled)
             {
                 var patchLogger = _logManager.GetLogger(nameof(HomeSectionItemsPatcher));
