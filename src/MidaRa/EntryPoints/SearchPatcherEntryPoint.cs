@@ -13,7 +13,7 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 {
     private readonly ILogger _logger;
     private readonly ILogManager _logManager;
-    private ItemTypesEndpointPatcher? _patcher;
+    private ItemTypesEndpointPatcher? _itemTypesPatcher;
     private ItemImagesPatcher? _imagePatcher;
     private ItemDetailsPatcher? _detailsPatcher;
     private HomeSectionsPatcher? _homeSectionsPatcher;
@@ -55,8 +55,8 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
             // ItemTypesEndpointPatcher — only when LucidSearch is enabled
             if (searchEnabled)
             {
-                _patcher = new ItemTypesEndpointPatcher(_logManager.GetLogger(nameof(ItemTypesEndpointPatcher)));
-                if (_patcher.ApplyPatches())
+                _itemTypesPatcher = new ItemTypesEndpointPatcher(_logManager.GetLogger(nameof(ItemTypesEndpointPatcher)));
+                if (_itemTypesPatcher.ApplyPatches())
                 {
                     featuresApplied.Add("Search Filtering");
                 }
@@ -127,8 +127,8 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 
         try
         {
-            _patcher?.RemovePatches();
-            _patcher = null;
+            _itemTypesPatcher?.RemovePatches();
+            _itemTypesPatcher = null;
             _imagePatcher?.RemovePatches();
             _imagePatcher = null;
             _detailsPatcher?.RemovePatches();
