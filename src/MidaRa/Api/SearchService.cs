@@ -397,9 +397,9 @@ namespace MidaRa.Api
 
             return new ResultCacheKey(
                 query.ToUpperInvariant(),
-                NormalizeSearchTerm(userId),
+                NormalizeKeyPart(userId),
                 types,
-                NormalizeSearchTerm(parentId),
+                NormalizeKeyPart(parentId),
                 Math.Max(0, startIndex.GetValueOrDefault()),
                 limit,
                 pageSize,
@@ -407,7 +407,7 @@ namespace MidaRa.Api
                 enableUserData.HasValue ? (enableUserData.Value ? "ud=1" : "ud=0") : string.Empty);
         }
 
-        private static string NormalizeSearchTerm(string value)
+        private static string NormalizeKeyPart(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim().ToUpperInvariant();
         }
