@@ -456,31 +456,31 @@ namespace MidaRa.Api
             bool? enableUserData = null,
             CancellationToken cancellationToken = default)
         {
-            var collections = new List<SearchResult>();
+            var requestables = new List<SearchResult>();
             var others = new List<SearchResult>();
             
             foreach (var r in resultsToConvert)
             {
                 if (r.Type == SeerrStyleConstants.RequestableItemType)
-                    collections.Add(r);
+                    requestables.Add(r);
                 else
                     others.Add(r);
             }
 
-            var nonCollectionDtos = ConvertToBaseItemDtos(others, user, userId, activePlugin, itemFields, enableUserData, cancellationToken);
-            var collectionDtos = collections.Any() ? _dtoConverter.ConvertToBaseItemDtos(collections) : Array.Empty<BaseItemDto>();
+            var otherDtos = ConvertToBaseItemDtos(others, user, userId, activePlugin, itemFields, enableUserData, cancellationToken);
+            var requestableDtos = requestables.Any() ? _dtoConverter.ConvertToBaseItemDtos(requestables) : Array.Empty<BaseItemDto>();
             
             var combinedDtos = new List<BaseItemDto>(resultsToConvert.Count);
-            int otherIdx = 0, colIdx = 0;
+            int otherIdx = 0, requestableIdx = 0;
             foreach (var r in resultsToConvert)
             {
                 if (r.Type == SeerrStyleConstants.RequestableItemType)
                 {
-                    if (colIdx < collectionDtos.Length) combinedDtos.Add(collectionDtos[colIdx++]);
+                    if (requestableIdx < requestableDtos.Length) combinedDtos.Add(requestableDtos[requestableIdx++]);
                 }
                 else
                 {
-                    if (otherIdx < nonCollectionDtos.Count) combinedDtos.Add(nonCollectionDtos[otherIdx++]);
+                    if (otherIdx < otherDtos.Count) combinedDtos.Add(otherDtos[otherIdx++]);
                 }
             }
             
