@@ -778,12 +778,12 @@ namespace MidaRa.Api
             {
                 var filtered = SearchAccessFilter.Filter(results, libraryManager, user, scope, cancellationToken);
                 var nextDepth = Math.Min(depth * AccessDeepeningFactor, maxDepth);
-                var featureWasTruncated = results
+                var anyTypeTruncated = results
                     .GroupBy(result => result.Type)
                     .Any(group => group.Count() >= depth);
                 if (filtered.Count >= neededCount
                     || filtered.Count == results.Count
-                    || !featureWasTruncated
+                    || !anyTypeTruncated
                     || nextDepth <= depth)
                 {
                     return filtered;
