@@ -72,7 +72,7 @@ namespace MidaRa.Indexing
                 }
 
                 int indexed = 0;
-                int resolved = 0;
+                int skipped = 0;
                 int processed = 0;
                 int pageStart = 0;
 
@@ -100,7 +100,7 @@ namespace MidaRa.Indexing
                         }
 
                         indexed += toIndex.Count;
-                        resolved += pageMedia.Count - toIndex.Count;
+                        skipped += pageMedia.Count - toIndex.Count;
                         processed += page.Items.Length;
 
                         progress.Report(Math.Min(95, (processed * 95.0) / total));
@@ -119,7 +119,7 @@ namespace MidaRa.Indexing
 
                 cancellationToken.ThrowIfCancellationRequested();
                 var elapsed = (DateTime.UtcNow - startedUtc).TotalSeconds;
-                logger.Info("Complete: {0} resolved, {1} skipped, {2:F1}s", indexed, resolved, elapsed);
+                logger.Info("Complete: {0} resolved, {1} skipped, {2:F1}s", indexed, skipped, elapsed);
                 progress.Report(100);
             }
             finally
