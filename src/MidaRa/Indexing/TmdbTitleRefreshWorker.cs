@@ -130,18 +130,17 @@ namespace MidaRa.Indexing
 
         private static InternalItemsQuery BuildQuery(int? startIndex, int? limit, bool recentOnly)
         {
-            var query = new InternalItemsQuery
+            return new InternalItemsQuery
             {
                 IncludeItemTypes = new[] { nameof(Movie), nameof(Series) },
                 Recursive = true,
                 IsVirtualItem = false,
                 MinPremiereDate = recentOnly
-                    ? (DateTimeOffset?)DateTimeOffset.UtcNow.AddDays(-RecentReleaseDays)
+                    ? DateTimeOffset.UtcNow.AddDays(-RecentReleaseDays)
                     : null,
                 StartIndex = startIndex,
                 Limit = limit
             };
-            return query;
         }
     }
 }
