@@ -66,15 +66,15 @@ namespace MidaRa.Indexing
                 _isRunning = true;
             }
 
-            bool _gateAcquired = false;
+            bool gateAcquired = false;
             bool failureAlreadyLogged = false;
             try
             {
                 // Wait for exclusive access to the index, preventing concurrent scan-task runs.
                 await IndexOperationGate.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-                _gateAcquired = true;
+                gateAcquired = true;
 
-                var stopwatch = DateTime.UtcNow;
+                var startedUtc = DateTime.UtcNow;
                 _logger.Info(ScheduledTaskStrings.LogBackgroundScanTaskStarted);
 
                 if (Plugin.Instance?.SearchEngine == null)
@@ -104,7 +104,7 @@ namespace MidaRa.Indexing
 
                 progress.Report(20.0);
 
-                var lightProgress = new ActionProgress(percent =>
+                var mappedProgress = new ActionProgress(percent =>
                 {
                     // Map 0-100% of indexer into 20-95% of background task progress
                     double mapped = 20.0 + (percent * 0.75);
@@ -112,13 +112,13 @@ namespace MidaRa.Indexing
                 });
 
                 // Perform scan
-                await indexer.IndexAllAsync(cancellationToken, lightProgress);
+                await indexer.IndexAllAsync(cancellationToken, mappedProgress);
 
                 progress.Report(95.0);
 
                 // Get final statistics
                 var stats = indexer.GetStatistics();
-                var elapsed = DateTime.UtcNow - stopwatch;
+                var elapsed = DateTime.UtcNow - startedUtc;
 
                 if (indexer.LastReadFailureCount > 0)
                 {
@@ -156,7 +156,7 @@ namespace MidaRa.Indexing
             }
             finally
             {
-                if (_gateAcquired)
+                if (gateAcquired)
                 {
                     IndexOperationGate.Gate.Release();
                 }
