@@ -239,15 +239,15 @@ namespace MidaRa.EntryPoints
                 }
 
                 // Shards that hold documents for a queried type the library catalog has none of.
-                var shardCounts = (searchEngine as MidaRa.Search.SearchEngineManager)?
+                var typesMissingFromCatalog = (searchEngine as MidaRa.Search.SearchEngineManager)?
                     .GetShardStatistics()
                     .Where(kv => queriedTypes.Contains(kv.Key, StringComparer.OrdinalIgnoreCase) &&
                                  kv.Value.DocumentCount > 0 &&
                                  !libraryCountByType.ContainsKey(kv.Key))
                     .Select(kv => kv.Key)
                     .ToList() ?? new List<string>();
-                if (shardCounts.Count > 0)
-                    _logger.Debug("MidaRa: Empty per-type index shards vs catalog: {0}", string.Join(", ", shardCounts));
+                if (typesMissingFromCatalog.Count > 0)
+                    _logger.Debug("MidaRa: Empty per-type index shards vs catalog: {0}", string.Join(", ", typesMissingFromCatalog));
 
                 searchEngine.SetPersistenceSuppressed(true);
                 bool indexChanged = false;
@@ -257,7 +257,7 @@ namespace MidaRa.EntryPoints
                 {
                     // 2. Remove index entries the library no longer knows about. Skipped
                     //    when shards hold documents for types missing from the catalog.
-                    var idsToRemove = shardCounts.Count > 0
+                    var idsToRemove = typesMissingFromCatalog.Count > 0
                         ? new List<string>()
                         : indexedIdSet.Except(libraryIdSet).ToList();
 
