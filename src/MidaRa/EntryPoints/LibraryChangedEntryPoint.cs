@@ -608,10 +608,10 @@ namespace MidaRa.EntryPoints
 
             // Detach from the license manager so we don't keep this object
             // alive past plugin disposal.
-            var loaded = Plugin.Instance?.LicenseManager;
-            if (loaded != null)
+            var licenseManager = Plugin.Instance?.LicenseManager;
+            if (licenseManager != null)
             {
-                loaded.LicenseChanged -= OnLicenseChanged;
+                licenseManager.LicenseChanged -= OnLicenseChanged;
             }
 
             _indexer = null;
