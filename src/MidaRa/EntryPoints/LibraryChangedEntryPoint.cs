@@ -234,8 +234,7 @@ namespace MidaRa.EntryPoints
                     libraryIdSet.Add(guid);
                     libraryInternalIdMap[guid] = item.InternalId;
                     var typeName = item.GetType().Name;
-                    int prev;
-                    libraryCountByType[typeName] = libraryCountByType.TryGetValue(typeName, out prev) ? prev + 1 : 1;
+                    libraryCountByType[typeName] = libraryCountByType.TryGetValue(typeName, out var prev) ? prev + 1 : 1;
                 }
 
                 // Shards that hold documents for a queried type the library catalog has none of.
