@@ -159,8 +159,8 @@ public class MediaIndexer
 
             for (int i = 0; i < items.Count; i++)
             {
-                items[i].Name = originalValues[i].Item1;
-                items[i].OriginalTitle = originalValues[i].Item2;
+                items[i].Name = originalValues[i].Name;
+                items[i].OriginalTitle = originalValues[i].OriginalTitle;
             }
             _logger.Debug("TMDB: title config changed during TMDB enrichment; reapplying to {0} items", items.Count);
         }
