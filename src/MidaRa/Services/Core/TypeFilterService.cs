@@ -104,15 +104,15 @@ public class TypeFilterService
     /// </summary>
     public List<string> GetEnabledTypes()
     {
-        var config = Plugin.Instance;
-        if (config == null)
+        var plugin = Plugin.Instance;
+        if (plugin == null)
         {
             // Fallback to all types if plugin not available
             return new List<string> { "Movie", "Series", "Person", "Studio", "BoxSet", "Season", "Episode" };
         }
 
         var types = new List<string>();
-        var typeFilters = config.GetTypeFiltersOptions();
+        var typeFilters = plugin.GetTypeFiltersOptions();
 
         if (typeFilters.EnableMovies) types.Add("Movie");
         if (typeFilters.EnableSeries) types.Add("Series");
