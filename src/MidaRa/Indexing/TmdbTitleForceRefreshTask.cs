@@ -13,17 +13,17 @@ namespace MidaRa.Indexing
     /// </summary>
     public class TmdbTitleForceRefreshTask : IScheduledTask, IConfigurableScheduledTask
     {
-        private const string TmdbLogPrefix = "MidaRa TMDB";
+        private const string TaskCategory = "MidaRa TMDB";
         private readonly ILogger _logger;
 
         public TmdbTitleForceRefreshTask(ILogManager logManager)
         {
-            _logger = logManager.GetLogger(TmdbLogPrefix);
+            _logger = logManager.GetLogger(TaskCategory);
         }
 
         public string Name => "TMDB Title Force Refresh (Full Library)";
         public string Description => "Re-resolves TMDB titles for every movie and series in the library, ignoring the cooldown.";
-        public string Category => TmdbLogPrefix;
+        public string Category => TaskCategory;
         public string Key => "MidaRaTmdbTitleForceRefreshFullLibrary";
 
         public bool IsHidden => !IsFeatureActive;

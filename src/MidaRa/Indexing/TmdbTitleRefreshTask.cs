@@ -14,17 +14,17 @@ namespace MidaRa.Indexing
     /// </summary>
     public class TmdbTitleRefreshTask : IScheduledTask, IConfigurableScheduledTask
     {
-        private const string TmdbLogPrefix = "MidaRa TMDB";
+        private const string TaskCategory = "MidaRa TMDB";
         private readonly ILogger _logger;
 
         public TmdbTitleRefreshTask(ILogManager logManager)
         {
-            _logger = logManager.GetLogger(TmdbLogPrefix);
+            _logger = logManager.GetLogger(TaskCategory);
         }
 
         public string Name => "TMDB Title Refresh";
         public string Description => "Refreshes TMDB titles for movies and series added since the last run.";
-        public string Category => TmdbLogPrefix;
+        public string Category => TaskCategory;
         public string Key => "MidaRaTmdbTitleRefresh";
 
         public bool IsHidden => !IsFeatureActive;
