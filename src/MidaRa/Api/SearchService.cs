@@ -565,12 +565,12 @@ namespace MidaRa.Api
                         // Retry once with a fresh lookup when the batch id does not resolve to an item.
                         if (item == null && resolvedMissingItems[i] != 0)
                         {
-                            var repeatedItemId = SearchAccessFilter.ResolveAndRemember(
+                            var freshItemId = SearchAccessFilter.ResolveAndRemember(
                                 libraryManager,
                                 missingConversionIds[i],
                                 cancellationToken);
-                            item = repeatedItemId != 0 && repeatedItemId != resolvedMissingItems[i]
-                                ? libraryManager.GetItemById(repeatedItemId)
+                            item = freshItemId != 0 && freshItemId != resolvedMissingItems[i]
+                                ? libraryManager.GetItemById(freshItemId)
                                 : null;
                         }
 
