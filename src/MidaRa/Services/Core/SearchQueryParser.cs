@@ -48,8 +48,6 @@ public class SearchQueryParser
         var requestedLimit = limit ?? configuredMaxResults;
         
         // Clamp between 1 and 500 for reasonable pagination
-        var effectiveLimit = Math.Max(1, Math.Min(requestedLimit, 500));
-        
-        return effectiveLimit;
+        return Math.Max(1, Math.Min(requestedLimit, 500));
     }
 }
