@@ -397,9 +397,9 @@ namespace MidaRa.Api
 
             return new ResultCacheKey(
                 query.ToUpperInvariant(),
-                NormalizeSearchTerm(userId),
+                NormalizeKeyPart(userId),
                 types,
-                NormalizeSearchTerm(parentId),
+                NormalizeKeyPart(parentId),
                 Math.Max(0, startIndex.GetValueOrDefault()),
                 limit,
                 pageSize,
@@ -407,7 +407,7 @@ namespace MidaRa.Api
                 enableUserData.HasValue ? (enableUserData.Value ? "ud=1" : "ud=0") : string.Empty);
         }
 
-        private static string NormalizeSearchTerm(string value)
+        private static string NormalizeKeyPart(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim().ToUpperInvariant();
         }
@@ -456,31 +456,31 @@ namespace MidaRa.Api
             bool? enableUserData = null,
             CancellationToken cancellationToken = default)
         {
-            var collections = new List<SearchResult>();
+            var requestables = new List<SearchResult>();
             var others = new List<SearchResult>();
             
             foreach (var r in resultsToConvert)
             {
                 if (r.Type == SeerrStyleConstants.RequestableItemType)
-                    collections.Add(r);
+                    requestables.Add(r);
                 else
                     others.Add(r);
             }
 
-            var nonCollectionDtos = ConvertToBaseItemDtos(others, user, userId, activePlugin, itemFields, enableUserData, cancellationToken);
-            var collectionDtos = collections.Any() ? _dtoConverter.ConvertToBaseItemDtos(collections) : Array.Empty<BaseItemDto>();
+            var otherDtos = ConvertToBaseItemDtos(others, user, userId, activePlugin, itemFields, enableUserData, cancellationToken);
+            var requestableDtos = requestables.Any() ? _dtoConverter.ConvertToBaseItemDtos(requestables) : Array.Empty<BaseItemDto>();
             
             var combinedDtos = new List<BaseItemDto>(resultsToConvert.Count);
-            int otherIdx = 0, colIdx = 0;
+            int otherIdx = 0, requestableIdx = 0;
             foreach (var r in resultsToConvert)
             {
                 if (r.Type == SeerrStyleConstants.RequestableItemType)
                 {
-                    if (colIdx < collectionDtos.Length) combinedDtos.Add(collectionDtos[colIdx++]);
+                    if (requestableIdx < requestableDtos.Length) combinedDtos.Add(requestableDtos[requestableIdx++]);
                 }
                 else
                 {
-                    if (otherIdx < nonCollectionDtos.Count) combinedDtos.Add(nonCollectionDtos[otherIdx++]);
+                    if (otherIdx < otherDtos.Count) combinedDtos.Add(otherDtos[otherIdx++]);
                 }
             }
             
@@ -565,12 +565,12 @@ namespace MidaRa.Api
                         // Retry once with a fresh lookup when the batch id does not resolve to an item.
                         if (item == null && resolvedMissingItems[i] != 0)
                         {
-                            var repeatedItemId = SearchAccessFilter.ResolveAndRemember(
+                            var freshItemId = SearchAccessFilter.ResolveAndRemember(
                                 libraryManager,
                                 missingConversionIds[i],
                                 cancellationToken);
-                            item = repeatedItemId != 0 && repeatedItemId != resolvedMissingItems[i]
-                                ? libraryManager.GetItemById(repeatedItemId)
+                            item = freshItemId != 0 && freshItemId != resolvedMissingItems[i]
+                                ? libraryManager.GetItemById(freshItemId)
                                 : null;
                         }
 
@@ -778,12 +778,12 @@ namespace MidaRa.Api
             {
                 var filtered = SearchAccessFilter.Filter(results, libraryManager, user, scope, cancellationToken);
                 var nextDepth = Math.Min(depth * AccessDeepeningFactor, maxDepth);
-                var featureWasTruncated = results
+                var anyTypeTruncated = results
                     .GroupBy(result => result.Type)
                     .Any(group => group.Count() >= depth);
                 if (filtered.Count >= neededCount
                     || filtered.Count == results.Count
-                    || !featureWasTruncated
+                    || !anyTypeTruncated
                     || nextDepth <= depth)
                 {
                     return filtered;

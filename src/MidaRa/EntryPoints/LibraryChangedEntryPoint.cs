@@ -234,20 +234,19 @@ namespace MidaRa.EntryPoints
                     libraryIdSet.Add(guid);
                     libraryInternalIdMap[guid] = item.InternalId;
                     var typeName = item.GetType().Name;
-                    int prev;
-                    libraryCountByType[typeName] = libraryCountByType.TryGetValue(typeName, out prev) ? prev + 1 : 1;
+                    libraryCountByType[typeName] = libraryCountByType.TryGetValue(typeName, out var prev) ? prev + 1 : 1;
                 }
 
                 // Shards that hold documents for a queried type the library catalog has none of.
-                var shardCounts = (searchEngine as MidaRa.Search.SearchEngineManager)?
+                var typesMissingFromCatalog = (searchEngine as MidaRa.Search.SearchEngineManager)?
                     .GetShardStatistics()
                     .Where(kv => queriedTypes.Contains(kv.Key, StringComparer.OrdinalIgnoreCase) &&
                                  kv.Value.DocumentCount > 0 &&
                                  !libraryCountByType.ContainsKey(kv.Key))
                     .Select(kv => kv.Key)
                     .ToList() ?? new List<string>();
-                if (shardCounts.Count > 0)
-                    _logger.Debug("MidaRa: Empty per-type index shards vs catalog: {0}", string.Join(", ", shardCounts));
+                if (typesMissingFromCatalog.Count > 0)
+                    _logger.Debug("MidaRa: Empty per-type index shards vs catalog: {0}", string.Join(", ", typesMissingFromCatalog));
 
                 searchEngine.SetPersistenceSuppressed(true);
                 bool indexChanged = false;
@@ -257,7 +256,7 @@ namespace MidaRa.EntryPoints
                 {
                     // 2. Remove index entries the library no longer knows about. Skipped
                     //    when shards hold documents for types missing from the catalog.
-                    var idsToRemove = shardCounts.Count > 0
+                    var idsToRemove = typesMissingFromCatalog.Count > 0
                         ? new List<string>()
                         : indexedIdSet.Except(libraryIdSet).ToList();
 
@@ -608,10 +607,10 @@ namespace MidaRa.EntryPoints
 
             // Detach from the license manager so we don't keep this object
             // alive past plugin disposal.
-            var loaded = Plugin.Instance?.LicenseManager;
-            if (loaded != null)
+            var licenseManager = Plugin.Instance?.LicenseManager;
+            if (licenseManager != null)
             {
-                loaded.LicenseChanged -= OnLicenseChanged;
+                licenseManager.LicenseChanged -= OnLicenseChanged;
             }
 
             _indexer = null;

@@ -13,7 +13,7 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 {
     private readonly ILogger _logger;
     private readonly ILogManager _logManager;
-    private ItemTypesEndpointPatcher? _patcher;
+    private ItemTypesEndpointPatcher? _itemTypesPatcher;
     private ItemImagesPatcher? _imagePatcher;
     private ItemDetailsPatcher? _detailsPatcher;
     private HomeSectionsPatcher? _homeSectionsPatcher;
@@ -52,31 +52,31 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 
             var featuresApplied = new System.Collections.Generic.List<string>();
 
-            // Patch 1: ItemTypesEndpointPatcher — only when LucidSearch is enabled
+            // ItemTypesEndpointPatcher — only when LucidSearch is enabled
             if (searchEnabled)
             {
-                _patcher = new ItemTypesEndpointPatcher(_logManager.GetLogger(nameof(ItemTypesEndpointPatcher)));
-                if (_patcher.ApplyPatches())
+                _itemTypesPatcher = new ItemTypesEndpointPatcher(_logManager.GetLogger(nameof(ItemTypesEndpointPatcher)));
+                if (_itemTypesPatcher.ApplyPatches())
                 {
                     featuresApplied.Add("Search Filtering");
                 }
             }
 
-            // Patch 2: ItemImagesPatcher — shared by LucidSearch AND LucidTop
+            // ItemImagesPatcher — shared by LucidSearch AND LucidTop
             if (searchEnabled || topEnabled)
             {
                 _imagePatcher = new ItemImagesPatcher(_logger);
                 _imagePatcher.ApplyPatches(); // Non-critical, don't fail if it fails
             }
             
-            // Patch 3: ItemDetailsPatcher — only needed by LucidSearch
+            // ItemDetailsPatcher — only needed by LucidSearch
             if (searchEnabled)
             {
                 _detailsPatcher = new ItemDetailsPatcher(_logger);
                 _detailsPatcher.ApplyPatches(); // Non-critical, don't fail if it fails
             }
             
-            // Patch 5: HomeSectionsPatcher + HomeSectionItemsPatcher — both tied to LucidTop
+            // HomeSectionsPatcher + HomeSectionItemsPatcher — both tied to LucidTop
             if (topEnabled)
             {
                 var patchLogger = _logManager.GetLogger(nameof(HomeSectionItemsPatcher));
@@ -127,8 +127,8 @@ public class SearchPatcherEntryPoint : IServerEntryPoint
 
         try
         {
-            _patcher?.RemovePatches();
-            _patcher = null;
+            _itemTypesPatcher?.RemovePatches();
+            _itemTypesPatcher = null;
             _imagePatcher?.RemovePatches();
             _imagePatcher = null;
             _detailsPatcher?.RemovePatches();
