@@ -44,7 +44,7 @@ namespace MidaRa.Patching
 
                 _harmony = new Harmony("com.midara.emby.imagepatch");
                 var targetMethods = Targets
-                    .Select(t => PatchingHelpers.ResolveTarget(t.Type, t.Method, t.ErrorMessage, _logger))
+                    .Select(t => PatchingHelpers.ResolveTarget(t.Type, t.Method, t.RequestTypeName, _logger))
                     .Where(method => method != null)
                     .ToList();
 
@@ -185,7 +185,7 @@ namespace MidaRa.Patching
             return "application/octet-stream";
         }
 
-        internal static readonly (string Type, string Method, string ErrorMessage)[] Targets =
+        internal static readonly (string Type, string Method, string RequestTypeName)[] Targets =
         {
             (
                 "Emby.Api.Images.ImageService",
