@@ -520,7 +520,6 @@ namespace MidaRa.Patching
             int iconWidth = icon.Height > 0
                 ? (int)Math.Round(iconHeight * ((float)icon.Width / icon.Height))
                 : iconHeight;
-            int maxSide = iconHeight;
             int padding = smallerEdge * style.EdgePadding / MaxQuality;
 
             float left;
@@ -537,7 +536,7 @@ namespace MidaRa.Patching
                 bool bottom = style.OverlayAlignment == Configuration.Enums.IconAlignment.BottomLeft ||
                               style.OverlayAlignment == Configuration.Enums.IconAlignment.BottomRight;
                 left = right ? width - padding - iconWidth : padding;
-                top = bottom ? height - padding - maxSide : padding;
+                top = bottom ? height - padding - iconHeight : padding;
             }
 
             using var paint = new SKPaint
@@ -552,7 +551,7 @@ namespace MidaRa.Patching
 
             canvas.DrawBitmap(
                 icon,
-                new SKRect(left, top, left + iconWidth, top + maxSide),
+                new SKRect(left, top, left + iconWidth, top + iconHeight),
                 paint);
         }
 
