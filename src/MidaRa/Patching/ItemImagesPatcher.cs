@@ -360,24 +360,23 @@ namespace MidaRa.Patching
                 && baseApi.ResultFactory != null
                 && baseApi.Request != null)
             {
-                byte[] bytes = imageData;
                 var options = new MediaBrowser.Controller.Net.StaticResultOptions
                 {
                     CacheKey = new Guid(MD5.HashData(
-                        Encoding.UTF8.GetBytes($"{outputKey}|{bytes.Length}"))),
-                    ContentType = DetectMime(bytes),
+                        Encoding.UTF8.GetBytes($"{outputKey}|{imageData.Length}"))),
+                    ContentType = DetectMime(imageData),
                     CacheDuration = TimeSpan.FromDays(1),
-                    ContentLength = bytes.Length,
+                    ContentLength = imageData.Length,
                     IsHeadRequest = isHeadRequest,
                     ContentFactory = (offset, length, _) => Task.FromResult(new MediaBrowser.Model.IO.StreamHandler
                     {
                         Stream = new MemoryStream(
-                            bytes,
+                            imageData,
                             (int)offset,
-                            bytes.Length - (int)offset,
+                            imageData.Length - (int)offset,
                             writable: false),
-                        Length = bytes.Length - offset,
-                        TotalLength = bytes.Length
+                        Length = imageData.Length - offset,
+                        TotalLength = imageData.Length
                     })
                 };
                 options.ResponseHeaders["Vary"] = "Accept";
