@@ -118,9 +118,9 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                     return;
                 }
 
-                var ws_itemId = item.Id.ToString();
+                var itemId = item.Id.ToString();
                 var tracker = Plugin.Instance?.GetSeerrStatusTracker();
-                if (tracker == null || !tracker.IsRequested(ws_itemId))
+                if (tracker == null || !tracker.IsRequested(itemId))
                 {
                     await CopyThroughAsync(inputFile, outputFile, cancellationToken);
                     return;
@@ -137,7 +137,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return;
                     }
 
-                    int status = tracker.GetStatus(ws_itemId);
+                    int status = tracker.GetStatus(itemId);
                     string iconFile = GetIconFilename(status);
                     if (string.IsNullOrEmpty(iconFile))
                     {
