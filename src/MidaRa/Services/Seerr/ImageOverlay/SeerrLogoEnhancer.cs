@@ -268,8 +268,8 @@ namespace MidaRa.Services.Seerr.ImageOverlay
 
                 try
                 {
-                    var ws_decoded = SKBitmap.Decode(path);
-                    if (ws_decoded == null)
+                    var decoded = SKBitmap.Decode(path);
+                    if (decoded == null)
                     {
                         if (LogThrottle.ShouldLog("SeerrLogoEnhancer.IconDecode:" + path, TimeSpan.FromHours(1)))
                         {
@@ -278,8 +278,8 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return null;
                     }
 
-                    var result = CacheIcon(path, ws_decoded);
-                    _logger.Debug($"SeerrLogoEnhancer: loaded icon from path {path} ({ws_decoded.Width}x{ws_decoded.Height})");
+                    var result = CacheIcon(path, decoded);
+                    _logger.Debug($"SeerrLogoEnhancer: loaded icon from path {path} ({decoded.Width}x{decoded.Height})");
                     return result;
                 }
                 catch (Exception ex)
