@@ -295,10 +295,10 @@ namespace MidaRa.Services.Seerr.ImageOverlay
 
         private SKBitmap LoadAndPaintIconResource(string filename)
         {
-            var ws_cacheKey = "MidaRa.Resources.StatusIcons." + filename;
+            var resourceName = "MidaRa.Resources.StatusIcons." + filename;
             lock (_logoLock)
             {
-                if (TryGetCachedIcon(ws_cacheKey, out var cached))
+                if (TryGetCachedIcon(resourceName, out var cached))
                 {
                     return cached;
                 }
@@ -306,7 +306,6 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                 try
                 {
                     var assembly = Assembly.GetExecutingAssembly();
-                    var resourceName = ws_cacheKey;
 
                     using var input = assembly.GetManifestResourceStream(resourceName);
                     if (input == null)
@@ -332,7 +331,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return null;
                     }
 
-                    return CacheIcon(ws_cacheKey, decoded);
+                    return CacheIcon(resourceName, decoded);
                 }
                 catch (Exception ex)
                 {
