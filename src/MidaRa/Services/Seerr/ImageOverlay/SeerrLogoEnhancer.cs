@@ -151,11 +151,11 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                     if (!string.IsNullOrEmpty(options.StatusIconsPath))
                     {
                         var iconPath = Path.Combine(options.StatusIconsPath, iconFile);
-                        iconBitmap = LoadAndPaintIcon(iconPath);
+                        iconBitmap = LoadIconFile(iconPath);
                     }
                     if (iconBitmap == null)
                     {
-                        iconBitmap = LoadAndPaintIconResource(iconFile);
+                        iconBitmap = LoadIconResource(iconFile);
                     }
                     if (iconBitmap == null)
                     {
@@ -243,7 +243,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             return SKBitmap.FromImage(snapshot);
         }
 
-        private SKBitmap LoadAndPaintIcon(string path)
+        private SKBitmap LoadIconFile(string path)
         {
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -293,7 +293,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             }
         }
 
-        private SKBitmap LoadAndPaintIconResource(string filename)
+        private SKBitmap LoadIconResource(string filename)
         {
             var resourceName = "MidaRa.Resources.StatusIcons." + filename;
             lock (_logoLock)
