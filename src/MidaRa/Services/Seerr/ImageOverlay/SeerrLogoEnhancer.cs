@@ -208,7 +208,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             int shortSide = Math.Min(poster.Width, poster.Height);
             int iconHeight = Math.Max(shortSide * options.LogoSize / 100, 8);
             int iconWidth = icon.Height > 0
-                ? (int)Math.Round((double)(iconHeight * ((float)icon.Width / icon.Height)))
+                ? (int)Math.Round(iconHeight * ((float)icon.Width / icon.Height))
                 : iconHeight;
             int padding = shortSide * options.EdgePadding / 100;
 
