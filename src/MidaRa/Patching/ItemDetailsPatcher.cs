@@ -612,7 +612,6 @@ namespace MidaRa.Patching
                 {
                     var statusTracker = Plugin.Instance?.GetSeerrStatusTracker();
                     var currentStatus = statusTracker?.GetStatus(itemId) ?? 1;
-                    var statusInt = (int)currentStatus;
 
                     var client = Plugin.Instance?.SeerrClient;
                     if (client == null)
@@ -642,7 +641,7 @@ namespace MidaRa.Patching
                         detailTitle = "Requested Item";
                     }
 
-                    if (statusInt >= 2 && statusInt <= 5)
+                    if (currentStatus >= 2 && currentStatus <= 5)
                     {
                         notificationHeader = requestStyle?.RequestSuccessNotificationTitle ?? "Request";
                         notificationText = requestStyle?.RequestSuccessNotificationMessage ?? "Your request was sent.";
