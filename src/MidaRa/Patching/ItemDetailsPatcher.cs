@@ -697,7 +697,7 @@ namespace MidaRa.Patching
                             }
 
                             // The status known now is shown now, ahead of the tracker's own refresh.
-                            statusTracker?.MarkAsRequested(itemId, DateTime.UtcNow, (int)requestedStatus);
+                            statusTracker?.MarkAsRequested(itemId, DateTime.UtcNow, requestedStatus);
                             notificationHeader = requestStyle?.RequestSuccessNotificationTitle ?? "Request";
                             notificationText = requestStyle?.RequestSuccessNotificationMessage ?? "Your request was sent.";
                             logger?.Info($"Seerr request sent: \"{detailTitle}\" by {userName}");
