@@ -685,10 +685,10 @@ namespace MidaRa.Patching
                             }
                         }
 
-                        var statusOfNow = await client.CreateRequestAsync(tmdbId, mediaType, seerrUserId, requestCancellation.Token).ConfigureAwait(false);
-                        if (statusOfNow.Id > 0)
+                        var createdRequest = await client.CreateRequestAsync(tmdbId, mediaType, seerrUserId, requestCancellation.Token).ConfigureAwait(false);
+                        if (createdRequest.Id > 0)
                         {
-                            var requestedStatus = statusOfNow.Media?.Status ?? 2;
+                            var requestedStatus = createdRequest.Media?.Status ?? 2;
                             countedAs = null; // confirmed; nothing to give back
 
                             if (reservation == Reservation.Unmetered)
