@@ -326,8 +326,7 @@ namespace MidaRa.Patching
             );
             string finalNotification = seerrStyleOptions?.RequestableNotification ?? "";
 
-            var currentStatusNullable = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId);
-            int currentStatus = currentStatusNullable ?? 1;
+            int currentStatus = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId) ?? 1;
             bool isAlreadyRequested = IsRequested(currentStatus);
 
             string? mediaOverview = null;
