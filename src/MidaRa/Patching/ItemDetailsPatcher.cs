@@ -251,7 +251,7 @@ namespace MidaRa.Patching
             }
 
             // Return the correct request status from tracker
-            var status = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(id) ?? 1;
+            var status = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(id) ?? (int)SeerrMediaStatus.Unknown;
             __result = new UserItemDataDto
             {
                 IsFavorite = IsRequested(status),
@@ -326,7 +326,7 @@ namespace MidaRa.Patching
             );
             string finalNotification = seerrStyleOptions?.RequestableNotification ?? "";
 
-            int currentStatus = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId) ?? 1;
+            int currentStatus = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId) ?? (int)SeerrMediaStatus.Unknown;
             bool isAlreadyRequested = IsRequested(currentStatus);
 
             string? mediaOverview = null;
@@ -610,7 +610,7 @@ namespace MidaRa.Patching
                     !string.IsNullOrWhiteSpace(seerrOptions.BaseUrl) && !string.IsNullOrWhiteSpace(seerrOptions.Email) && !string.IsNullOrWhiteSpace(seerrOptions.Password))
                 {
                     var statusTracker = Plugin.Instance?.GetSeerrStatusTracker();
-                    var currentStatus = statusTracker?.GetStatus(itemId) ?? 1;
+                    var currentStatus = statusTracker?.GetStatus(itemId) ?? (int)SeerrMediaStatus.Unknown;
 
                     var client = Plugin.Instance?.SeerrClient;
                     if (client == null)

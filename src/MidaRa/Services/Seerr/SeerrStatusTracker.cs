@@ -1,4 +1,5 @@
 using MidaRa.Helpers;
+using MidaRa.Services.Seerr.Models;
 using LiteDB;
 using MediaBrowser.Model.Logging;
 using System;
@@ -225,9 +226,9 @@ namespace MidaRa.Services.Seerr
         public int GetStatus(string itemId)
         {
             if (string.IsNullOrEmpty(itemId))
-                return 1;
+                return (int)SeerrMediaStatus.Unknown;
 
-            return _statusCache.TryGetValue(itemId, out var info) ? info.Status : 1;
+            return _statusCache.TryGetValue(itemId, out var info) ? info.Status : (int)SeerrMediaStatus.Unknown;
         }
 
         /// <summary>
