@@ -125,9 +125,9 @@ namespace MidaRa.Services.Seerr
                     }
 
                     var pageResults = response.Results
-                        .Where(b => b.MediaType == "movie" || b.MediaType == "tv")
-                        .Where(b => !_hideItemsWithoutPoster || !string.IsNullOrEmpty(b.PosterPath))
-                        .Select(b => Normalize(b, serverId, query));
+                        .Where(hit => hit.MediaType == "movie" || hit.MediaType == "tv")
+                        .Where(hit => !_hideItemsWithoutPoster || !string.IsNullOrEmpty(hit.PosterPath))
+                        .Select(hit => Normalize(hit, serverId, query));
 
                     allResults.AddRange(pageResults);
 
