@@ -186,7 +186,7 @@ namespace MidaRa.Services.Seerr
                 statusTracker?.UpdateStatus(virtualId, item.MediaInfo.Status);
             }
 
-            var result = new SearchResult
+            return new SearchResult
             {
                 Id = virtualId,
                 Name = year.HasValue
@@ -201,8 +201,6 @@ namespace MidaRa.Services.Seerr
                 ImageTagsJson = BuildImageTagsJson(virtualId, tmdbId),
                 BackdropImageTagsJson = BuildBackdropImagesJson(tmdbId, backdropUrl),
             };
-
-            return result;
         }
 
         /// <summary>
