@@ -206,9 +206,7 @@ public sealed class SeerrClient : IDisposable
             await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
-
-        request.Content = content;
+        request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
         // Handle 401 Unauthorized - reset auth state and re-authenticate
