@@ -117,10 +117,10 @@ namespace MidaRa.Patching
                 // If the host no longer recognises a required method, none of the Seerr features
                 // can work through that route, and saying so once, plainly, is what makes the
                 // cause findable.
-                var missingOnHost = Targets
+                var resolvedTargets = Targets
                     .Select(t => (Required: t.Required, Source: PatchingHelpers.ResolveTarget(HostType, t.MethodName, t.RequestTypeName, _logger), Replacement: typeof(ItemDetailsPatcher).GetMethod(t.PrefixName, BindingFlags.Public | BindingFlags.Static)))
                     .ToList();
-                if (missingOnHost.Any(t => t.Required && (t.Source == null || t.Replacement == null)))
+                if (resolvedTargets.Any(t => t.Required && (t.Source == null || t.Replacement == null)))
                 {
                     // Named as the user experiences it rather than by the class name.
                     _logger.Error("Seerr requests could not be enabled: this Emby version is not supported.");
@@ -130,7 +130,7 @@ namespace MidaRa.Patching
                 _harmony = new Harmony("com.midara.emby.itemdetails");
                 int patchedCount = 0;
 
-                foreach (var target in missingOnHost)
+                foreach (var target in resolvedTargets)
                 {
                     if (target.Source != null && target.Replacement != null)
                     {
