@@ -28,7 +28,7 @@ namespace MidaRa.Services.Seerr
     {
         private readonly ILogger _logger;
         private readonly LiteDatabase _db;
-        private readonly ILiteCollection<StatusRecord> _status;
+        private readonly ILiteCollection<StatusRecord> _statusRecords;
         private readonly ConcurrentDictionary<string, SeerrItemInfo> _statusCache;
         private readonly object _dbLock = new object(); // Sync lock for LiteDB (not thread-safe)
         private bool _disposed = false;
@@ -46,8 +46,8 @@ namespace MidaRa.Services.Seerr
             var connectionString = $"Filename={dbPath};Connection=shared";
             
             _db = new LiteDatabase(connectionString);
-            _status = _db.GetCollection<StatusRecord>("statusItems");
-            _status.EnsureIndex(x => x.Id, true);
+            _statusRecords = _db.GetCollection<StatusRecord>("statusItems");
+            _statusRecords.EnsureIndex(x => x.Id, true);
 
             // Migrate from JSON if exists
             MigrateFromJson(dataDir);
@@ -77,7 +77,7 @@ namespace MidaRa.Services.Seerr
                         _db.BeginTrans();
                         foreach (var kvp in migratedItems)
                         {
-                            _status.Upsert(new StatusRecord
+                            _statusRecords.Upsert(new StatusRecord
                             {
                                 Id = kvp.Key,
                                 RequestedAt = kvp.Value.RequestedAt,
@@ -108,7 +108,7 @@ namespace MidaRa.Services.Seerr
         {
             lock (_dbLock)
             {
-                foreach (var record in _status.FindAll())
+                foreach (var record in _statusRecords.FindAll())
                 {
                     _statusCache[record.Id] = new SeerrItemInfo
                     {
@@ -145,7 +145,7 @@ namespace MidaRa.Services.Seerr
                 try
                 {
                     _db.BeginTrans();
-                    _status.Upsert(item);
+                    _statusRecords.Upsert(item);
                     _db.Commit();
                 }
                 catch (Exception ex)
@@ -266,7 +266,7 @@ namespace MidaRa.Services.Seerr
                     try
                     {
                         _db.BeginTrans();
-                        _status.Delete(itemId);
+                        _statusRecords.Delete(itemId);
                         _db.Commit();
                     }
                     catch (Exception ex)
@@ -289,7 +289,7 @@ namespace MidaRa.Services.Seerr
                 try
                 {
                     _db.BeginTrans();
-                    _status.DeleteAll();
+                    _statusRecords.DeleteAll();
                     _db.Commit();
                 }
                 catch (Exception ex)
@@ -370,7 +370,7 @@ namespace MidaRa.Services.Seerr
                     _db.BeginTrans();
                     foreach (var id in toRemove)
                     {
-                        _status.Delete(id);
+                        _statusRecords.Delete(id);
                     }
                     _db.Commit();
                 }
