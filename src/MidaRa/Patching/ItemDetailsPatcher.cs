@@ -117,10 +117,10 @@ namespace MidaRa.Patching
                 // If the host no longer recognises a required method, none of the Seerr features
                 // can work through that route, and saying so once, plainly, is what makes the
                 // cause findable.
-                var missingOnHost = Targets
+                var resolvedTargets = Targets
                     .Select(t => (Required: t.Required, Source: PatchingHelpers.ResolveTarget(HostType, t.MethodName, t.RequestTypeName, _logger), Replacement: typeof(ItemDetailsPatcher).GetMethod(t.PrefixName, BindingFlags.Public | BindingFlags.Static)))
                     .ToList();
-                if (missingOnHost.Any(t => t.Required && (t.Source == null || t.Replacement == null)))
+                if (resolvedTargets.Any(t => t.Required && (t.Source == null || t.Replacement == null)))
                 {
                     // Named as the user experiences it rather than by the class name.
                     _logger.Error("Seerr requests could not be enabled: this Emby version is not supported.");
@@ -130,7 +130,7 @@ namespace MidaRa.Patching
                 _harmony = new Harmony("com.midara.emby.itemdetails");
                 int patchedCount = 0;
 
-                foreach (var target in missingOnHost)
+                foreach (var target in resolvedTargets)
                 {
                     if (target.Source != null && target.Replacement != null)
                     {
@@ -251,7 +251,7 @@ namespace MidaRa.Patching
             }
 
             // Return the correct request status from tracker
-            var status = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(id) ?? 1;
+            var status = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(id) ?? (int)SeerrMediaStatus.Unknown;
             __result = new UserItemDataDto
             {
                 IsFavorite = IsRequested(status),
@@ -326,8 +326,7 @@ namespace MidaRa.Patching
             );
             string finalNotification = seerrStyleOptions?.RequestableNotification ?? "";
 
-            var currentStatusNullable = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId);
-            int currentStatus = currentStatusNullable ?? 1;
+            int currentStatus = MidaRa.Plugin.Instance?.GetSeerrStatusTracker()?.GetStatus(itemId) ?? (int)SeerrMediaStatus.Unknown;
             bool isAlreadyRequested = IsRequested(currentStatus);
 
             string? mediaOverview = null;
@@ -611,8 +610,7 @@ namespace MidaRa.Patching
                     !string.IsNullOrWhiteSpace(seerrOptions.BaseUrl) && !string.IsNullOrWhiteSpace(seerrOptions.Email) && !string.IsNullOrWhiteSpace(seerrOptions.Password))
                 {
                     var statusTracker = Plugin.Instance?.GetSeerrStatusTracker();
-                    var currentStatus = statusTracker?.GetStatus(itemId) ?? 1;
-                    var statusInt = (int)currentStatus;
+                    var currentStatus = statusTracker?.GetStatus(itemId) ?? (int)SeerrMediaStatus.Unknown;
 
                     var client = Plugin.Instance?.SeerrClient;
                     if (client == null)
@@ -642,7 +640,7 @@ namespace MidaRa.Patching
                         detailTitle = "Requested Item";
                     }
 
-                    if (statusInt >= 2 && statusInt <= 5)
+                    if (currentStatus >= 2 && currentStatus <= 5)
                     {
                         notificationHeader = requestStyle?.RequestSuccessNotificationTitle ?? "Request";
                         notificationText = requestStyle?.RequestSuccessNotificationMessage ?? "Your request was sent.";
@@ -686,10 +684,10 @@ namespace MidaRa.Patching
                             }
                         }
 
-                        var statusOfNow = await client.CreateRequestAsync(tmdbId, mediaType, seerrUserId, requestCancellation.Token).ConfigureAwait(false);
-                        if (statusOfNow.Id > 0)
+                        var createdRequest = await client.CreateRequestAsync(tmdbId, mediaType, seerrUserId, requestCancellation.Token).ConfigureAwait(false);
+                        if (createdRequest.Id > 0)
                         {
-                            var requestedStatus = statusOfNow.Media?.Status ?? 2;
+                            var requestedStatus = createdRequest.Media?.Status ?? 2;
                             countedAs = null; // confirmed; nothing to give back
 
                             if (reservation == Reservation.Unmetered)
@@ -698,7 +696,7 @@ namespace MidaRa.Patching
                             }
 
                             // The status known now is shown now, ahead of the tracker's own refresh.
-                            statusTracker?.MarkAsRequested(itemId, DateTime.UtcNow, (int)requestedStatus);
+                            statusTracker?.MarkAsRequested(itemId, DateTime.UtcNow, requestedStatus);
                             notificationHeader = requestStyle?.RequestSuccessNotificationTitle ?? "Request";
                             notificationText = requestStyle?.RequestSuccessNotificationMessage ?? "Your request was sent.";
                             logger?.Info($"Seerr request sent: \"{detailTitle}\" by {userName}");

@@ -44,7 +44,7 @@ namespace MidaRa.Patching
 
                 _harmony = new Harmony("com.midara.emby.imagepatch");
                 var targetMethods = Targets
-                    .Select(t => PatchingHelpers.ResolveTarget(t.Type, t.Method, t.ErrorMessage, _logger))
+                    .Select(t => PatchingHelpers.ResolveTarget(t.Type, t.Method, t.RequestTypeName, _logger))
                     .Where(method => method != null)
                     .ToList();
 
@@ -175,17 +175,17 @@ namespace MidaRa.Patching
             }
         }
 
-        private static string DetectMime(byte[] d)
+        private static string DetectMime(byte[] data)
         {
-            if (d.Length >= 3 && d[0] == 0xFF && d[1] == 0xD8 && d[2] == 0xFF) return "image/jpeg";
-            if (d.Length >= 8 && d[0] == 0x89 && d[1] == 0x50 && d[2] == 0x4E && d[3] == 0x47) return "image/png";
-            if (d.Length >= 6 && d[0] == 0x47 && d[1] == 0x49 && d[2] == 0x46) return "image/gif";
-            if (d.Length >= 12 && d[0] == 0x52 && d[1] == 0x49 && d[2] == 0x46 && d[3] == 0x46
-                               && d[8] == 0x57 && d[9] == 0x45 && d[10] == 0x42 && d[11] == 0x50) return "image/webp";
+            if (data.Length >= 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF) return "image/jpeg";
+            if (data.Length >= 8 && data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47) return "image/png";
+            if (data.Length >= 6 && data[0] == 0x47 && data[1] == 0x49 && data[2] == 0x46) return "image/gif";
+            if (data.Length >= 12 && data[0] == 0x52 && data[1] == 0x49 && data[2] == 0x46 && data[3] == 0x46
+                                  && data[8] == 0x57 && data[9] == 0x45 && data[10] == 0x42 && data[11] == 0x50) return "image/webp";
             return "application/octet-stream";
         }
 
-        internal static readonly (string Type, string Method, string ErrorMessage)[] Targets =
+        internal static readonly (string Type, string Method, string RequestTypeName)[] Targets =
         {
             (
                 "Emby.Api.Images.ImageService",
@@ -360,24 +360,23 @@ namespace MidaRa.Patching
                 && baseApi.ResultFactory != null
                 && baseApi.Request != null)
             {
-                byte[] bytes = imageData;
                 var options = new MediaBrowser.Controller.Net.StaticResultOptions
                 {
                     CacheKey = new Guid(MD5.HashData(
-                        Encoding.UTF8.GetBytes($"{outputKey}|{bytes.Length}"))),
-                    ContentType = DetectMime(bytes),
+                        Encoding.UTF8.GetBytes($"{outputKey}|{imageData.Length}"))),
+                    ContentType = DetectMime(imageData),
                     CacheDuration = TimeSpan.FromDays(1),
-                    ContentLength = bytes.Length,
+                    ContentLength = imageData.Length,
                     IsHeadRequest = isHeadRequest,
                     ContentFactory = (offset, length, _) => Task.FromResult(new MediaBrowser.Model.IO.StreamHandler
                     {
                         Stream = new MemoryStream(
-                            bytes,
+                            imageData,
                             (int)offset,
-                            bytes.Length - (int)offset,
+                            imageData.Length - (int)offset,
                             writable: false),
-                        Length = bytes.Length - offset,
-                        TotalLength = bytes.Length
+                        Length = imageData.Length - offset,
+                        TotalLength = imageData.Length
                     })
                 };
                 options.ResponseHeaders["Vary"] = "Accept";
@@ -520,7 +519,6 @@ namespace MidaRa.Patching
             int iconWidth = icon.Height > 0
                 ? (int)Math.Round(iconHeight * ((float)icon.Width / icon.Height))
                 : iconHeight;
-            int maxSide = iconHeight;
             int padding = smallerEdge * style.EdgePadding / MaxQuality;
 
             float left;
@@ -537,7 +535,7 @@ namespace MidaRa.Patching
                 bool bottom = style.OverlayAlignment == Configuration.Enums.IconAlignment.BottomLeft ||
                               style.OverlayAlignment == Configuration.Enums.IconAlignment.BottomRight;
                 left = right ? width - padding - iconWidth : padding;
-                top = bottom ? height - padding - maxSide : padding;
+                top = bottom ? height - padding - iconHeight : padding;
             }
 
             using var paint = new SKPaint
@@ -552,7 +550,7 @@ namespace MidaRa.Patching
 
             canvas.DrawBitmap(
                 icon,
-                new SKRect(left, top, left + iconWidth, top + maxSide),
+                new SKRect(left, top, left + iconWidth, top + iconHeight),
                 paint);
         }
 

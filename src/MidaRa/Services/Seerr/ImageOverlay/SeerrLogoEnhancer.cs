@@ -118,9 +118,9 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                     return;
                 }
 
-                var ws_itemId = item.Id.ToString();
+                var itemId = item.Id.ToString();
                 var tracker = Plugin.Instance?.GetSeerrStatusTracker();
-                if (tracker == null || !tracker.IsRequested(ws_itemId))
+                if (tracker == null || !tracker.IsRequested(itemId))
                 {
                     await CopyThroughAsync(inputFile, outputFile, cancellationToken);
                     return;
@@ -137,7 +137,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return;
                     }
 
-                    int status = tracker.GetStatus(ws_itemId);
+                    int status = tracker.GetStatus(itemId);
                     string iconFile = GetIconFilename(status);
                     if (string.IsNullOrEmpty(iconFile))
                     {
@@ -151,11 +151,11 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                     if (!string.IsNullOrEmpty(options.StatusIconsPath))
                     {
                         var iconPath = Path.Combine(options.StatusIconsPath, iconFile);
-                        iconBitmap = LoadAndPaintIcon(iconPath);
+                        iconBitmap = LoadIconFile(iconPath);
                     }
                     if (iconBitmap == null)
                     {
-                        iconBitmap = LoadAndPaintIconResource(iconFile);
+                        iconBitmap = LoadIconResource(iconFile);
                     }
                     if (iconBitmap == null)
                     {
@@ -208,7 +208,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             int shortSide = Math.Min(poster.Width, poster.Height);
             int iconHeight = Math.Max(shortSide * options.LogoSize / 100, 8);
             int iconWidth = icon.Height > 0
-                ? (int)Math.Round((double)(iconHeight * ((float)icon.Width / icon.Height)))
+                ? (int)Math.Round(iconHeight * ((float)icon.Width / icon.Height))
                 : iconHeight;
             int padding = shortSide * options.EdgePadding / 100;
 
@@ -243,7 +243,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             return SKBitmap.FromImage(snapshot);
         }
 
-        private SKBitmap LoadAndPaintIcon(string path)
+        private SKBitmap LoadIconFile(string path)
         {
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -268,8 +268,8 @@ namespace MidaRa.Services.Seerr.ImageOverlay
 
                 try
                 {
-                    var ws_decoded = SKBitmap.Decode(path);
-                    if (ws_decoded == null)
+                    var decoded = SKBitmap.Decode(path);
+                    if (decoded == null)
                     {
                         if (LogThrottle.ShouldLog("SeerrLogoEnhancer.IconDecode:" + path, TimeSpan.FromHours(1)))
                         {
@@ -278,8 +278,8 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return null;
                     }
 
-                    var result = CacheIcon(path, ws_decoded);
-                    _logger.Debug($"SeerrLogoEnhancer: loaded icon from path {path} ({ws_decoded.Width}x{ws_decoded.Height})");
+                    var result = CacheIcon(path, decoded);
+                    _logger.Debug($"SeerrLogoEnhancer: loaded icon from path {path} ({decoded.Width}x{decoded.Height})");
                     return result;
                 }
                 catch (Exception ex)
@@ -293,12 +293,12 @@ namespace MidaRa.Services.Seerr.ImageOverlay
             }
         }
 
-        private SKBitmap LoadAndPaintIconResource(string filename)
+        private SKBitmap LoadIconResource(string filename)
         {
-            var ws_cacheKey = "MidaRa.Resources.StatusIcons." + filename;
+            var resourceName = "MidaRa.Resources.StatusIcons." + filename;
             lock (_logoLock)
             {
-                if (TryGetCachedIcon(ws_cacheKey, out var cached))
+                if (TryGetCachedIcon(resourceName, out var cached))
                 {
                     return cached;
                 }
@@ -306,7 +306,6 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                 try
                 {
                     var assembly = Assembly.GetExecutingAssembly();
-                    var resourceName = ws_cacheKey;
 
                     using var input = assembly.GetManifestResourceStream(resourceName);
                     if (input == null)
@@ -332,7 +331,7 @@ namespace MidaRa.Services.Seerr.ImageOverlay
                         return null;
                     }
 
-                    return CacheIcon(ws_cacheKey, decoded);
+                    return CacheIcon(resourceName, decoded);
                 }
                 catch (Exception ex)
                 {
