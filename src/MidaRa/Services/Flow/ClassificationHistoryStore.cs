@@ -103,9 +103,9 @@ public class ClassificationHistoryStore : IDisposable
             File.Delete(jsonPath);
             _logger.Info($"Migrated {entries?.Count ?? 0} monthly upload entries into the history database");
         }
-        catch (Exception WhatWhen)
+        catch (Exception ex)
         {
-            _logger.Warn("Monthly upload history migration failed: " + WhatWhen.Message + ", data in legacy json left untouched");
+            _logger.Warn("Monthly upload history migration failed: " + ex.Message + ", data in legacy json left untouched");
         }
     }
 
