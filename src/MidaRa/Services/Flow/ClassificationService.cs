@@ -103,11 +103,11 @@ public class ClassificationService : IDisposable
 
             return Classification.Failed;
         }
-        catch (Exception Ex) when (Ex is HttpRequestException or OperationCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             if (LogThrottle.ShouldLog("classify-transport", TimeSpan.FromMinutes(10)))
             {
-                _logger.Warn("LucidTop classification request error: " + Ex.Message);
+                _logger.Warn("LucidTop classification request error: " + ex.Message);
             }
 
             return Classification.Failed;
