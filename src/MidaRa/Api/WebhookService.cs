@@ -55,8 +55,8 @@ public class WebhookService : BaseApiService
         var licenseKey = plugin.GetGeneralOptions().LicenseKey;
         var rawAuth = Request.Headers["Authorization"] ?? string.Empty;
         var headerMatches = IsAuthorizedHeader(rawAuth, flowOptions.WebhookSecret);
-        var headerHasToken = !headerMatches && MatchesToken(rawAuth, licenseKey);
-        var authorized = headerMatches || headerHasToken;
+        var headerMatchesLicenseKey = !headerMatches && MatchesToken(rawAuth, licenseKey);
+        var authorized = headerMatches || headerMatchesLicenseKey;
         if (!authorized)
         {
             if (string.IsNullOrEmpty(rawAuth))
@@ -82,7 +82,7 @@ public class WebhookService : BaseApiService
             throw new HttpException("Forbidden") { StatusCode = HttpStatusCode.Forbidden };
         }
 
-        if (headerHasToken && LogThrottle.ShouldLog("Webhook.Unauth.DeprecatedLicenseToken", TimeSpan.FromMinutes(10)))
+        if (headerMatchesLicenseKey && LogThrottle.ShouldLog("Webhook.Unauth.DeprecatedLicenseToken", TimeSpan.FromMinutes(10)))
         {
             _logger.Warn("Midara: External webhook matched via plugin license key (deprecated fallback). Configure the dedicated Webhook Secret in MidaRa options and update Seerr/Overseerr to avoid the next license rotation silently breaking webhooks.");
         }
