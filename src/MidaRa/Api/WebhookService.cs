@@ -282,7 +282,7 @@ public class WebhookService : BaseApiService
         {
             if (LogThrottle.ShouldLog("Flow.WebhookBlocked.Oversize", TimeSpan.FromMinutes(10)))
             {
-                _logger.Warn($"MidaRa: Skipping Smart Sort: enabled instance(s) exceed the {600}-char description limit and trigger an Overseerr/Seerr Zod 400 ('description is too long'). Edit your instance descriptions (Settings \u2192 MidaRa \u2192 Radarr/Sonarr \u2192 Description) or trim them, then request again. Offending: {string.Join(", ", oversizedDescriptions)}");
+                _logger.Warn($"MidaRa: Skipping Smart Sort: enabled instance(s) exceed the 600-char description limit and trigger an Overseerr/Seerr Zod 400 ('description is too long'). Edit your instance descriptions (Settings \u2192 MidaRa \u2192 Radarr/Sonarr \u2192 Description) or trim them, then request again. Offending: {string.Join(", ", oversizedDescriptions)}");
             }
             return;
         }
