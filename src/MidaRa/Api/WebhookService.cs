@@ -221,7 +221,7 @@ public class WebhookService : BaseApiService
         }
         if (details?.WatchProviders != null)
         {
-            foreach (var region in details.WatchProviders!)
+            foreach (var region in details.WatchProviders)
             {
                 if (region.Flatrate != null)
                 {
@@ -266,16 +266,16 @@ public class WebhookService : BaseApiService
         var oversizedDescriptions = new List<string>();
         if (flowOptions.RadarrServers != null)
         {
-            foreach (var server in flowOptions.RadarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description!.Length > 600))
+            foreach (var server in flowOptions.RadarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description.Length > 600))
             {
-                oversizedDescriptions.Add($"{server.Name} ({server.Description!.Length} chars)");
+                oversizedDescriptions.Add($"{server.Name} ({server.Description.Length} chars)");
             }
         }
         if (flowOptions.SonarrServers != null)
         {
-            foreach (var server in flowOptions.SonarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description!.Length > 600))
+            foreach (var server in flowOptions.SonarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description.Length > 600))
             {
-                oversizedDescriptions.Add($"{server.Name} ({server.Description!.Length} chars)");
+                oversizedDescriptions.Add($"{server.Name} ({server.Description.Length} chars)");
             }
         }
         if (oversizedDescriptions.Count > 0)
@@ -310,7 +310,7 @@ public class WebhookService : BaseApiService
         };
 
         var license = new LicenseHolder(plugin.ServerId ?? string.Empty, licenseKey);
-        var result = await plugin.ClassificationService!.ClassifyRequest(mediaData, license);
+        var result = await plugin.ClassificationService.ClassifyRequest(mediaData, license);
         if (result.Status != ClassificationStatus.Failed)
         {
             plugin.LicenseManager?.RecordFlowSortsUsed(result.Used);
