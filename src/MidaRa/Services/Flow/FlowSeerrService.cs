@@ -44,9 +44,7 @@ public class FlowSeerrService : IDisposable
             response.EnsureSuccessStatusCode();
 
             var content = await response.Content.ReadAsStringAsync();
-            var mediaDetails = JsonHelper.Deserialize<MediaDetails>(content);
-
-            return mediaDetails;
+            return JsonHelper.Deserialize<MediaDetails>(content);
         }
         catch (Exception ex)
         {
