@@ -55,8 +55,8 @@ public class WebhookService : BaseApiService
         var licenseKey = plugin.GetGeneralOptions().LicenseKey;
         var rawAuth = Request.Headers["Authorization"] ?? string.Empty;
         var headerMatches = IsAuthorizedHeader(rawAuth, flowOptions.WebhookSecret);
-        var headerHasToken = !headerMatches && MatchesToken(rawAuth, licenseKey);
-        var authorized = headerMatches || headerHasToken;
+        var headerMatchesLicenseKey = !headerMatches && MatchesToken(rawAuth, licenseKey);
+        var authorized = headerMatches || headerMatchesLicenseKey;
         if (!authorized)
         {
             if (string.IsNullOrEmpty(rawAuth))
@@ -82,7 +82,7 @@ public class WebhookService : BaseApiService
             throw new HttpException("Forbidden") { StatusCode = HttpStatusCode.Forbidden };
         }
 
-        if (headerHasToken && LogThrottle.ShouldLog("Webhook.Unauth.DeprecatedLicenseToken", TimeSpan.FromMinutes(10)))
+        if (headerMatchesLicenseKey && LogThrottle.ShouldLog("Webhook.Unauth.DeprecatedLicenseToken", TimeSpan.FromMinutes(10)))
         {
             _logger.Warn("Midara: External webhook matched via plugin license key (deprecated fallback). Configure the dedicated Webhook Secret in MidaRa options and update Seerr/Overseerr to avoid the next license rotation silently breaking webhooks.");
         }
@@ -221,7 +221,7 @@ public class WebhookService : BaseApiService
         }
         if (details?.WatchProviders != null)
         {
-            foreach (var region in details.WatchProviders!)
+            foreach (var region in details.WatchProviders)
             {
                 if (region.Flatrate != null)
                 {
@@ -266,23 +266,23 @@ public class WebhookService : BaseApiService
         var oversizedDescriptions = new List<string>();
         if (flowOptions.RadarrServers != null)
         {
-            foreach (var server in flowOptions.RadarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description!.Length > 600))
+            foreach (var server in flowOptions.RadarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description.Length > 600))
             {
-                oversizedDescriptions.Add($"{server.Name} ({server.Description!.Length} chars)");
+                oversizedDescriptions.Add($"{server.Name} ({server.Description.Length} chars)");
             }
         }
         if (flowOptions.SonarrServers != null)
         {
-            foreach (var server in flowOptions.SonarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description!.Length > 600))
+            foreach (var server in flowOptions.SonarrServers.Where(s => s.Enabled && !string.IsNullOrEmpty(s.Description) && s.Description.Length > 600))
             {
-                oversizedDescriptions.Add($"{server.Name} ({server.Description!.Length} chars)");
+                oversizedDescriptions.Add($"{server.Name} ({server.Description.Length} chars)");
             }
         }
         if (oversizedDescriptions.Count > 0)
         {
             if (LogThrottle.ShouldLog("Flow.WebhookBlocked.Oversize", TimeSpan.FromMinutes(10)))
             {
-                _logger.Warn($"MidaRa: Skipping Smart Sort: enabled instance(s) exceed the {600}-char description limit and trigger an Overseerr/Seerr Zod 400 ('description is too long'). Edit your instance descriptions (Settings \u2192 MidaRa \u2192 Radarr/Sonarr \u2192 Description) or trim them, then request again. Offending: {string.Join(", ", oversizedDescriptions)}");
+                _logger.Warn($"MidaRa: Skipping Smart Sort: enabled instance(s) exceed the 600-char description limit and trigger an Overseerr/Seerr Zod 400 ('description is too long'). Edit your instance descriptions (Settings \u2192 MidaRa \u2192 Radarr/Sonarr \u2192 Description) or trim them, then request again. Offending: {string.Join(", ", oversizedDescriptions)}");
             }
             return;
         }
@@ -310,7 +310,7 @@ public class WebhookService : BaseApiService
         };
 
         var license = new LicenseHolder(plugin.ServerId ?? string.Empty, licenseKey);
-        var result = await plugin.ClassificationService!.ClassifyRequest(mediaData, license);
+        var result = await plugin.ClassificationService.ClassifyRequest(mediaData, license);
         if (result.Status != ClassificationStatus.Failed)
         {
             plugin.LicenseManager?.RecordFlowSortsUsed(result.Used);
