@@ -6,7 +6,7 @@ public static class Localization
     public const string RecommendationTaskDescription = "Builds each user's personal recommendation row for the LucidTop home screen.";
     public const string RecoSkippedLicense = "Recommendations skipped: LucidTop is off or not licensed.";
     public const string RecoTaskEngineUnavailable = "Recommendations skipped: the recommendation engine is not available.";
-    public const string RecoTaskFallbackFour = "Recommendations failed for";
+    public const string RecoTaskUserFailed = "Recommendations failed for";
     public const string RecoTaskFooter = ".";
     public const string RecoTaskException = "Recommendation task failed";
 

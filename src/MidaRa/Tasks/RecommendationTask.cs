@@ -180,7 +180,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
                 catch (Exception ex)
                 {
                     Interlocked.Increment(ref failCount);
-                    _logger.Debug(Localization.RecoTaskFallbackFour + $" {user.Name} - {ex.Message}");
+                    _logger.Debug(Localization.RecoTaskUserFailed + $" {user.Name} - {ex.Message}");
                 }
                 finally
                 {
