@@ -163,10 +163,10 @@ namespace MidaRa.Patching
 
                 if (!string.IsNullOrEmpty(userId) && Guid.TryParse(userId, out var parsedUserId))
                 {
-                    var emoUser = plugin.Resolve<IUserManager>()?.GetUserById(parsedUserId);
-                    if (emoUser != null && !HasLibraryReadAccess(emoUser))
+                    var user = plugin.Resolve<IUserManager>()?.GetUserById(parsedUserId);
+                    if (user != null && !HasLibraryReadAccess(user))
                     {
-                        pluginLogger?.Debug("Home screen rows were not added for {0}: the user has no library access.", emoUser.Name);
+                        pluginLogger?.Debug("Home screen rows were not added for {0}: the user has no library access.", user.Name);
                         return;
                     }
                 }
