@@ -285,8 +285,8 @@ namespace MidaRa.Patching
                             case VirtualSectionType.TmdbTrendingTvWeekly:
                             case VirtualSectionType.TmdbTrendingDaily:
                             case VirtualSectionType.TmdbTrendingTvDaily:
-                                var tmdbIds = dataStore.GetTmdbSection(config.Type);
-                                hasData = tmdbIds != null && tmdbIds.Count > 0;
+                                var itemIds = dataStore.GetTmdbSection(config.Type);
+                                hasData = itemIds != null && itemIds.Count > 0;
                                 break;
                             default:
                                 if (LogThrottle.ShouldLog("lucidtop-home-section-type-unknown", TimeSpan.FromHours(1)))
