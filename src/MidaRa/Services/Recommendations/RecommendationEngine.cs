@@ -1675,8 +1675,8 @@ namespace MidaRa.Services.Recommendations
                 string language = options.TmdbLanguage ?? "en";
 
                 // Smart verification: Only check top items (high confidence)
-                List<BaseItem> verificationItems = preferences.TopWeightedItemIds.Take(10).Select(GetItemById).Where(item => item != null).ToList()!;
-                List<BaseItem> verificationSeries = preferences.TopWeightedSeriesIds.Take(5).Select(GetCachedById).Where(item => item != null).ToList()!;
+                List<BaseItem> verificationItems = preferences.TopWeightedItemIds.Take(10).Select(GetCachedItem).Where(item => item != null).ToList()!;
+                List<BaseItem> verificationSeries = preferences.TopWeightedSeriesIds.Take(5).Select(GetCachedItem).Where(item => item != null).ToList()!;
                 var tmdbRecommendedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (BaseItem item in verificationItems)
@@ -2345,8 +2345,6 @@ namespace MidaRa.Services.Recommendations
         }
 
         private BaseItem? FetchItemById(Guid itemId) => _libraryManager.GetItemById(itemId);
-        private BaseItem? GetItemById(Guid itemId) => GetCachedItem(itemId);
-        private BaseItem? GetCachedById(Guid itemId) => GetCachedItem(itemId);
 
         private BaseItem[] QueryUserItems(MediaBrowser.Controller.Entities.User user, string itemType, InternalItemsQuery query)
         {
