@@ -315,7 +315,7 @@ namespace MidaRa.Tasks
             {
                 ct.ThrowIfCancellationRequested();
 
-                var tmdbId = GetTmdbId(item);
+                var tmdbId = TmdbIdHelper.GetTmdbId(item);
                 if (string.IsNullOrEmpty(tmdbId)) continue;
 
                 var mediaType = item.GetType().Name == "Series" ? "tv" : "movie";
@@ -393,7 +393,5 @@ namespace MidaRa.Tasks
 
             return matchedIds;
         }
-
-        private string? GetTmdbId(BaseItem item) => TmdbIdHelper.GetTmdbId(item);
     }
 }

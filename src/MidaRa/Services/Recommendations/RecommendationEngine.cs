@@ -1681,7 +1681,7 @@ namespace MidaRa.Services.Recommendations
 
                 foreach (BaseItem item in verificationItems)
                 {
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId) || !int.TryParse(externalId, out int tmdbId))
                         continue;
 
@@ -1701,7 +1701,7 @@ namespace MidaRa.Services.Recommendations
 
                 foreach (BaseItem item in verificationSeries)
                 {
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId) || !int.TryParse(externalId, out int tmdbId))
                         continue;
 
@@ -1730,7 +1730,7 @@ namespace MidaRa.Services.Recommendations
                     BaseItem? item = GetCachedItem(rec.ItemId);
                     if (item == null) continue;
 
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId)) continue;
 
                     string tmdbMediaType = item.GetType().Name == "Series" ? "tv" : "movie";
@@ -1754,14 +1754,6 @@ namespace MidaRa.Services.Recommendations
         {
             UserQuery query = new UserQuery();
             return _userManager.GetUsers(query).Items;
-        }
-
-        /// <summary>
-        /// Determines external ID for a BaseItem (TMDB).
-        /// </summary>
-        private string? DetermineExternalId(BaseItem item)
-        {
-            return TmdbIdHelper.GetTmdbId(item);
         }
 
         /// <summary>
