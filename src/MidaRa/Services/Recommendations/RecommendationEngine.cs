@@ -2122,7 +2122,7 @@ namespace MidaRa.Services.Recommendations
                     availableById[item.InternalId] = item;
                 }
 
-                int poolSize = limit * 3;
+                int poolSize = limit * PopularRotationWindowMultiplier;
                 var results = new List<RecommendedItem>();
                 foreach (RecommendedItem candidate in index.PopularCandidates)
                 {
