@@ -133,8 +133,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
             var processedCount = 0;
             var successCount = 0;
             var failCount = 0;
-            int concurrencyLimit = MaxParallelUsers;
-            var concurrencyLimiter = new SemaphoreSlim(concurrencyLimit, concurrencyLimit);
+            var concurrencyLimiter = new SemaphoreSlim(MaxParallelUsers, MaxParallelUsers);
 
             async Task ProcessUserAsync(User user)
             {

@@ -1752,8 +1752,7 @@ namespace MidaRa.Services.Recommendations
         /// </summary>
         public IEnumerable<MediaBrowser.Controller.Entities.User> GetAllUsers()
         {
-            UserQuery query = new UserQuery();
-            return _userManager.GetUsers(query).Items;
+            return _userManager.GetUsers(new UserQuery()).Items;
         }
 
         /// <summary>
