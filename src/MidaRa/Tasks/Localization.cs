@@ -35,5 +35,5 @@ public static class Localization
         $"Seerr status cleanup removed {evicted} expired entries; {remaining} remain.";
     public static string SeerrStatusCleanupNothingExpired(int remaining) =>
         $"Seerr status cleanup: nothing expired; {remaining} entries kept.";
-    public static string LoadSummarySeconds(string seconds) => $"{seconds} s";
+    public static string ElapsedSeconds(string seconds) => $"{seconds} s";
 }

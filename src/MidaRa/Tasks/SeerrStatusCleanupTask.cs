@@ -73,11 +73,11 @@ public class SeerrStatusCleanupTask : IScheduledTask, IConfigurableScheduledTask
 
         if (evicted > 0)
         {
-            _logger.Info($"{Localization.SeerrStatusCleanupEvictedSummary(evicted, tracker.Count)} [{Localization.LoadSummarySeconds(sw.Elapsed.TotalSeconds.ToString("F2"))}]");
+            _logger.Info($"{Localization.SeerrStatusCleanupEvictedSummary(evicted, tracker.Count)} [{Localization.ElapsedSeconds(sw.Elapsed.TotalSeconds.ToString("F2"))}]");
         }
         else
         {
-            _logger.Debug($"{Localization.SeerrStatusCleanupNothingExpired(tracker.Count)} [{Localization.LoadSummarySeconds(sw.Elapsed.TotalSeconds.ToString("F2"))}]");
+            _logger.Debug($"{Localization.SeerrStatusCleanupNothingExpired(tracker.Count)} [{Localization.ElapsedSeconds(sw.Elapsed.TotalSeconds.ToString("F2"))}]");
         }
 
         progress.Report(100);
