@@ -13,7 +13,7 @@ public class RecommendedItem
     public double BaseScore { get; set; }
 }
 
-public sealed record RecommendationGenerationResult(List<long> ItemIds, int CandidatePoolSize, int PersonalizedItemCount, string FallbackMode, bool Failed);
+public sealed record RecommendationGenerationResult(List<long> ItemIds, int CandidatePoolSize, int PersonalizedItemCount, string Mode, bool Failed);
 
 public class UserPreferences
 {

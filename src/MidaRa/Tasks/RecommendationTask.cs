@@ -170,7 +170,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
 
                     dataStore.SetSectionData(sectionKey, result.ItemIds, DateTime.UtcNow, finalShownDays);
                     Interlocked.Increment(ref successCount);
-                    _logger.Debug($"{Localization.RecoTaskUserSection(user.Name)} [{Localization.RecoTaskReportWatched(preferences.TotalWatched)}, {Localization.RecoTaskReportSeries(preferences.TotalSeriesWatched)}, {Localization.RecoTaskReportPoolCandidate(result.CandidatePoolSize)}, {Localization.RecoTaskReportPersonalized(result.PersonalizedItemCount)}, {Localization.RecoTaskReportMode(result.FallbackMode)}, {Localization.RecoTaskReportOutput(result.ItemIds.Count)}]");
+                    _logger.Debug($"{Localization.RecoTaskUserSection(user.Name)} [{Localization.RecoTaskReportWatched(preferences.TotalWatched)}, {Localization.RecoTaskReportSeries(preferences.TotalSeriesWatched)}, {Localization.RecoTaskReportPoolCandidate(result.CandidatePoolSize)}, {Localization.RecoTaskReportPersonalized(result.PersonalizedItemCount)}, {Localization.RecoTaskReportMode(result.Mode)}, {Localization.RecoTaskReportOutput(result.ItemIds.Count)}]");
                 }
                 catch (OperationCanceledException)
                 {
