@@ -333,7 +333,7 @@ namespace MidaRa.Services.Recommendations
                         if (userData == null) continue;
 
                         processedIds.Add(item.Id);
-                        double watchedRatio = CalculateWatchedWeight(item, userData);
+                        double watchedRatio = CalculateWatchedRatio(item, userData);
                         preferences.WatchedItemIds.Add(item.Id);
                         preferences.WatchedInternalIds.Add(item.InternalId);
 
@@ -394,7 +394,7 @@ namespace MidaRa.Services.Recommendations
                         preferences.WatchedItemIds.Add(item.Id);
                         preferences.WatchedInternalIds.Add(item.InternalId);
 
-                        double watchedRatio = CalculateWatchedWeight(item, favData);
+                        double watchedRatio = CalculateWatchedRatio(item, favData);
                         if (watchedRatio < 0.5)
                         {
                             RecordAbandonment(item, favData, preferences);
@@ -554,7 +554,7 @@ namespace MidaRa.Services.Recommendations
         /// Calculates watched weight ratio based on playback position and completion status.
         /// Returns values 0.0-1.0 to represent how much of the item was watched.
         /// </summary>
-        private double CalculateWatchedWeight(BaseItem item, UserItemData userData)
+        private double CalculateWatchedRatio(BaseItem item, UserItemData userData)
         {
             try
             {
