@@ -133,8 +133,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
             var processedCount = 0;
             var successCount = 0;
             var failCount = 0;
-            int concurrencyLimit = MaxParallelUsers;
-            var concurrencyLimiter = new SemaphoreSlim(concurrencyLimit, concurrencyLimit);
+            var concurrencyLimiter = new SemaphoreSlim(MaxParallelUsers, MaxParallelUsers);
 
             async Task ProcessUserAsync(User user)
             {
@@ -171,7 +170,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
 
                     dataStore.SetSectionData(sectionKey, result.ItemIds, DateTime.UtcNow, finalShownDays);
                     Interlocked.Increment(ref successCount);
-                    _logger.Debug($"{Localization.RecoTaskUserSection(user.Name)} [{Localization.RecoTaskReportWatched(preferences.TotalWatched)}, {Localization.RecoTaskReportSeries(preferences.TotalSeriesWatched)}, {Localization.RecoTaskReportPoolCandidate(result.CandidatePoolSize)}, {Localization.RecoTaskReportPersonalized(result.PersonalizedItemCount)}, {Localization.RecoTaskReportMode(result.FallbackMode)}, {Localization.RecoTaskReportOutput(result.ItemIds.Count)}]");
+                    _logger.Debug($"{Localization.RecoTaskUserSection(user.Name)} [{Localization.RecoTaskReportWatched(preferences.TotalWatched)}, {Localization.RecoTaskReportSeries(preferences.TotalSeriesWatched)}, {Localization.RecoTaskReportPoolCandidate(result.CandidatePoolSize)}, {Localization.RecoTaskReportPersonalized(result.PersonalizedItemCount)}, {Localization.RecoTaskReportMode(result.Mode)}, {Localization.RecoTaskReportOutput(result.ItemIds.Count)}]");
                 }
                 catch (OperationCanceledException)
                 {
@@ -180,7 +179,7 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
                 catch (Exception ex)
                 {
                     Interlocked.Increment(ref failCount);
-                    _logger.Debug(Localization.RecoTaskFallbackFour + $" {user.Name} - {ex.Message}");
+                    _logger.Debug(Localization.RecoTaskUserFailed + $" {user.Name} - {ex.Message}");
                 }
                 finally
                 {

@@ -333,7 +333,7 @@ namespace MidaRa.Services.Recommendations
                         if (userData == null) continue;
 
                         processedIds.Add(item.Id);
-                        double watchedRatio = CalculateWatchedWeight(item, userData);
+                        double watchedRatio = CalculateWatchedRatio(item, userData);
                         preferences.WatchedItemIds.Add(item.Id);
                         preferences.WatchedInternalIds.Add(item.InternalId);
 
@@ -394,7 +394,7 @@ namespace MidaRa.Services.Recommendations
                         preferences.WatchedItemIds.Add(item.Id);
                         preferences.WatchedInternalIds.Add(item.InternalId);
 
-                        double watchedRatio = CalculateWatchedWeight(item, favData);
+                        double watchedRatio = CalculateWatchedRatio(item, favData);
                         if (watchedRatio < 0.5)
                         {
                             RecordAbandonment(item, favData, preferences);
@@ -554,7 +554,7 @@ namespace MidaRa.Services.Recommendations
         /// Calculates watched weight ratio based on playback position and completion status.
         /// Returns values 0.0-1.0 to represent how much of the item was watched.
         /// </summary>
-        private double CalculateWatchedWeight(BaseItem item, UserItemData userData)
+        private double CalculateWatchedRatio(BaseItem item, UserItemData userData)
         {
             try
             {
@@ -1675,13 +1675,13 @@ namespace MidaRa.Services.Recommendations
                 string language = options.TmdbLanguage ?? "en";
 
                 // Smart verification: Only check top items (high confidence)
-                List<BaseItem> verificationItems = preferences.TopWeightedItemIds.Take(10).Select(GetItemById).Where(item => item != null).ToList()!;
-                List<BaseItem> verificationSeries = preferences.TopWeightedSeriesIds.Take(5).Select(GetCachedById).Where(item => item != null).ToList()!;
+                List<BaseItem> verificationItems = preferences.TopWeightedItemIds.Take(10).Select(GetCachedItem).Where(item => item != null).ToList()!;
+                List<BaseItem> verificationSeries = preferences.TopWeightedSeriesIds.Take(5).Select(GetCachedItem).Where(item => item != null).ToList()!;
                 var tmdbRecommendedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (BaseItem item in verificationItems)
                 {
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId) || !int.TryParse(externalId, out int tmdbId))
                         continue;
 
@@ -1701,7 +1701,7 @@ namespace MidaRa.Services.Recommendations
 
                 foreach (BaseItem item in verificationSeries)
                 {
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId) || !int.TryParse(externalId, out int tmdbId))
                         continue;
 
@@ -1730,7 +1730,7 @@ namespace MidaRa.Services.Recommendations
                     BaseItem? item = GetCachedItem(rec.ItemId);
                     if (item == null) continue;
 
-                    string? externalId = DetermineExternalId(item);
+                    string? externalId = TmdbIdHelper.GetTmdbId(item);
                     if (string.IsNullOrEmpty(externalId)) continue;
 
                     string tmdbMediaType = item.GetType().Name == "Series" ? "tv" : "movie";
@@ -1752,16 +1752,7 @@ namespace MidaRa.Services.Recommendations
         /// </summary>
         public IEnumerable<MediaBrowser.Controller.Entities.User> GetAllUsers()
         {
-            UserQuery query = new UserQuery();
-            return _userManager.GetUsers(query).Items;
-        }
-
-        /// <summary>
-        /// Determines external ID for a BaseItem (TMDB).
-        /// </summary>
-        private string? DetermineExternalId(BaseItem item)
-        {
-            return TmdbIdHelper.GetTmdbId(item);
+            return _userManager.GetUsers(new UserQuery()).Items;
         }
 
         /// <summary>
@@ -2130,7 +2121,7 @@ namespace MidaRa.Services.Recommendations
                     availableById[item.InternalId] = item;
                 }
 
-                int poolSize = limit * 3;
+                int poolSize = limit * PopularRotationWindowMultiplier;
                 var results = new List<RecommendedItem>();
                 foreach (RecommendedItem candidate in index.PopularCandidates)
                 {
@@ -2345,8 +2336,6 @@ namespace MidaRa.Services.Recommendations
         }
 
         private BaseItem? FetchItemById(Guid itemId) => _libraryManager.GetItemById(itemId);
-        private BaseItem? GetItemById(Guid itemId) => GetCachedItem(itemId);
-        private BaseItem? GetCachedById(Guid itemId) => GetCachedItem(itemId);
 
         private BaseItem[] QueryUserItems(MediaBrowser.Controller.Entities.User user, string itemType, InternalItemsQuery query)
         {
