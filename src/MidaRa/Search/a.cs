@@ -7,7 +7,7 @@ using MidaRa.Indexing.Models;
 using MediaBrowser.Model.Logging;
 using MidaRa.Helpers;
 using MidaRa.Services.Search.Models;
-using na;
+using MidaRa.Resources;
 
 namespace MidaRa.Search;
 
@@ -262,9 +262,9 @@ class MetadataCache
         List<string> results = [];
 
         var normalizedPath = TextHelper.NormalizeTmdbPath(directoryPath);
-        var normalizedPathWithSep = normalizedPath.EndsWith(are.bY())
+        var normalizedPathWithSep = normalizedPath.EndsWith(StringConstants.bY())
             ? normalizedPath
-            : normalizedPath + are.bY();
+            : normalizedPath + StringConstants.bY();
 
         _lock.EnterReadLock();
         try
@@ -360,7 +360,7 @@ class MetadataCache
     /// </summary>
     public void SaveToDisk(string cacheDirectory)
     {
-        var cacheFilePath = Path.Combine(cacheDirectory, are.fD());
+        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.fD());
 
         // Create a snapshot under read lock for safe serialization
         KeyValuePair<string, SourceContentDto>[] snapshot;
@@ -375,7 +375,7 @@ class MetadataCache
         }
 
         // Serialize using BinaryWriter for compact format
-        var tempPath = cacheFilePath + are.fd();
+        var tempPath = cacheFilePath + StringConstants.fd();
         using (var fileStream = File.Create(tempPath))
         using (var writer = new BinaryWriter(fileStream, System.Text.Encoding.UTF8))
         {
@@ -414,7 +414,7 @@ class MetadataCache
     /// </summary>
     public void LoadFromDisk(string cacheDirectory)
     {
-        var cacheFilePath = Path.Combine(cacheDirectory, are.fD());
+        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.fD());
 
         if (!File.Exists(cacheFilePath))
         {
@@ -437,12 +437,12 @@ class MetadataCache
             // Check if this is a supported format version (-3 = Version 3, -4 = Version 4)
             if (formatVersion != -MetadataFormatVersion && formatVersion != -PreviousMetadataFormatVersion)
             {
-                _logger.Error(are.fE());
+                _logger.Error(StringConstants.fE());
                 return; // Incompatible format - will trigger full rebuild
             }
 
             var count = reader.ReadInt32();
-            _logger.Debug(are.fe(), count, -formatVersion);
+            _logger.Debug(StringConstants.fe(), count, -formatVersion);
 
             // Read records and build indexes
             for (var i = 0; i < count; i++)
@@ -494,7 +494,7 @@ class MetadataCache
                 }
             }
 
-            _logger.Debug(are.fF(), _metadata.Count, -formatVersion, _pathIndex.Count, _normalizedNameIndex.Count);
+            _logger.Debug(StringConstants.fF(), _metadata.Count, -formatVersion, _pathIndex.Count, _normalizedNameIndex.Count);
         }
         finally
         {

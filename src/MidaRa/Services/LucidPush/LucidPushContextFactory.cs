@@ -8,6 +8,7 @@ using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Users;
 using MediaBrowser.Controller.Session;
+using MidaRa.Resources;
 
 namespace MidaRa.Services.LucidPush
 {
@@ -23,13 +24,13 @@ namespace MidaRa.Services.LucidPush
 
             var ctx = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
-                [na.are.Eb()] = now.Hour,
-                [na.are.ED()] = now.Minute,
-                [na.are.EE()] = now.DayOfWeek.ToString(),
-                [na.are.EF()] = now.ToString(na.are.an(), CultureInfo.InvariantCulture),
-                [na.are.EG()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
-                [na.are.EH()] = now.Month,
-                [na.are.EI()] = now.Year
+                [StringConstants.Eb()] = now.Hour,
+                [StringConstants.ED()] = now.Minute,
+                [StringConstants.EE()] = now.DayOfWeek.ToString(),
+                [StringConstants.EF()] = now.ToString(StringConstants.an(), CultureInfo.InvariantCulture),
+                [StringConstants.EG()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
+                [StringConstants.EH()] = now.Month,
+                [StringConstants.EI()] = now.Year
             };
 
             try
@@ -37,12 +38,12 @@ namespace MidaRa.Services.LucidPush
                 var plugin = Plugin.Instance;
                 var appHost = plugin?.Resolve<MediaBrowser.Controller.IServerApplicationHost>();
 
-                ctx[na.are.EJ()] = appHost?.Name;
-                ctx[na.are.Ek()] = appHost?.ApplicationVersion?.ToString();
-                ctx[na.are.El()] = plugin?.Version?.ToString();
-                ctx[na.are.Em()] = plugin?.LicenseManager?.TierName ?? na.are.cv();
-                ctx[na.are.En()] = plugin?.LicenseManager?.IsValid ?? false;
-                ctx[na.are.Eo()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
+                ctx[StringConstants.EJ()] = appHost?.Name;
+                ctx[StringConstants.Ek()] = appHost?.ApplicationVersion?.ToString();
+                ctx[StringConstants.El()] = plugin?.Version?.ToString();
+                ctx[StringConstants.Em()] = plugin?.LicenseManager?.TierName ?? StringConstants.cv();
+                ctx[StringConstants.En()] = plugin?.LicenseManager?.IsValid ?? false;
+                ctx[StringConstants.Eo()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
             }
             catch { }
 
@@ -56,49 +57,49 @@ namespace MidaRa.Services.LucidPush
         public static void AddUser(Dictionary<string, object> ctx, User user)
         {
             // ── Basic identity ────────────────────────────────────────
-            ctx[na.are.cx()]     = user.Name;
-            ctx[na.are.cZ()]     = user.Id.ToString(na.are.Ep());
-            ctx[na.are.EQ()]     = user.InternalId;
+            ctx[StringConstants.cx()]     = user.Name;
+            ctx[StringConstants.cZ()]     = user.Id.ToString(StringConstants.Ep());
+            ctx[StringConstants.EQ()]     = user.InternalId;
 
             // ── Account status ────────────────────────────────────────
             var p = user.Policy;
             if (p is null) return;
 
-            ctx[na.are.DA()] = p.IsAdministrator;
-            ctx[na.are.DB()] = p.IsDisabled;
-            ctx[na.are.DC()] = p.IsHidden;
+            ctx[StringConstants.DA()] = p.IsAdministrator;
+            ctx[StringConstants.DB()] = p.IsDisabled;
+            ctx[StringConstants.DC()] = p.IsHidden;
 
-            ctx[na.are.DG()] = p.EnableMediaPlayback;
-            ctx[na.are.Dh()] = p.EnableAudioPlaybackTranscoding;
-            ctx[na.are.Di()] = p.EnableVideoPlaybackTranscoding;
-            ctx[na.are.Dj()] = p.EnablePlaybackRemuxing;
+            ctx[StringConstants.DG()] = p.EnableMediaPlayback;
+            ctx[StringConstants.Dh()] = p.EnableAudioPlaybackTranscoding;
+            ctx[StringConstants.Di()] = p.EnableVideoPlaybackTranscoding;
+            ctx[StringConstants.Dj()] = p.EnablePlaybackRemuxing;
 
-            ctx[na.are.Dk()] = p.EnableLiveTvAccess;
-            ctx[na.are.Dl()] = p.EnableLiveTvManagement;
+            ctx[StringConstants.Dk()] = p.EnableLiveTvAccess;
+            ctx[StringConstants.Dl()] = p.EnableLiveTvManagement;
 
-            ctx[na.are.Dm()] = p.EnableRemoteAccess;
+            ctx[StringConstants.Dm()] = p.EnableRemoteAccess;
 
-            ctx[na.are.Dn()] = p.EnableContentDeletion;
-            ctx[na.are.Do()] = p.EnableContentDownloading;
+            ctx[StringConstants.Dn()] = p.EnableContentDeletion;
+            ctx[StringConstants.Do()] = p.EnableContentDownloading;
 
-            ctx[na.are.Dp()] = p.EnableSubtitleManagement;
-            ctx[na.are.Dq()] = p.EnableSyncTranscoding;
+            ctx[StringConstants.Dp()] = p.EnableSubtitleManagement;
+            ctx[StringConstants.Dq()] = p.EnableSyncTranscoding;
 
-            ctx[na.are.Dr()] = p.EnableUserPreferenceAccess;
-            ctx[na.are.Ds()] = p.EnableRemoteControlOfOtherUsers;
-            ctx[na.are.Dt()] = p.EnableSharedDeviceControl;
+            ctx[StringConstants.Dr()] = p.EnableUserPreferenceAccess;
+            ctx[StringConstants.Ds()] = p.EnableRemoteControlOfOtherUsers;
+            ctx[StringConstants.Dt()] = p.EnableSharedDeviceControl;
 
-            ctx[na.are.Du()] = p.EnablePublicSharing;
+            ctx[StringConstants.Du()] = p.EnablePublicSharing;
 
-            ctx[na.are.Dv()] = p.EnableAllFolders;
-            ctx[na.are.Dw()] = p.EnableAllChannels;
-            ctx[na.are.Dx()] = p.EnableAllDevices;
+            ctx[StringConstants.Dv()] = p.EnableAllFolders;
+            ctx[StringConstants.Dw()] = p.EnableAllChannels;
+            ctx[StringConstants.Dx()] = p.EnableAllDevices;
 
-            ctx[na.are.Dy()] = p.MaxParentalRating;
-            ctx[na.are.Dz()] = p.InvalidLoginAttemptCount;
+            ctx[StringConstants.Dy()] = p.MaxParentalRating;
+            ctx[StringConstants.Dz()] = p.InvalidLoginAttemptCount;
 
-            ctx[na.are.da()] = p.RemoteClientBitrateLimit;
-            ctx[na.are.db()] = p.AuthenticationProviderId;
+            ctx[StringConstants.da()] = p.RemoteClientBitrateLimit;
+            ctx[StringConstants.db()] = p.AuthenticationProviderId;
         }
 
         // =========================================================
@@ -109,18 +110,18 @@ namespace MidaRa.Services.LucidPush
         {
             if (session is null) return;
 
-            ctx[na.are.dh()]  = session.Id;
-            ctx[na.are.dc()]  = session.DeviceName;
-            ctx[na.are.dE()]  = session.DeviceId;
-            ctx[na.are.dF()]  = session.Client;
-            ctx[na.are.dg()]  = session.ApplicationVersion;
+            ctx[StringConstants.dh()]  = session.Id;
+            ctx[StringConstants.dc()]  = session.DeviceName;
+            ctx[StringConstants.dE()]  = session.DeviceId;
+            ctx[StringConstants.dF()]  = session.Client;
+            ctx[StringConstants.dg()]  = session.ApplicationVersion;
 
             var ep = session.RemoteEndPoint;
             if (ep is not null && ep.IsIPv4MappedToIPv6)
                 ep = ep.MapToIPv4();
 
-            ctx[na.are.di()]  = ep?.ToString();
-            ctx[na.are.dK()]  = IsLocalIp(ep);
+            ctx[StringConstants.di()]  = ep?.ToString();
+            ctx[StringConstants.dK()]  = IsLocalIp(ep);
         }
 
         // =========================================================
@@ -131,29 +132,29 @@ namespace MidaRa.Services.LucidPush
         {
             if (item is null) return;
 
-            ctx[na.are.dL()] = item.Id.ToString(na.are.Ep());
-            ctx[na.are.dm()] = item.Name;
-            ctx[na.are.dn()] = item.GetType().Name;
+            ctx[StringConstants.dL()] = item.Id.ToString(StringConstants.Ep());
+            ctx[StringConstants.dm()] = item.Name;
+            ctx[StringConstants.dn()] = item.GetType().Name;
 
-            ctx[na.are.@do()] = item.Genres ?? Array.Empty<string>();
-            ctx[na.are.dp()] = item.Studios ?? Array.Empty<string>();
-            ctx[na.are.dq()]    = item.Tags    ?? Array.Empty<string>();
+            ctx[StringConstants.@do()] = item.Genres ?? Array.Empty<string>();
+            ctx[StringConstants.dp()] = item.Studios ?? Array.Empty<string>();
+            ctx[StringConstants.dq()]    = item.Tags    ?? Array.Empty<string>();
 
-            ctx[na.are.dr()] = item.ProductionYear ?? 0;
-            ctx[na.are.ds()] = item.CommunityRating ?? 0;
-            ctx[na.are.dt()] = item.OfficialRating ?? na.are.cv();
-            ctx[na.are.du()] = item.RunTimeTicks.HasValue
+            ctx[StringConstants.dr()] = item.ProductionYear ?? 0;
+            ctx[StringConstants.ds()] = item.CommunityRating ?? 0;
+            ctx[StringConstants.dt()] = item.OfficialRating ?? StringConstants.cv();
+            ctx[StringConstants.du()] = item.RunTimeTicks.HasValue
                 ? (int)(item.RunTimeTicks.Value / TimeSpan.TicksPerMinute)
                 : 0;
 
-            ctx[na.are.Ea()] = item.DateCreated.UtcDateTime;
+            ctx[StringConstants.Ea()] = item.DateCreated.UtcDateTime;
 
             if (item.PremiereDate.HasValue)
-                ctx[na.are.Eq()] = item.PremiereDate.Value.UtcDateTime;
+                ctx[StringConstants.Eq()] = item.PremiereDate.Value.UtcDateTime;
 
             // Episode series name
             if (item is Episode ep)
-                ctx[na.are.dz()] = ep.SeriesName;
+                ctx[StringConstants.dz()] = ep.SeriesName;
         }
         // =========================================================
         // NEW LIBRARY GATES + USER DATA
@@ -182,10 +183,10 @@ namespace MidaRa.Services.LucidPush
                 var data = userDataManager.GetUserData(user, item);
                 if (data is null) return;
 
-                ctx[na.are.dv()]  = data.Played;
-                ctx[na.are.dw()]    = data.IsFavorite;
-                ctx[na.are.dx()] = data.PlaybackPositionTicks > 0;
-                ctx[na.are.dy()] = data.PlayCount;
+                ctx[StringConstants.dv()]  = data.Played;
+                ctx[StringConstants.dw()]    = data.IsFavorite;
+                ctx[StringConstants.dx()] = data.PlaybackPositionTicks > 0;
+                ctx[StringConstants.dy()] = data.PlayCount;
             }
             catch { }
         }
@@ -196,7 +197,7 @@ namespace MidaRa.Services.LucidPush
 
         public static bool IsLocalAddress(string ip)
         {
-                    return IPAddress.TryParse(ip?.Trim() ?? na.are.cv(), out var addr)
+                    return IPAddress.TryParse(ip?.Trim() ?? StringConstants.cv(), out var addr)
                         && IsLocalIp(addr);
                 }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using MidaRa.Configuration.Options;
 using MidaRa.Helpers;
 using MidaRa.Models;
+using MidaRa.Resources;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Session;
@@ -65,9 +66,9 @@ namespace MidaRa.Services.LucidPush
             Func<bool> isActive,
             Func<LucidPushOptions> loadOptions)
         {
-            _userManager = userManager ?? throw new ArgumentNullException(na.are.ch());
-            _sessionManager = sessionManager ?? throw new ArgumentNullException(na.are.ER());
-            _logger = logManager.GetLogger(na.are.aj());
+            _userManager = userManager ?? throw new ArgumentNullException(StringConstants.ch());
+            _sessionManager = sessionManager ?? throw new ArgumentNullException(StringConstants.ER());
+            _logger = logManager.GetLogger(StringConstants.aj());
             _fireCounts = new LucidPushFireStore(_logger, dataDirectory);
             _isActive = isActive;
             _loadOptions = loadOptions;
@@ -107,7 +108,7 @@ namespace MidaRa.Services.LucidPush
             if (_disposed) return;
             _disposed = true;
             try { _fireCounts.Dispose(); }
-            catch (Exception ex) { _logger.Debug(na.are.Er() + ex.Message); }
+            catch (Exception ex) { _logger.Debug(StringConstants.Er() + ex.Message); }
         }
 
         /// <summary>
@@ -135,11 +136,11 @@ namespace MidaRa.Services.LucidPush
         public class HistoryEntry
         {
             public DateTime At;
-            public string RuleId = na.are.cv();
-            public string RuleName = na.are.cv();
-            public string UserName = na.are.cv();
+            public string RuleId = StringConstants.cv();
+            public string RuleName = StringConstants.cv();
+            public string UserName = StringConstants.cv();
             public long UserInternalId;
-            public string Title = na.are.cv();
+            public string Title = StringConstants.cv();
             public int SessionCount;
         }
 
@@ -156,7 +157,7 @@ namespace MidaRa.Services.LucidPush
         public void DeleteRuleData(string ruleId)
         {
             try { _fireCounts.DeleteRuleData(ruleId); }
-            catch (Exception ex) { _logger.Warn(na.are.ES() + ex.Message); }
+            catch (Exception ex) { _logger.Warn(StringConstants.ES() + ex.Message); }
         }
 
         // === Fire path ===
@@ -194,14 +195,14 @@ namespace MidaRa.Services.LucidPush
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.Es() + rule.Id, TimeSpan.FromMinutes(10)))
-                            _logger.Warn(na.are.ET() + rule.Name + na.are.Et() + ex.Message);
+                        if (LogThrottle.ShouldLog(StringConstants.Es() + rule.Id, TimeSpan.FromMinutes(10)))
+                            _logger.Warn(StringConstants.ET() + rule.Name + StringConstants.Et() + ex.Message);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(na.are.EU(), ex);
+                _logger.ErrorException(StringConstants.EU(), ex);
             }
             return totalDelivered;
         }
@@ -223,18 +224,18 @@ namespace MidaRa.Services.LucidPush
             {
                 try
                 {
-                    int delivered = SendToUser(user, title, body, na.are.Eu());
+                    int delivered = SendToUser(user, title, body, StringConstants.Eu());
                     // Counters only when at least one session was reached.
                     if (delivered > 0)
                     {
-                        RecordDelivery(na.are.cv(), na.are.EV(), user, title, delivered);
+                        RecordDelivery(StringConstants.cv(), StringConstants.EV(), user, title, delivered);
                         total += delivered;
                     }
                 }
                 catch (Exception ex)
                 {
-                    if (LogThrottle.ShouldLog(na.are.Ev(), TimeSpan.FromMinutes(10)))
-                        _logger.Warn(na.are.EW() + user.Name + na.are.Ew() + ex.Message);
+                    if (LogThrottle.ShouldLog(StringConstants.Ev(), TimeSpan.FromMinutes(10)))
+                        _logger.Warn(StringConstants.EW() + user.Name + StringConstants.Ew() + ex.Message);
                 }
             }
             return total;
@@ -274,8 +275,8 @@ namespace MidaRa.Services.LucidPush
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(na.are.EX() + rule.Id, TimeSpan.FromMinutes(10)))
-                    _logger.Warn(na.are.ET() + rule.Name + na.are.Et() + ex.Message);
+                if (LogThrottle.ShouldLog(StringConstants.EX() + rule.Id, TimeSpan.FromMinutes(10)))
+                    _logger.Warn(StringConstants.ET() + rule.Name + StringConstants.Et() + ex.Message);
                 return 0;
             }
         }
@@ -292,11 +293,11 @@ namespace MidaRa.Services.LucidPush
                 return;
             string title = ConditionEvaluator.Render(rule.TitleTemplate, ctx);
             string body = ConditionEvaluator.Render(rule.BodyTemplate, ctx);
-            int delivered = SendToUser(admin, title, body, na.are.Ex() + rule.Id, null, null, rule.PopupTimeoutMs);
+            int delivered = SendToUser(admin, title, body, StringConstants.Ex() + rule.Id, null, null, rule.PopupTimeoutMs);
             // Counters for the Test Popup - only when delivered to at least one session.
             if (delivered > 0)
             {
-                RecordDelivery(rule.Id, rule.Name + na.are.EY(), admin, title, delivered);
+                RecordDelivery(rule.Id, rule.Name + StringConstants.EY(), admin, title, delivered);
             }
         }
 
@@ -390,7 +391,7 @@ namespace MidaRa.Services.LucidPush
                             user,
                             title,
                             body,
-                            na.are.Ey() + rule.Id,
+                            StringConstants.Ey() + rule.Id,
                             rule.TargetDevices,
                             preferredSessionId,
                             rule.PopupTimeoutMs);
@@ -402,14 +403,14 @@ namespace MidaRa.Services.LucidPush
                             firedUsers++;
                             lastFiredUserName = user.Name;
                             RecordDelivery(rule.Id, rule.Name, user, title, delivered);
-                            _logger.Debug(na.are.EZ() + rule.Name + na.are.Ez() + user.Name + na.are.cN());
+                            _logger.Debug(StringConstants.EZ() + rule.Name + StringConstants.Ez() + user.Name + StringConstants.cN());
                         }
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.eA() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.eA() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                na.are.ET() + rule.Name + na.are.ea() + user.Name + na.are.Ew()
+                                StringConstants.ET() + rule.Name + StringConstants.ea() + user.Name + StringConstants.Ew()
                                 + ex.Message);
                     }
                     finally
@@ -419,9 +420,9 @@ namespace MidaRa.Services.LucidPush
                             try { _fireCounts.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
                             catch (Exception ex)
                             {
-                                if (LogThrottle.ShouldLog(na.are.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                                if (LogThrottle.ShouldLog(StringConstants.eB() + rule.Id, TimeSpan.FromMinutes(10)))
                                     _logger.Warn(
-                                        na.are.eb() + rule.Name + na.are.eC()
+                                        StringConstants.eb() + rule.Name + StringConstants.eC()
                                         + ex.Message);
                             }
                         }
@@ -437,9 +438,9 @@ namespace MidaRa.Services.LucidPush
                     try { _fireCounts.RefundDailySend(rule.Id, capReservedDayKey); }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.eB() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                na.are.eb() + rule.Name + na.are.eC()
+                                StringConstants.eb() + rule.Name + StringConstants.eC()
                                 + ex.Message);
                     }
                 }
@@ -449,8 +450,8 @@ namespace MidaRa.Services.LucidPush
             {
                 _logger.Info(
                     firedUsers == 1
-                        ? na.are.EZ() + rule.Name + na.are.Ez() + lastFiredUserName + na.are.cN()
-                        : na.are.EZ() + rule.Name + na.are.Ez() + firedUsers + na.are.ec());
+                        ? StringConstants.EZ() + rule.Name + StringConstants.Ez() + lastFiredUserName + StringConstants.cN()
+                        : StringConstants.EZ() + rule.Name + StringConstants.Ez() + firedUsers + StringConstants.ec());
             }
             return totalDelivered;
         }
@@ -458,8 +459,8 @@ namespace MidaRa.Services.LucidPush
         // A rule restricted to devices matches only a context naming one of them.
         private static bool DeviceFilterMatches(List<string> targetDevices, IReadOnlyDictionary<string, object> ctx)
         {
-            ctx.TryGetValue(na.are.dE(), out object rawId);
-            ctx.TryGetValue(na.are.dc(), out object rawName);
+            ctx.TryGetValue(StringConstants.dE(), out object rawId);
+            ctx.TryGetValue(StringConstants.dc(), out object rawName);
             string deviceId = rawId != null ? rawId.ToString() : null;
             string deviceName = rawName != null ? rawName.ToString() : null;
             if (deviceId == null && deviceName == null)
@@ -505,7 +506,7 @@ namespace MidaRa.Services.LucidPush
             string preferredSessionId = null,
             int timeoutMs = 0)
         {
-            _logger.Debug(na.are.eD() + dispatchKind + na.are.ed() + user.Name + na.are.cN());
+            _logger.Debug(StringConstants.eD() + dispatchKind + StringConstants.ed() + user.Name + StringConstants.cN());
             return DeliverToSessions(user, title, body, deviceFilter, preferredSessionId, timeoutMs);
         }
 
@@ -566,15 +567,15 @@ namespace MidaRa.Services.LucidPush
                         string sessionId = session.Id;
                         sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
                             .ContinueWith(
-                                t => _logger.Debug(na.are.eE() + sessionId
-                                                   + na.are.ee() + t.Exception?.GetBaseException().Message),
+                                t => _logger.Debug(StringConstants.eE() + sessionId
+                                                   + StringConstants.ee() + t.Exception?.GetBaseException().Message),
                                 TaskContinuationOptions.OnlyOnFaulted);
                         deliveredSessions++;
                     }
                     catch (Exception ex)
                     {
                         // A bad/unreachable session must not stop delivery to the rest.
-                        _logger.Debug(na.are.eE() + session.Id + na.are.ee() + ex.Message);
+                        _logger.Debug(StringConstants.eE() + session.Id + StringConstants.ee() + ex.Message);
                     }
                 }
                 return deliveredSessions;
@@ -583,7 +584,7 @@ namespace MidaRa.Services.LucidPush
             {
                 // ISessionManager.Sessions enumeration is not expected to fail, but a hot-path
                 // caller must never see it throw: log and deliver to zero sessions.
-                _logger.Debug(na.are.eF() + ex.Message);
+                _logger.Debug(StringConstants.eF() + ex.Message);
                 return 0;
             }
         }
@@ -594,7 +595,7 @@ namespace MidaRa.Services.LucidPush
                    && session.SessionControllers.Any(c =>
                        c != null
                        && c.IsSessionActive
-                       && c.SupportsMessage(na.are.LB()));
+                       && c.SupportsMessage(StringConstants.LB()));
         }
 
         // === Audit counters + activity history ===

@@ -1,6 +1,6 @@
-namespace na;
+namespace MidaRa.Resources;
 
-internal static class are
+internal static class StringConstants
 {
     public static string cv() => "";
     public static string Ep() => "N";
