@@ -265,7 +265,7 @@ namespace MidaRa
         /// <summary>Reads the search index file's format header; builds nothing.</summary>
         public void RefreshShardSchemaVersionCache()
         {
-            var file = Path.Combine(_dataDir, "index", Resources.StringConstants.fD());
+            var file = Path.Combine(_dataDir, "index", Resources.StringConstants.MetadataCacheFileName());
             try
             {
                 if (!File.Exists(file))

@@ -262,9 +262,9 @@ class MetadataCache
         List<string> results = [];
 
         var normalizedPath = TextHelper.NormalizeTmdbPath(directoryPath);
-        var normalizedPathWithSep = normalizedPath.EndsWith(StringConstants.bY())
+        var normalizedPathWithSep = normalizedPath.EndsWith(StringConstants.PathSeparator())
             ? normalizedPath
-            : normalizedPath + StringConstants.bY();
+            : normalizedPath + StringConstants.PathSeparator();
 
         _lock.EnterReadLock();
         try
@@ -360,7 +360,7 @@ class MetadataCache
     /// </summary>
     public void SaveToDisk(string cacheDirectory)
     {
-        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.fD());
+        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.MetadataCacheFileName());
 
         // Create a snapshot under read lock for safe serialization
         KeyValuePair<string, SourceContentDto>[] snapshot;
@@ -375,7 +375,7 @@ class MetadataCache
         }
 
         // Serialize using BinaryWriter for compact format
-        var tempPath = cacheFilePath + StringConstants.fd();
+        var tempPath = cacheFilePath + StringConstants.TempFileExtension();
         using (var fileStream = File.Create(tempPath))
         using (var writer = new BinaryWriter(fileStream, System.Text.Encoding.UTF8))
         {
@@ -414,7 +414,7 @@ class MetadataCache
     /// </summary>
     public void LoadFromDisk(string cacheDirectory)
     {
-        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.fD());
+        var cacheFilePath = Path.Combine(cacheDirectory, StringConstants.MetadataCacheFileName());
 
         if (!File.Exists(cacheFilePath))
         {
@@ -437,12 +437,12 @@ class MetadataCache
             // Check if this is a supported format version (-3 = Version 3, -4 = Version 4)
             if (formatVersion != -MetadataFormatVersion && formatVersion != -PreviousMetadataFormatVersion)
             {
-                _logger.Error(StringConstants.fE());
+                _logger.Error(StringConstants.MetadataCacheVersionUnsupportedLog());
                 return; // Incompatible format - will trigger full rebuild
             }
 
             var count = reader.ReadInt32();
-            _logger.Debug(StringConstants.fe(), count, -formatVersion);
+            _logger.Debug(StringConstants.MetadataCacheLoadingLog(), count, -formatVersion);
 
             // Read records and build indexes
             for (var i = 0; i < count; i++)
@@ -494,7 +494,7 @@ class MetadataCache
                 }
             }
 
-            _logger.Debug(StringConstants.fF(), _metadata.Count, -formatVersion, _pathIndex.Count, _normalizedNameIndex.Count);
+            _logger.Debug(StringConstants.MetadataCacheLoadedLog(), _metadata.Count, -formatVersion, _pathIndex.Count, _normalizedNameIndex.Count);
         }
         finally
         {

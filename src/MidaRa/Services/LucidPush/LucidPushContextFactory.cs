@@ -24,13 +24,13 @@ namespace MidaRa.Services.LucidPush
 
             var ctx = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
-                [StringConstants.Eb()] = now.Hour,
-                [StringConstants.ED()] = now.Minute,
-                [StringConstants.EE()] = now.DayOfWeek.ToString(),
-                [StringConstants.EF()] = now.ToString(StringConstants.an(), CultureInfo.InvariantCulture),
-                [StringConstants.EG()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
-                [StringConstants.EH()] = now.Month,
-                [StringConstants.EI()] = now.Year
+                [StringConstants.HourKey()] = now.Hour,
+                [StringConstants.MinuteKey()] = now.Minute,
+                [StringConstants.DayOfWeekKey()] = now.DayOfWeek.ToString(),
+                [StringConstants.DateKey()] = now.ToString(StringConstants.DateFormat(), CultureInfo.InvariantCulture),
+                [StringConstants.IsWeekendKey()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
+                [StringConstants.MonthKey()] = now.Month,
+                [StringConstants.CurrentYearKey()] = now.Year
             };
 
             try
@@ -38,12 +38,12 @@ namespace MidaRa.Services.LucidPush
                 var plugin = Plugin.Instance;
                 var appHost = plugin?.Resolve<MediaBrowser.Controller.IServerApplicationHost>();
 
-                ctx[StringConstants.EJ()] = appHost?.Name;
-                ctx[StringConstants.Ek()] = appHost?.ApplicationVersion?.ToString();
-                ctx[StringConstants.El()] = plugin?.Version?.ToString();
-                ctx[StringConstants.Em()] = plugin?.LicenseManager?.TierName ?? StringConstants.cv();
-                ctx[StringConstants.En()] = plugin?.LicenseManager?.IsValid ?? false;
-                ctx[StringConstants.Eo()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
+                ctx[StringConstants.ServerNameKey()] = appHost?.Name;
+                ctx[StringConstants.ServerVersionKey()] = appHost?.ApplicationVersion?.ToString();
+                ctx[StringConstants.PluginVersionKey()] = plugin?.Version?.ToString();
+                ctx[StringConstants.LicenseTierKey()] = plugin?.LicenseManager?.TierName ?? StringConstants.Empty();
+                ctx[StringConstants.LicenseValidKey()] = plugin?.LicenseManager?.IsValid ?? false;
+                ctx[StringConstants.UpdateAvailableKey()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
             }
             catch { }
 
@@ -57,49 +57,49 @@ namespace MidaRa.Services.LucidPush
         public static void AddUser(Dictionary<string, object> ctx, User user)
         {
             // ── Basic identity ────────────────────────────────────────
-            ctx[StringConstants.cx()]     = user.Name;
-            ctx[StringConstants.cZ()]     = user.Id.ToString(StringConstants.Ep());
-            ctx[StringConstants.EQ()]     = user.InternalId;
+            ctx[StringConstants.UserNameKey()]     = user.Name;
+            ctx[StringConstants.UserIdKey()]     = user.Id.ToString(StringConstants.GuidFormatN());
+            ctx[StringConstants.UserInternalIdKey()]     = user.InternalId;
 
             // ── Account status ────────────────────────────────────────
             var p = user.Policy;
             if (p is null) return;
 
-            ctx[StringConstants.DA()] = p.IsAdministrator;
-            ctx[StringConstants.DB()] = p.IsDisabled;
-            ctx[StringConstants.DC()] = p.IsHidden;
+            ctx[StringConstants.UserIsAdministratorKey()] = p.IsAdministrator;
+            ctx[StringConstants.UserIsDisabledKey()] = p.IsDisabled;
+            ctx[StringConstants.UserIsHiddenKey()] = p.IsHidden;
 
-            ctx[StringConstants.DG()] = p.EnableMediaPlayback;
-            ctx[StringConstants.Dh()] = p.EnableAudioPlaybackTranscoding;
-            ctx[StringConstants.Di()] = p.EnableVideoPlaybackTranscoding;
-            ctx[StringConstants.Dj()] = p.EnablePlaybackRemuxing;
+            ctx[StringConstants.UserEnableMediaPlaybackKey()] = p.EnableMediaPlayback;
+            ctx[StringConstants.UserEnableAudioPlaybackTranscodingKey()] = p.EnableAudioPlaybackTranscoding;
+            ctx[StringConstants.UserEnableVideoPlaybackTranscodingKey()] = p.EnableVideoPlaybackTranscoding;
+            ctx[StringConstants.UserEnablePlaybackRemuxingKey()] = p.EnablePlaybackRemuxing;
 
-            ctx[StringConstants.Dk()] = p.EnableLiveTvAccess;
-            ctx[StringConstants.Dl()] = p.EnableLiveTvManagement;
+            ctx[StringConstants.UserEnableLiveTvAccessKey()] = p.EnableLiveTvAccess;
+            ctx[StringConstants.UserEnableLiveTvManagementKey()] = p.EnableLiveTvManagement;
 
-            ctx[StringConstants.Dm()] = p.EnableRemoteAccess;
+            ctx[StringConstants.UserEnableRemoteAccessKey()] = p.EnableRemoteAccess;
 
-            ctx[StringConstants.Dn()] = p.EnableContentDeletion;
-            ctx[StringConstants.Do()] = p.EnableContentDownloading;
+            ctx[StringConstants.UserEnableContentDeletionKey()] = p.EnableContentDeletion;
+            ctx[StringConstants.UserEnableContentDownloadingKey()] = p.EnableContentDownloading;
 
-            ctx[StringConstants.Dp()] = p.EnableSubtitleManagement;
-            ctx[StringConstants.Dq()] = p.EnableSyncTranscoding;
+            ctx[StringConstants.UserEnableSubtitleManagementKey()] = p.EnableSubtitleManagement;
+            ctx[StringConstants.UserEnableSyncTranscodingKey()] = p.EnableSyncTranscoding;
 
-            ctx[StringConstants.Dr()] = p.EnableUserPreferenceAccess;
-            ctx[StringConstants.Ds()] = p.EnableRemoteControlOfOtherUsers;
-            ctx[StringConstants.Dt()] = p.EnableSharedDeviceControl;
+            ctx[StringConstants.UserEnableUserPreferenceAccessKey()] = p.EnableUserPreferenceAccess;
+            ctx[StringConstants.UserEnableRemoteControlOfOtherUsersKey()] = p.EnableRemoteControlOfOtherUsers;
+            ctx[StringConstants.UserEnableSharedDeviceControlKey()] = p.EnableSharedDeviceControl;
 
-            ctx[StringConstants.Du()] = p.EnablePublicSharing;
+            ctx[StringConstants.UserEnablePublicSharingKey()] = p.EnablePublicSharing;
 
-            ctx[StringConstants.Dv()] = p.EnableAllFolders;
-            ctx[StringConstants.Dw()] = p.EnableAllChannels;
-            ctx[StringConstants.Dx()] = p.EnableAllDevices;
+            ctx[StringConstants.UserEnableAllFoldersKey()] = p.EnableAllFolders;
+            ctx[StringConstants.UserEnableAllChannelsKey()] = p.EnableAllChannels;
+            ctx[StringConstants.UserEnableAllDevicesKey()] = p.EnableAllDevices;
 
-            ctx[StringConstants.Dy()] = p.MaxParentalRating;
-            ctx[StringConstants.Dz()] = p.InvalidLoginAttemptCount;
+            ctx[StringConstants.MaxParentalRatingKey()] = p.MaxParentalRating;
+            ctx[StringConstants.UserInvalidLoginAttemptCountKey()] = p.InvalidLoginAttemptCount;
 
-            ctx[StringConstants.da()] = p.RemoteClientBitrateLimit;
-            ctx[StringConstants.db()] = p.AuthenticationProviderId;
+            ctx[StringConstants.UserRemoteClientBitrateLimitKey()] = p.RemoteClientBitrateLimit;
+            ctx[StringConstants.UserAuthenticationProviderIdKey()] = p.AuthenticationProviderId;
         }
 
         // =========================================================
@@ -110,18 +110,18 @@ namespace MidaRa.Services.LucidPush
         {
             if (session is null) return;
 
-            ctx[StringConstants.dh()]  = session.Id;
-            ctx[StringConstants.dc()]  = session.DeviceName;
-            ctx[StringConstants.dE()]  = session.DeviceId;
-            ctx[StringConstants.dF()]  = session.Client;
-            ctx[StringConstants.dg()]  = session.ApplicationVersion;
+            ctx[StringConstants.SessionIdKey()]  = session.Id;
+            ctx[StringConstants.DeviceNameKey()]  = session.DeviceName;
+            ctx[StringConstants.DeviceIdKey()]  = session.DeviceId;
+            ctx[StringConstants.ClientKey()]  = session.Client;
+            ctx[StringConstants.AppVersionKey()]  = session.ApplicationVersion;
 
             var ep = session.RemoteEndPoint;
             if (ep is not null && ep.IsIPv4MappedToIPv6)
                 ep = ep.MapToIPv4();
 
-            ctx[StringConstants.di()]  = ep?.ToString();
-            ctx[StringConstants.dK()]  = IsLocalIp(ep);
+            ctx[StringConstants.RemoteAddressKey()]  = ep?.ToString();
+            ctx[StringConstants.IsLocalKey()]  = IsLocalIp(ep);
         }
 
         // =========================================================
@@ -132,29 +132,29 @@ namespace MidaRa.Services.LucidPush
         {
             if (item is null) return;
 
-            ctx[StringConstants.dL()] = item.Id.ToString(StringConstants.Ep());
-            ctx[StringConstants.dm()] = item.Name;
-            ctx[StringConstants.dn()] = item.GetType().Name;
+            ctx[StringConstants.ItemIdKey()] = item.Id.ToString(StringConstants.GuidFormatN());
+            ctx[StringConstants.ItemNameKey()] = item.Name;
+            ctx[StringConstants.TypeKey()] = item.GetType().Name;
 
-            ctx[StringConstants.@do()] = item.Genres ?? Array.Empty<string>();
-            ctx[StringConstants.dp()] = item.Studios ?? Array.Empty<string>();
-            ctx[StringConstants.dq()]    = item.Tags    ?? Array.Empty<string>();
+            ctx[StringConstants.GenreKey()] = item.Genres ?? Array.Empty<string>();
+            ctx[StringConstants.StudioKey()] = item.Studios ?? Array.Empty<string>();
+            ctx[StringConstants.TagKey()]    = item.Tags    ?? Array.Empty<string>();
 
-            ctx[StringConstants.dr()] = item.ProductionYear ?? 0;
-            ctx[StringConstants.ds()] = item.CommunityRating ?? 0;
-            ctx[StringConstants.dt()] = item.OfficialRating ?? StringConstants.cv();
-            ctx[StringConstants.du()] = item.RunTimeTicks.HasValue
+            ctx[StringConstants.YearKey()] = item.ProductionYear ?? 0;
+            ctx[StringConstants.CommunityRatingKey()] = item.CommunityRating ?? 0;
+            ctx[StringConstants.OfficialRatingKey()] = item.OfficialRating ?? StringConstants.Empty();
+            ctx[StringConstants.RuntimeMinutesKey()] = item.RunTimeTicks.HasValue
                 ? (int)(item.RunTimeTicks.Value / TimeSpan.TicksPerMinute)
                 : 0;
 
-            ctx[StringConstants.Ea()] = item.DateCreated.UtcDateTime;
+            ctx[StringConstants.DateCreatedKey()] = item.DateCreated.UtcDateTime;
 
             if (item.PremiereDate.HasValue)
-                ctx[StringConstants.Eq()] = item.PremiereDate.Value.UtcDateTime;
+                ctx[StringConstants.ReleaseDateKey()] = item.PremiereDate.Value.UtcDateTime;
 
             // Episode series name
             if (item is Episode ep)
-                ctx[StringConstants.dz()] = ep.SeriesName;
+                ctx[StringConstants.SeriesNameKey()] = ep.SeriesName;
         }
         // =========================================================
         // NEW LIBRARY GATES + USER DATA
@@ -183,10 +183,10 @@ namespace MidaRa.Services.LucidPush
                 var data = userDataManager.GetUserData(user, item);
                 if (data is null) return;
 
-                ctx[StringConstants.dv()]  = data.Played;
-                ctx[StringConstants.dw()]    = data.IsFavorite;
-                ctx[StringConstants.dx()] = data.PlaybackPositionTicks > 0;
-                ctx[StringConstants.dy()] = data.PlayCount;
+                ctx[StringConstants.PlayedKey()]  = data.Played;
+                ctx[StringConstants.IsFavoriteKey()]    = data.IsFavorite;
+                ctx[StringConstants.InProgressKey()] = data.PlaybackPositionTicks > 0;
+                ctx[StringConstants.PlayCountKey()] = data.PlayCount;
             }
             catch { }
         }
@@ -197,7 +197,7 @@ namespace MidaRa.Services.LucidPush
 
         public static bool IsLocalAddress(string ip)
         {
-                    return IPAddress.TryParse(ip?.Trim() ?? StringConstants.cv(), out var addr)
+                    return IPAddress.TryParse(ip?.Trim() ?? StringConstants.Empty(), out var addr)
                         && IsLocalIp(addr);
                 }
 

@@ -66,9 +66,9 @@ namespace MidaRa.Services.LucidPush
             Func<bool> isActive,
             Func<LucidPushOptions> loadOptions)
         {
-            _userManager = userManager ?? throw new ArgumentNullException(StringConstants.ch());
-            _sessionManager = sessionManager ?? throw new ArgumentNullException(StringConstants.ER());
-            _logger = logManager.GetLogger(StringConstants.aj());
+            _userManager = userManager ?? throw new ArgumentNullException(StringConstants.UserManagerParameter());
+            _sessionManager = sessionManager ?? throw new ArgumentNullException(StringConstants.SessionManagerParameter());
+            _logger = logManager.GetLogger(StringConstants.LucidPushLoggerName());
             _fireCounts = new LucidPushFireStore(_logger, dataDirectory);
             _isActive = isActive;
             _loadOptions = loadOptions;
@@ -108,7 +108,7 @@ namespace MidaRa.Services.LucidPush
             if (_disposed) return;
             _disposed = true;
             try { _fireCounts.Dispose(); }
-            catch (Exception ex) { _logger.Debug(StringConstants.Er() + ex.Message); }
+            catch (Exception ex) { _logger.Debug(StringConstants.FireStoreDisposeFailedLog() + ex.Message); }
         }
 
         /// <summary>
@@ -136,11 +136,11 @@ namespace MidaRa.Services.LucidPush
         public class HistoryEntry
         {
             public DateTime At;
-            public string RuleId = StringConstants.cv();
-            public string RuleName = StringConstants.cv();
-            public string UserName = StringConstants.cv();
+            public string RuleId = StringConstants.Empty();
+            public string RuleName = StringConstants.Empty();
+            public string UserName = StringConstants.Empty();
             public long UserInternalId;
-            public string Title = StringConstants.cv();
+            public string Title = StringConstants.Empty();
             public int SessionCount;
         }
 
@@ -157,7 +157,7 @@ namespace MidaRa.Services.LucidPush
         public void DeleteRuleData(string ruleId)
         {
             try { _fireCounts.DeleteRuleData(ruleId); }
-            catch (Exception ex) { _logger.Warn(StringConstants.ES() + ex.Message); }
+            catch (Exception ex) { _logger.Warn(StringConstants.DeleteRuleDataFailedLog() + ex.Message); }
         }
 
         // === Fire path ===
@@ -195,14 +195,14 @@ namespace MidaRa.Services.LucidPush
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(StringConstants.Es() + rule.Id, TimeSpan.FromMinutes(10)))
-                            _logger.Warn(StringConstants.ET() + rule.Name + StringConstants.Et() + ex.Message);
+                        if (LogThrottle.ShouldLog(StringConstants.FireThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
+                            _logger.Warn(StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleFailedLogMiddle() + ex.Message);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(StringConstants.EU(), ex);
+                _logger.ErrorException(StringConstants.FireFailedLog(), ex);
             }
             return totalDelivered;
         }
@@ -224,18 +224,18 @@ namespace MidaRa.Services.LucidPush
             {
                 try
                 {
-                    int delivered = SendToUser(user, title, body, StringConstants.Eu());
+                    int delivered = SendToUser(user, title, body, StringConstants.ExternalDispatchKind());
                     // Counters only when at least one session was reached.
                     if (delivered > 0)
                     {
-                        RecordDelivery(StringConstants.cv(), StringConstants.EV(), user, title, delivered);
+                        RecordDelivery(StringConstants.Empty(), StringConstants.ApiNotifyRuleName(), user, title, delivered);
                         total += delivered;
                     }
                 }
                 catch (Exception ex)
                 {
-                    if (LogThrottle.ShouldLog(StringConstants.Ev(), TimeSpan.FromMinutes(10)))
-                        _logger.Warn(StringConstants.EW() + user.Name + StringConstants.Ew() + ex.Message);
+                    if (LogThrottle.ShouldLog(StringConstants.ExternalThrottleKey(), TimeSpan.FromMinutes(10)))
+                        _logger.Warn(StringConstants.ExternalPushFailedLogPrefix() + user.Name + StringConstants.UserFailedLogMiddle() + ex.Message);
                 }
             }
             return total;
@@ -275,8 +275,8 @@ namespace MidaRa.Services.LucidPush
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(StringConstants.EX() + rule.Id, TimeSpan.FromMinutes(10)))
-                    _logger.Warn(StringConstants.ET() + rule.Name + StringConstants.Et() + ex.Message);
+                if (LogThrottle.ShouldLog(StringConstants.RunNowThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
+                    _logger.Warn(StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleFailedLogMiddle() + ex.Message);
                 return 0;
             }
         }
@@ -293,11 +293,11 @@ namespace MidaRa.Services.LucidPush
                 return;
             string title = ConditionEvaluator.Render(rule.TitleTemplate, ctx);
             string body = ConditionEvaluator.Render(rule.BodyTemplate, ctx);
-            int delivered = SendToUser(admin, title, body, StringConstants.Ex() + rule.Id, null, null, rule.PopupTimeoutMs);
+            int delivered = SendToUser(admin, title, body, StringConstants.TestRuleDispatchPrefix() + rule.Id, null, null, rule.PopupTimeoutMs);
             // Counters for the Test Popup - only when delivered to at least one session.
             if (delivered > 0)
             {
-                RecordDelivery(rule.Id, rule.Name + StringConstants.EY(), admin, title, delivered);
+                RecordDelivery(rule.Id, rule.Name + StringConstants.TestRuleNameSuffix(), admin, title, delivered);
             }
         }
 
@@ -391,7 +391,7 @@ namespace MidaRa.Services.LucidPush
                             user,
                             title,
                             body,
-                            StringConstants.Ey() + rule.Id,
+                            StringConstants.RuleDispatchPrefix() + rule.Id,
                             rule.TargetDevices,
                             preferredSessionId,
                             rule.PopupTimeoutMs);
@@ -403,14 +403,14 @@ namespace MidaRa.Services.LucidPush
                             firedUsers++;
                             lastFiredUserName = user.Name;
                             RecordDelivery(rule.Id, rule.Name, user, title, delivered);
-                            _logger.Debug(StringConstants.EZ() + rule.Name + StringConstants.Ez() + user.Name + StringConstants.cN());
+                            _logger.Debug(StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + user.Name + StringConstants.FullStop());
                         }
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(StringConstants.eA() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.DeliverThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                StringConstants.ET() + rule.Name + StringConstants.ea() + user.Name + StringConstants.Ew()
+                                StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleToUserLogMiddle() + user.Name + StringConstants.UserFailedLogMiddle()
                                 + ex.Message);
                     }
                     finally
@@ -420,9 +420,9 @@ namespace MidaRa.Services.LucidPush
                             try { _fireCounts.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
                             catch (Exception ex)
                             {
-                                if (LogThrottle.ShouldLog(StringConstants.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                                if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                                     _logger.Warn(
-                                        StringConstants.eb() + rule.Name + StringConstants.eC()
+                                        StringConstants.RefundFailedLogPrefix() + rule.Name + StringConstants.RefundFailedLogMiddle()
                                         + ex.Message);
                             }
                         }
@@ -438,9 +438,9 @@ namespace MidaRa.Services.LucidPush
                     try { _fireCounts.RefundDailySend(rule.Id, capReservedDayKey); }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(StringConstants.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                StringConstants.eb() + rule.Name + StringConstants.eC()
+                                StringConstants.RefundFailedLogPrefix() + rule.Name + StringConstants.RefundFailedLogMiddle()
                                 + ex.Message);
                     }
                 }
@@ -450,8 +450,8 @@ namespace MidaRa.Services.LucidPush
             {
                 _logger.Info(
                     firedUsers == 1
-                        ? StringConstants.EZ() + rule.Name + StringConstants.Ez() + lastFiredUserName + StringConstants.cN()
-                        : StringConstants.EZ() + rule.Name + StringConstants.Ez() + firedUsers + StringConstants.ec());
+                        ? StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + lastFiredUserName + StringConstants.FullStop()
+                        : StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + firedUsers + StringConstants.UsersLogEnd());
             }
             return totalDelivered;
         }
@@ -459,8 +459,8 @@ namespace MidaRa.Services.LucidPush
         // A rule restricted to devices matches only a context naming one of them.
         private static bool DeviceFilterMatches(List<string> targetDevices, IReadOnlyDictionary<string, object> ctx)
         {
-            ctx.TryGetValue(StringConstants.dE(), out object rawId);
-            ctx.TryGetValue(StringConstants.dc(), out object rawName);
+            ctx.TryGetValue(StringConstants.DeviceIdKey(), out object rawId);
+            ctx.TryGetValue(StringConstants.DeviceNameKey(), out object rawName);
             string deviceId = rawId != null ? rawId.ToString() : null;
             string deviceName = rawName != null ? rawName.ToString() : null;
             if (deviceId == null && deviceName == null)
@@ -506,7 +506,7 @@ namespace MidaRa.Services.LucidPush
             string preferredSessionId = null,
             int timeoutMs = 0)
         {
-            _logger.Debug(StringConstants.eD() + dispatchKind + StringConstants.ed() + user.Name + StringConstants.cN());
+            _logger.Debug(StringConstants.DispatchLogPrefix() + dispatchKind + StringConstants.DispatchLogArrow() + user.Name + StringConstants.FullStop());
             return DeliverToSessions(user, title, body, deviceFilter, preferredSessionId, timeoutMs);
         }
 
@@ -567,15 +567,15 @@ namespace MidaRa.Services.LucidPush
                         string sessionId = session.Id;
                         sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
                             .ContinueWith(
-                                t => _logger.Debug(StringConstants.eE() + sessionId
-                                                   + StringConstants.ee() + t.Exception?.GetBaseException().Message),
+                                t => _logger.Debug(StringConstants.SendFailedLogPrefix() + sessionId
+                                                   + StringConstants.SendFailedLogMiddle() + t.Exception?.GetBaseException().Message),
                                 TaskContinuationOptions.OnlyOnFaulted);
                         deliveredSessions++;
                     }
                     catch (Exception ex)
                     {
                         // A bad/unreachable session must not stop delivery to the rest.
-                        _logger.Debug(StringConstants.eE() + session.Id + StringConstants.ee() + ex.Message);
+                        _logger.Debug(StringConstants.SendFailedLogPrefix() + session.Id + StringConstants.SendFailedLogMiddle() + ex.Message);
                     }
                 }
                 return deliveredSessions;
@@ -584,7 +584,7 @@ namespace MidaRa.Services.LucidPush
             {
                 // ISessionManager.Sessions enumeration is not expected to fail, but a hot-path
                 // caller must never see it throw: log and deliver to zero sessions.
-                _logger.Debug(StringConstants.eF() + ex.Message);
+                _logger.Debug(StringConstants.SessionEnumerationFailedLog() + ex.Message);
                 return 0;
             }
         }
@@ -595,7 +595,7 @@ namespace MidaRa.Services.LucidPush
                    && session.SessionControllers.Any(c =>
                        c != null
                        && c.IsSessionActive
-                       && c.SupportsMessage(StringConstants.LB()));
+                       && c.SupportsMessage(StringConstants.GeneralCommandMessageType()));
         }
 
         // === Audit counters + activity history ===
