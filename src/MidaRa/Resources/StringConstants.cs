@@ -6,7 +6,6 @@ internal static class StringConstants
     public static string Empty() => "";
     public static string GuidFormatN() => "N";
     public static string DateFormat() => "yyyy-MM-dd";
-    public static string GeneralCommandMessageType() => "GeneralCommand";
     public static string UserManagerParameter() => "userManager";
     public static string SessionManagerParameter() => "sessionManager";
     public static string LucidPushLoggerName() => "LucidPush";

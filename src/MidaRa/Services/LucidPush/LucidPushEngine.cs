@@ -595,7 +595,7 @@ namespace MidaRa.Services.LucidPush
                    && session.SessionControllers.Any(c =>
                        c != null
                        && c.IsSessionActive
-                       && c.SupportsMessage(StringConstants.GeneralCommandMessageType()));
+                       && c.SupportsMessage(PopupMessageName));
         }
 
         // === Audit counters + activity history ===
