@@ -76,7 +76,7 @@ namespace MidaRa.EntryPoints
                 Plugin plugin = Plugin.Instance;
                 if (plugin == null)
                 {
-                    _logger.Warn(NPSLoggerMessages.BootstrapSkipped()); return;
+                    _logger.Warn(LucidPushEntryPointMessages.BootstrapSkipped()); return;
                 }
 
                 // Construct the engine once and hand it to the plugin. If one
@@ -107,11 +107,11 @@ namespace MidaRa.EntryPoints
                     SessionSnapshotInterval,
                     SessionSnapshotInterval);
 
-                _logger.Info(NPSLoggerMessages.EntryPointStarted());
+                _logger.Info(LucidPushEntryPointMessages.EntryPointStarted());
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(NPSLoggerMessages.RunFailed(), ex);
+                _logger.ErrorException(LucidPushEntryPointMessages.RunFailed(), ex);
             }
         }
         #endregion
@@ -168,9 +168,9 @@ namespace MidaRa.EntryPoints
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(NPSLoggerMessages.MarkerAuthSucceededFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerAuthSucceededFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(NPSLoggerMessages.AuthLoginFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.AuthLoginFailed() + ex.Message);
                 }
             }
         }
@@ -211,9 +211,9 @@ namespace MidaRa.EntryPoints
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(NPSLoggerMessages.MarkerPlaybackStartFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerPlaybackStartFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(NPSLoggerMessages.AuthPlaybackStartFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.AuthPlaybackStartFailed() + ex.Message);
                 }
             }
         }
@@ -237,9 +237,9 @@ namespace MidaRa.EntryPoints
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(NPSLoggerMessages.MarkerItemAddedFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerItemAddedFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(NPSLoggerMessages.AuthItemAddedFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.AuthItemAddedFailed() + ex.Message);
                 }
             }
         }
@@ -249,7 +249,7 @@ namespace MidaRa.EntryPoints
         /// </summary>
         private void OnSessionStarted(object sender, SessionEventArgs e)
         {
-            OnSessionConnect(e.SessionInfo, NPSLoggerMessages.MarkerSessionStartedFailed());
+            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.MarkerSessionStartedFailed());
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace MidaRa.EntryPoints
         /// </summary>
         private void OnCapabilitiesChanged(object sender, SessionEventArgs e)
         {
-            OnSessionConnect(e.SessionInfo, NPSLoggerMessages.MarkerCapabilitiesChangedFailed());
+            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.MarkerCapabilitiesChangedFailed());
         }
 
         /// <summary>
@@ -307,14 +307,14 @@ namespace MidaRa.EntryPoints
                 // Fire outside the lock (the connect handler re-acquires it briefly).
                 foreach (SessionInfo session in connectCandidates)
                 {
-                    OnSessionConnect(session, NPSLoggerMessages.MarkerSessionSnapshotFailed());
+                    OnSessionConnect(session, LucidPushEntryPointMessages.MarkerSessionSnapshotFailed());
                 }
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(NPSLoggerMessages.MarkerSessionResolveFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerSessionResolveFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(NPSLoggerMessages.AuthSessionSnapshotFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.AuthSessionSnapshotFailed() + ex.Message);
                 }
             }
         }
@@ -382,7 +382,7 @@ namespace MidaRa.EntryPoints
                     {
                         _logger.Debug(string.Format(
                             System.Globalization.CultureInfo.InvariantCulture, "{0}: source={1} name={2} not resolved to a user; using fallback push gate",
-                            NPSLoggerMessages.MarkerSessionConnectUserNotFound(), source, session.UserName));
+                            LucidPushEntryPointMessages.MarkerSessionConnectUserNotFound(), source, session.UserName));
                     }
                 }
 
@@ -429,9 +429,9 @@ namespace MidaRa.EntryPoints
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(NPSLoggerMessages.MarkerSessionConnectFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerSessionConnectFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(NPSLoggerMessages.AuthSessionConnectFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.AuthSessionConnectFailed() + ex.Message);
                 }
             }
         }
@@ -460,25 +460,25 @@ namespace MidaRa.EntryPoints
                     switch (trigger)
                     {
                         case LucidPushTrigger.UserLogin:
-                            marker = NPSLoggerMessages.MarkerFireUserLogin();
+                            marker = LucidPushEntryPointMessages.MarkerFireUserLogin();
                             break;
                         case LucidPushTrigger.PlaybackStart:
-                            marker = NPSLoggerMessages.MarkerFirePlaybackStart();
+                            marker = LucidPushEntryPointMessages.MarkerFirePlaybackStart();
                             break;
                         case LucidPushTrigger.ItemAdded:
-                            marker = NPSLoggerMessages.MarkerFireItemAdded();
+                            marker = LucidPushEntryPointMessages.MarkerFireItemAdded();
                             break;
                         case LucidPushTrigger.SessionConnect:
-                            marker = NPSLoggerMessages.MarkerFireSessionConnect();
+                            marker = LucidPushEntryPointMessages.MarkerFireSessionConnect();
                             break;
                         default:
-                            marker = NPSLoggerMessages.MarkerFireUnknown();
+                            marker = LucidPushEntryPointMessages.MarkerFireUnknown();
                             break;
                     }
 
                     if (LogThrottle.ShouldLog(marker, TimeSpan.FromMinutes(10)))
                     {
-                        _logger.Warn(NPSLoggerMessages.FireEventFailed() + ex.Message);
+                        _logger.Warn(LucidPushEntryPointMessages.FireEventFailed() + ex.Message);
                     }
                 }
             });

@@ -1,6 +1,6 @@
 namespace MidaRa.EntryPoints;
 
-internal static class NPSLoggerMessages
+internal static class LucidPushEntryPointMessages
 {
     public static string BootstrapSkipped() => "LucidPush: plugin instance not available, events not wired";
     public static string EntryPointStarted() => "LucidPush entry point started";
