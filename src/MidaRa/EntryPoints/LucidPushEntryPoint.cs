@@ -170,7 +170,7 @@ namespace MidaRa.EntryPoints
             {
                 if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerAuthSucceededFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(LucidPushEntryPointMessages.AuthLoginFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.LoginHandlerFailed() + ex.Message);
                 }
             }
         }
@@ -213,7 +213,7 @@ namespace MidaRa.EntryPoints
             {
                 if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerPlaybackStartFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(LucidPushEntryPointMessages.AuthPlaybackStartFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.PlaybackStartHandlerFailed() + ex.Message);
                 }
             }
         }
@@ -239,7 +239,7 @@ namespace MidaRa.EntryPoints
             {
                 if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerItemAddedFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(LucidPushEntryPointMessages.AuthItemAddedFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.ItemAddedHandlerFailed() + ex.Message);
                 }
             }
         }
@@ -249,7 +249,7 @@ namespace MidaRa.EntryPoints
         /// </summary>
         private void OnSessionStarted(object sender, SessionEventArgs e)
         {
-            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.MarkerSessionStartedFailed());
+            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.SourceSessionStarted());
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace MidaRa.EntryPoints
         /// </summary>
         private void OnCapabilitiesChanged(object sender, SessionEventArgs e)
         {
-            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.MarkerCapabilitiesChangedFailed());
+            OnSessionConnect(e.SessionInfo, LucidPushEntryPointMessages.SourceCapabilitiesChanged());
         }
 
         /// <summary>
@@ -307,14 +307,14 @@ namespace MidaRa.EntryPoints
                 // Fire outside the lock (the connect handler re-acquires it briefly).
                 foreach (SessionInfo session in connectCandidates)
                 {
-                    OnSessionConnect(session, LucidPushEntryPointMessages.MarkerSessionSnapshotFailed());
+                    OnSessionConnect(session, LucidPushEntryPointMessages.SourceSessionSnapshot());
                 }
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerSessionResolveFailed(), TimeSpan.FromMinutes(10)))
+                if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerSnapshotTickFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(LucidPushEntryPointMessages.AuthSessionSnapshotFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.SessionSnapshotFailed() + ex.Message);
                 }
             }
         }
@@ -382,7 +382,7 @@ namespace MidaRa.EntryPoints
                     {
                         _logger.Debug(string.Format(
                             System.Globalization.CultureInfo.InvariantCulture, "{0}: source={1} name={2} not resolved to a user; using fallback push gate",
-                            LucidPushEntryPointMessages.MarkerSessionConnectUserNotFound(), source, session.UserName));
+                            LucidPushEntryPointMessages.SessionConnectUserNotFound(), source, session.UserName));
                     }
                 }
 
@@ -431,7 +431,7 @@ namespace MidaRa.EntryPoints
             {
                 if (LogThrottle.ShouldLog(LucidPushEntryPointMessages.MarkerSessionConnectFailed(), TimeSpan.FromMinutes(10)))
                 {
-                    _logger.Warn(LucidPushEntryPointMessages.AuthSessionConnectFailed() + ex.Message);
+                    _logger.Warn(LucidPushEntryPointMessages.SessionConnectHandlerFailed() + ex.Message);
                 }
             }
         }
