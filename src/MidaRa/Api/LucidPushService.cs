@@ -198,7 +198,7 @@ public class LucidPushService : BaseApiService
 
     public object Post(LucidPushNotifyRequest request)
     {
-        if (!RejectApiKey())
+        if (!AcceptApiKey())
         {
             return new LucidPushNotifyResponse { Success = false, Message = Lang.S.UnauthorizedInvalidApiKey };
         }
@@ -227,7 +227,7 @@ public class LucidPushService : BaseApiService
 
     public object Post(LucidPushFireRequest request)
     {
-        if (!RejectApiKey())
+        if (!AcceptApiKey())
         {
             return Fail(Lang.S.UnauthorizedInvalidApiKey);
         }
@@ -573,7 +573,7 @@ public class LucidPushService : BaseApiService
     /// Api key check for the external api. On rejection the warning is logged at most once per
     /// 10 minutes and the response status is set to 403.
     /// </summary>
-    private bool RejectApiKey()
+    private bool AcceptApiKey()
     {
         if (IsApiKeyValid())
         {
