@@ -316,11 +316,10 @@ namespace MidaRa.Services.LucidPush
             if (rule.TargetDevices.Count > 0 && !DeviceFilterMatches(rule.TargetDevices, ctx))
                 return 0;
 
-            bool enrichPerUser = rule.Trigger is LucidPushTrigger.PlaybackStart
+            bool evaluatePerCandidate = rule.Trigger is LucidPushTrigger.PlaybackStart
                 or LucidPushTrigger.PlaybackStop
                 or LucidPushTrigger.UserLogin;
 
-            bool evaluatePerCandidate = enrichPerUser;
             if (!evaluatePerCandidate && !ConditionEvaluator.Evaluate(rule.Conditions, rule.Logic, ctx))
                 return 0;
 
@@ -523,8 +522,7 @@ namespace MidaRa.Services.LucidPush
         {
             try
             {
-                ISessionManager sessionManager = _sessionManager;
-                List<SessionInfo> userSessions = sessionManager.Sessions
+                List<SessionInfo> userSessions = _sessionManager.Sessions
                     .Where(s => s.UserInternalId == user.InternalId && CanReceiveMessages(s))
                     .ToList();
 
@@ -565,7 +563,7 @@ namespace MidaRa.Services.LucidPush
                     try
                     {
                         string sessionId = session.Id;
-                        sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
+                        _sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
                             .ContinueWith(
                                 t => _logger.Debug(StringConstants.SendFailedLogPrefix() + sessionId
                                                    + StringConstants.SendFailedLogMiddle() + t.Exception?.GetBaseException().Message),
