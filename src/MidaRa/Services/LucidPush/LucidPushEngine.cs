@@ -30,7 +30,7 @@ namespace MidaRa.Services.LucidPush
         private readonly ISessionManager _sessionManager;
         private readonly ILogger _logger;
         // Fire counters, cooldown state and activity history.
-        private readonly LucidPushFireStore _fireCounts;
+        private readonly LucidPushFireStore _fireStore;
         // Gated on the UseLucidPush option AND the LucidPush license.
         private readonly Func<bool> _isActive;
         // Handler options snapshot for Fire(): the configuration store's
@@ -69,7 +69,7 @@ namespace MidaRa.Services.LucidPush
             _userManager = userManager ?? throw new ArgumentNullException(StringConstants.UserManagerParameter());
             _sessionManager = sessionManager ?? throw new ArgumentNullException(StringConstants.SessionManagerParameter());
             _logger = logManager.GetLogger(StringConstants.LucidPushLoggerName());
-            _fireCounts = new LucidPushFireStore(_logger, dataDirectory);
+            _fireStore = new LucidPushFireStore(_logger, dataDirectory);
             _isActive = isActive;
             _loadOptions = loadOptions;
         }
@@ -97,7 +97,7 @@ namespace MidaRa.Services.LucidPush
         /// </summary>
         public void Flush()
         {
-            _fireCounts.Flush();
+            _fireStore.Flush();
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace MidaRa.Services.LucidPush
         {
             if (_disposed) return;
             _disposed = true;
-            try { _fireCounts.Dispose(); }
+            try { _fireStore.Dispose(); }
             catch (Exception ex) { _logger.Debug(StringConstants.FireStoreDisposeFailedLog() + ex.Message); }
         }
 
@@ -118,7 +118,7 @@ namespace MidaRa.Services.LucidPush
         public (long Total, List<HistoryEntry> Page) GetHistoryPage(int skip, int take)
         {
             (long total, System.Collections.Generic.List<LucidPushFireStore.HistoryDoc> page) =
-                _fireCounts.GetHistoryPage(skip, take);
+                _fireStore.GetHistoryPage(skip, take);
             var mapped = page.Select(h => new HistoryEntry
             {
                 At = h.AtUtc,
@@ -147,7 +147,7 @@ namespace MidaRa.Services.LucidPush
         /// <summary>Clears the whole activity history (History tab "Clear").</summary>
         public void ClearHistory()
         {
-            _fireCounts.ClearHistory();
+            _fireStore.ClearHistory();
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace MidaRa.Services.LucidPush
         /// </summary>
         public void DeleteRuleData(string ruleId)
         {
-            try { _fireCounts.DeleteRuleData(ruleId); }
+            try { _fireStore.DeleteRuleData(ruleId); }
             catch (Exception ex) { _logger.Warn(StringConstants.DeleteRuleDataFailedLog() + ex.Message); }
         }
 
@@ -333,7 +333,7 @@ namespace MidaRa.Services.LucidPush
             string capReservedDayKey = null;
             if (!bypassDedup && rule.MaxFiresPerDay > 0)
             {
-                if (!_fireCounts.TryReserveDailySend(rule.Id, rule.MaxFiresPerDay, out string reservedDayKey))
+                if (!_fireStore.TryReserveDailySend(rule.Id, rule.MaxFiresPerDay, out string reservedDayKey))
                     return 0;
                 capReservedDayKey = reservedDayKey;
             }
@@ -366,7 +366,7 @@ namespace MidaRa.Services.LucidPush
                     // Cooldown + per-user count gates.
                     if (!bypassDedup)
                     {
-                        if (!_fireCounts.TryReserveFire(
+                        if (!_fireStore.TryReserveFire(
                                 rule.Id,
                                 userKey,
                                 rule.CooldownMinutes,
@@ -416,7 +416,7 @@ namespace MidaRa.Services.LucidPush
                     {
                         if (fireReserved && delivered == 0)
                         {
-                            try { _fireCounts.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
+                            try { _fireStore.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
                             catch (Exception ex)
                             {
                                 if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
@@ -434,7 +434,7 @@ namespace MidaRa.Services.LucidPush
                 // attempt back on ANY exit.
                 if (capReservedDayKey != null && firedUsers == 0)
                 {
-                    try { _fireCounts.RefundDailySend(rule.Id, capReservedDayKey); }
+                    try { _fireStore.RefundDailySend(rule.Id, capReservedDayKey); }
                     catch (Exception ex)
                     {
                         if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
@@ -607,7 +607,7 @@ namespace MidaRa.Services.LucidPush
             string title,
             int sessionCount)
         {
-            _fireCounts.RecordDelivery(ruleId, ruleName, user.InternalId, user.Name, title, sessionCount);
+            _fireStore.RecordDelivery(ruleId, ruleName, user.InternalId, user.Name, title, sessionCount);
         }
     }
 }
