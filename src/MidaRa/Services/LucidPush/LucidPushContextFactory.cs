@@ -8,6 +8,7 @@ using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Users;
 using MediaBrowser.Controller.Session;
+using MidaRa.Resources;
 
 namespace MidaRa.Services.LucidPush
 {
@@ -23,13 +24,13 @@ namespace MidaRa.Services.LucidPush
 
             var ctx = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
-                [na.are.Eb()] = now.Hour,
-                [na.are.ED()] = now.Minute,
-                [na.are.EE()] = now.DayOfWeek.ToString(),
-                [na.are.EF()] = now.ToString(na.are.an(), CultureInfo.InvariantCulture),
-                [na.are.EG()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
-                [na.are.EH()] = now.Month,
-                [na.are.EI()] = now.Year
+                [StringConstants.HourKey()] = now.Hour,
+                [StringConstants.MinuteKey()] = now.Minute,
+                [StringConstants.DayOfWeekKey()] = now.DayOfWeek.ToString(),
+                [StringConstants.DateKey()] = now.ToString(StringConstants.DateFormat(), CultureInfo.InvariantCulture),
+                [StringConstants.IsWeekendKey()] = now.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
+                [StringConstants.MonthKey()] = now.Month,
+                [StringConstants.CurrentYearKey()] = now.Year
             };
 
             try
@@ -37,12 +38,12 @@ namespace MidaRa.Services.LucidPush
                 var plugin = Plugin.Instance;
                 var appHost = plugin?.Resolve<MediaBrowser.Controller.IServerApplicationHost>();
 
-                ctx[na.are.EJ()] = appHost?.Name;
-                ctx[na.are.Ek()] = appHost?.ApplicationVersion?.ToString();
-                ctx[na.are.El()] = plugin?.Version?.ToString();
-                ctx[na.are.Em()] = plugin?.LicenseManager?.TierName ?? na.are.cv();
-                ctx[na.are.En()] = plugin?.LicenseManager?.IsValid ?? false;
-                ctx[na.are.Eo()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
+                ctx[StringConstants.ServerNameKey()] = appHost?.Name;
+                ctx[StringConstants.ServerVersionKey()] = appHost?.ApplicationVersion?.ToString();
+                ctx[StringConstants.PluginVersionKey()] = plugin?.Version?.ToString();
+                ctx[StringConstants.LicenseTierKey()] = plugin?.LicenseManager?.TierName ?? StringConstants.Empty();
+                ctx[StringConstants.LicenseValidKey()] = plugin?.LicenseManager?.IsValid ?? false;
+                ctx[StringConstants.UpdateAvailableKey()] = plugin?.CachedUpdateInfo?.HasUpdate ?? false;
             }
             catch { }
 
@@ -56,49 +57,49 @@ namespace MidaRa.Services.LucidPush
         public static void AddUser(Dictionary<string, object> ctx, User user)
         {
             // ── Basic identity ────────────────────────────────────────
-            ctx[na.are.cx()]     = user.Name;
-            ctx[na.are.cZ()]     = user.Id.ToString(na.are.Ep());
-            ctx[na.are.EQ()]     = user.InternalId;
+            ctx[StringConstants.UserNameKey()]     = user.Name;
+            ctx[StringConstants.UserIdKey()]     = user.Id.ToString(StringConstants.GuidFormatN());
+            ctx[StringConstants.UserInternalIdKey()]     = user.InternalId;
 
             // ── Account status ────────────────────────────────────────
             var p = user.Policy;
             if (p is null) return;
 
-            ctx[na.are.DA()] = p.IsAdministrator;
-            ctx[na.are.DB()] = p.IsDisabled;
-            ctx[na.are.DC()] = p.IsHidden;
+            ctx[StringConstants.UserIsAdministratorKey()] = p.IsAdministrator;
+            ctx[StringConstants.UserIsDisabledKey()] = p.IsDisabled;
+            ctx[StringConstants.UserIsHiddenKey()] = p.IsHidden;
 
-            ctx[na.are.DG()] = p.EnableMediaPlayback;
-            ctx[na.are.Dh()] = p.EnableAudioPlaybackTranscoding;
-            ctx[na.are.Di()] = p.EnableVideoPlaybackTranscoding;
-            ctx[na.are.Dj()] = p.EnablePlaybackRemuxing;
+            ctx[StringConstants.UserEnableMediaPlaybackKey()] = p.EnableMediaPlayback;
+            ctx[StringConstants.UserEnableAudioPlaybackTranscodingKey()] = p.EnableAudioPlaybackTranscoding;
+            ctx[StringConstants.UserEnableVideoPlaybackTranscodingKey()] = p.EnableVideoPlaybackTranscoding;
+            ctx[StringConstants.UserEnablePlaybackRemuxingKey()] = p.EnablePlaybackRemuxing;
 
-            ctx[na.are.Dk()] = p.EnableLiveTvAccess;
-            ctx[na.are.Dl()] = p.EnableLiveTvManagement;
+            ctx[StringConstants.UserEnableLiveTvAccessKey()] = p.EnableLiveTvAccess;
+            ctx[StringConstants.UserEnableLiveTvManagementKey()] = p.EnableLiveTvManagement;
 
-            ctx[na.are.Dm()] = p.EnableRemoteAccess;
+            ctx[StringConstants.UserEnableRemoteAccessKey()] = p.EnableRemoteAccess;
 
-            ctx[na.are.Dn()] = p.EnableContentDeletion;
-            ctx[na.are.Do()] = p.EnableContentDownloading;
+            ctx[StringConstants.UserEnableContentDeletionKey()] = p.EnableContentDeletion;
+            ctx[StringConstants.UserEnableContentDownloadingKey()] = p.EnableContentDownloading;
 
-            ctx[na.are.Dp()] = p.EnableSubtitleManagement;
-            ctx[na.are.Dq()] = p.EnableSyncTranscoding;
+            ctx[StringConstants.UserEnableSubtitleManagementKey()] = p.EnableSubtitleManagement;
+            ctx[StringConstants.UserEnableSyncTranscodingKey()] = p.EnableSyncTranscoding;
 
-            ctx[na.are.Dr()] = p.EnableUserPreferenceAccess;
-            ctx[na.are.Ds()] = p.EnableRemoteControlOfOtherUsers;
-            ctx[na.are.Dt()] = p.EnableSharedDeviceControl;
+            ctx[StringConstants.UserEnableUserPreferenceAccessKey()] = p.EnableUserPreferenceAccess;
+            ctx[StringConstants.UserEnableRemoteControlOfOtherUsersKey()] = p.EnableRemoteControlOfOtherUsers;
+            ctx[StringConstants.UserEnableSharedDeviceControlKey()] = p.EnableSharedDeviceControl;
 
-            ctx[na.are.Du()] = p.EnablePublicSharing;
+            ctx[StringConstants.UserEnablePublicSharingKey()] = p.EnablePublicSharing;
 
-            ctx[na.are.Dv()] = p.EnableAllFolders;
-            ctx[na.are.Dw()] = p.EnableAllChannels;
-            ctx[na.are.Dx()] = p.EnableAllDevices;
+            ctx[StringConstants.UserEnableAllFoldersKey()] = p.EnableAllFolders;
+            ctx[StringConstants.UserEnableAllChannelsKey()] = p.EnableAllChannels;
+            ctx[StringConstants.UserEnableAllDevicesKey()] = p.EnableAllDevices;
 
-            ctx[na.are.Dy()] = p.MaxParentalRating;
-            ctx[na.are.Dz()] = p.InvalidLoginAttemptCount;
+            ctx[StringConstants.MaxParentalRatingKey()] = p.MaxParentalRating;
+            ctx[StringConstants.UserInvalidLoginAttemptCountKey()] = p.InvalidLoginAttemptCount;
 
-            ctx[na.are.da()] = p.RemoteClientBitrateLimit;
-            ctx[na.are.db()] = p.AuthenticationProviderId;
+            ctx[StringConstants.UserRemoteClientBitrateLimitKey()] = p.RemoteClientBitrateLimit;
+            ctx[StringConstants.UserAuthenticationProviderIdKey()] = p.AuthenticationProviderId;
         }
 
         // =========================================================
@@ -109,18 +110,18 @@ namespace MidaRa.Services.LucidPush
         {
             if (session is null) return;
 
-            ctx[na.are.dh()]  = session.Id;
-            ctx[na.are.dc()]  = session.DeviceName;
-            ctx[na.are.dE()]  = session.DeviceId;
-            ctx[na.are.dF()]  = session.Client;
-            ctx[na.are.dg()]  = session.ApplicationVersion;
+            ctx[StringConstants.SessionIdKey()]  = session.Id;
+            ctx[StringConstants.DeviceNameKey()]  = session.DeviceName;
+            ctx[StringConstants.DeviceIdKey()]  = session.DeviceId;
+            ctx[StringConstants.ClientKey()]  = session.Client;
+            ctx[StringConstants.AppVersionKey()]  = session.ApplicationVersion;
 
             var ep = session.RemoteEndPoint;
             if (ep is not null && ep.IsIPv4MappedToIPv6)
                 ep = ep.MapToIPv4();
 
-            ctx[na.are.di()]  = ep?.ToString();
-            ctx[na.are.dK()]  = IsLocalIp(ep);
+            ctx[StringConstants.RemoteAddressKey()]  = ep?.ToString();
+            ctx[StringConstants.IsLocalKey()]  = IsLocalIp(ep);
         }
 
         // =========================================================
@@ -131,29 +132,29 @@ namespace MidaRa.Services.LucidPush
         {
             if (item is null) return;
 
-            ctx[na.are.dL()] = item.Id.ToString(na.are.Ep());
-            ctx[na.are.dm()] = item.Name;
-            ctx[na.are.dn()] = item.GetType().Name;
+            ctx[StringConstants.ItemIdKey()] = item.Id.ToString(StringConstants.GuidFormatN());
+            ctx[StringConstants.ItemNameKey()] = item.Name;
+            ctx[StringConstants.TypeKey()] = item.GetType().Name;
 
-            ctx[na.are.@do()] = item.Genres ?? Array.Empty<string>();
-            ctx[na.are.dp()] = item.Studios ?? Array.Empty<string>();
-            ctx[na.are.dq()]    = item.Tags    ?? Array.Empty<string>();
+            ctx[StringConstants.GenreKey()] = item.Genres ?? Array.Empty<string>();
+            ctx[StringConstants.StudioKey()] = item.Studios ?? Array.Empty<string>();
+            ctx[StringConstants.TagKey()]    = item.Tags    ?? Array.Empty<string>();
 
-            ctx[na.are.dr()] = item.ProductionYear ?? 0;
-            ctx[na.are.ds()] = item.CommunityRating ?? 0;
-            ctx[na.are.dt()] = item.OfficialRating ?? na.are.cv();
-            ctx[na.are.du()] = item.RunTimeTicks.HasValue
+            ctx[StringConstants.YearKey()] = item.ProductionYear ?? 0;
+            ctx[StringConstants.CommunityRatingKey()] = item.CommunityRating ?? 0;
+            ctx[StringConstants.OfficialRatingKey()] = item.OfficialRating ?? StringConstants.Empty();
+            ctx[StringConstants.RuntimeMinutesKey()] = item.RunTimeTicks.HasValue
                 ? (int)(item.RunTimeTicks.Value / TimeSpan.TicksPerMinute)
                 : 0;
 
-            ctx[na.are.Ea()] = item.DateCreated.UtcDateTime;
+            ctx[StringConstants.DateCreatedKey()] = item.DateCreated.UtcDateTime;
 
             if (item.PremiereDate.HasValue)
-                ctx[na.are.Eq()] = item.PremiereDate.Value.UtcDateTime;
+                ctx[StringConstants.ReleaseDateKey()] = item.PremiereDate.Value.UtcDateTime;
 
             // Episode series name
             if (item is Episode ep)
-                ctx[na.are.dz()] = ep.SeriesName;
+                ctx[StringConstants.SeriesNameKey()] = ep.SeriesName;
         }
         // =========================================================
         // NEW LIBRARY GATES + USER DATA
@@ -182,10 +183,10 @@ namespace MidaRa.Services.LucidPush
                 var data = userDataManager.GetUserData(user, item);
                 if (data is null) return;
 
-                ctx[na.are.dv()]  = data.Played;
-                ctx[na.are.dw()]    = data.IsFavorite;
-                ctx[na.are.dx()] = data.PlaybackPositionTicks > 0;
-                ctx[na.are.dy()] = data.PlayCount;
+                ctx[StringConstants.PlayedKey()]  = data.Played;
+                ctx[StringConstants.IsFavoriteKey()]    = data.IsFavorite;
+                ctx[StringConstants.InProgressKey()] = data.PlaybackPositionTicks > 0;
+                ctx[StringConstants.PlayCountKey()] = data.PlayCount;
             }
             catch { }
         }
@@ -196,7 +197,7 @@ namespace MidaRa.Services.LucidPush
 
         public static bool IsLocalAddress(string ip)
         {
-                    return IPAddress.TryParse(ip?.Trim() ?? na.are.cv(), out var addr)
+                    return IPAddress.TryParse(ip?.Trim() ?? StringConstants.Empty(), out var addr)
                         && IsLocalIp(addr);
                 }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using MidaRa.Configuration.Options;
 using MidaRa.Helpers;
 using MidaRa.Models;
+using MidaRa.Resources;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Session;
@@ -29,7 +30,7 @@ namespace MidaRa.Services.LucidPush
         private readonly ISessionManager _sessionManager;
         private readonly ILogger _logger;
         // Fire counters, cooldown state and activity history.
-        private readonly LucidPushFireStore _fireCounts;
+        private readonly LucidPushFireStore _fireStore;
         // Gated on the UseLucidPush option AND the LucidPush license.
         private readonly Func<bool> _isActive;
         // Handler options snapshot for Fire(): the configuration store's
@@ -65,10 +66,10 @@ namespace MidaRa.Services.LucidPush
             Func<bool> isActive,
             Func<LucidPushOptions> loadOptions)
         {
-            _userManager = userManager ?? throw new ArgumentNullException(na.are.ch());
-            _sessionManager = sessionManager ?? throw new ArgumentNullException(na.are.ER());
-            _logger = logManager.GetLogger(na.are.aj());
-            _fireCounts = new LucidPushFireStore(_logger, dataDirectory);
+            _userManager = userManager ?? throw new ArgumentNullException(StringConstants.UserManagerParameter());
+            _sessionManager = sessionManager ?? throw new ArgumentNullException(StringConstants.SessionManagerParameter());
+            _logger = logManager.GetLogger(StringConstants.LucidPushLoggerName());
+            _fireStore = new LucidPushFireStore(_logger, dataDirectory);
             _isActive = isActive;
             _loadOptions = loadOptions;
         }
@@ -96,7 +97,7 @@ namespace MidaRa.Services.LucidPush
         /// </summary>
         public void Flush()
         {
-            _fireCounts.Flush();
+            _fireStore.Flush();
         }
 
         /// <summary>
@@ -106,8 +107,8 @@ namespace MidaRa.Services.LucidPush
         {
             if (_disposed) return;
             _disposed = true;
-            try { _fireCounts.Dispose(); }
-            catch (Exception ex) { _logger.Debug(na.are.Er() + ex.Message); }
+            try { _fireStore.Dispose(); }
+            catch (Exception ex) { _logger.Debug(StringConstants.FireStoreDisposeFailedLog() + ex.Message); }
         }
 
         /// <summary>
@@ -117,7 +118,7 @@ namespace MidaRa.Services.LucidPush
         public (long Total, List<HistoryEntry> Page) GetHistoryPage(int skip, int take)
         {
             (long total, System.Collections.Generic.List<LucidPushFireStore.HistoryDoc> page) =
-                _fireCounts.GetHistoryPage(skip, take);
+                _fireStore.GetHistoryPage(skip, take);
             var mapped = page.Select(h => new HistoryEntry
             {
                 At = h.AtUtc,
@@ -135,18 +136,18 @@ namespace MidaRa.Services.LucidPush
         public class HistoryEntry
         {
             public DateTime At;
-            public string RuleId = na.are.cv();
-            public string RuleName = na.are.cv();
-            public string UserName = na.are.cv();
+            public string RuleId = StringConstants.Empty();
+            public string RuleName = StringConstants.Empty();
+            public string UserName = StringConstants.Empty();
             public long UserInternalId;
-            public string Title = na.are.cv();
+            public string Title = StringConstants.Empty();
             public int SessionCount;
         }
 
         /// <summary>Clears the whole activity history (History tab "Clear").</summary>
         public void ClearHistory()
         {
-            _fireCounts.ClearHistory();
+            _fireStore.ClearHistory();
         }
 
         /// <summary>
@@ -155,8 +156,8 @@ namespace MidaRa.Services.LucidPush
         /// </summary>
         public void DeleteRuleData(string ruleId)
         {
-            try { _fireCounts.DeleteRuleData(ruleId); }
-            catch (Exception ex) { _logger.Warn(na.are.ES() + ex.Message); }
+            try { _fireStore.DeleteRuleData(ruleId); }
+            catch (Exception ex) { _logger.Warn(StringConstants.DeleteRuleDataFailedLog() + ex.Message); }
         }
 
         // === Fire path ===
@@ -194,14 +195,14 @@ namespace MidaRa.Services.LucidPush
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.Es() + rule.Id, TimeSpan.FromMinutes(10)))
-                            _logger.Warn(na.are.ET() + rule.Name + na.are.Et() + ex.Message);
+                        if (LogThrottle.ShouldLog(StringConstants.FireThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
+                            _logger.Warn(StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleFailedLogMiddle() + ex.Message);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.ErrorException(na.are.EU(), ex);
+                _logger.ErrorException(StringConstants.FireFailedLog(), ex);
             }
             return totalDelivered;
         }
@@ -223,18 +224,18 @@ namespace MidaRa.Services.LucidPush
             {
                 try
                 {
-                    int delivered = SendToUser(user, title, body, na.are.Eu());
+                    int delivered = SendToUser(user, title, body, StringConstants.ExternalDispatchKind());
                     // Counters only when at least one session was reached.
                     if (delivered > 0)
                     {
-                        RecordDelivery(na.are.cv(), na.are.EV(), user, title, delivered);
+                        RecordDelivery(StringConstants.Empty(), StringConstants.ApiNotifyRuleName(), user, title, delivered);
                         total += delivered;
                     }
                 }
                 catch (Exception ex)
                 {
-                    if (LogThrottle.ShouldLog(na.are.Ev(), TimeSpan.FromMinutes(10)))
-                        _logger.Warn(na.are.EW() + user.Name + na.are.Ew() + ex.Message);
+                    if (LogThrottle.ShouldLog(StringConstants.ExternalThrottleKey(), TimeSpan.FromMinutes(10)))
+                        _logger.Warn(StringConstants.ExternalPushFailedLogPrefix() + user.Name + StringConstants.UserFailedLogMiddle() + ex.Message);
                 }
             }
             return total;
@@ -274,8 +275,8 @@ namespace MidaRa.Services.LucidPush
             }
             catch (Exception ex)
             {
-                if (LogThrottle.ShouldLog(na.are.EX() + rule.Id, TimeSpan.FromMinutes(10)))
-                    _logger.Warn(na.are.ET() + rule.Name + na.are.Et() + ex.Message);
+                if (LogThrottle.ShouldLog(StringConstants.RunNowThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
+                    _logger.Warn(StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleFailedLogMiddle() + ex.Message);
                 return 0;
             }
         }
@@ -292,11 +293,11 @@ namespace MidaRa.Services.LucidPush
                 return;
             string title = ConditionEvaluator.Render(rule.TitleTemplate, ctx);
             string body = ConditionEvaluator.Render(rule.BodyTemplate, ctx);
-            int delivered = SendToUser(admin, title, body, na.are.Ex() + rule.Id, null, null, rule.PopupTimeoutMs);
+            int delivered = SendToUser(admin, title, body, StringConstants.TestRuleDispatchPrefix() + rule.Id, null, null, rule.PopupTimeoutMs);
             // Counters for the Test Popup - only when delivered to at least one session.
             if (delivered > 0)
             {
-                RecordDelivery(rule.Id, rule.Name + na.are.EY(), admin, title, delivered);
+                RecordDelivery(rule.Id, rule.Name + StringConstants.TestRuleNameSuffix(), admin, title, delivered);
             }
         }
 
@@ -315,11 +316,10 @@ namespace MidaRa.Services.LucidPush
             if (rule.TargetDevices.Count > 0 && !DeviceFilterMatches(rule.TargetDevices, ctx))
                 return 0;
 
-            bool enrichPerUser = rule.Trigger is LucidPushTrigger.PlaybackStart
+            bool evaluatePerCandidate = rule.Trigger is LucidPushTrigger.PlaybackStart
                 or LucidPushTrigger.PlaybackStop
                 or LucidPushTrigger.UserLogin;
 
-            bool evaluatePerCandidate = enrichPerUser;
             if (!evaluatePerCandidate && !ConditionEvaluator.Evaluate(rule.Conditions, rule.Logic, ctx))
                 return 0;
 
@@ -333,7 +333,7 @@ namespace MidaRa.Services.LucidPush
             string capReservedDayKey = null;
             if (!bypassDedup && rule.MaxFiresPerDay > 0)
             {
-                if (!_fireCounts.TryReserveDailySend(rule.Id, rule.MaxFiresPerDay, out string reservedDayKey))
+                if (!_fireStore.TryReserveDailySend(rule.Id, rule.MaxFiresPerDay, out string reservedDayKey))
                     return 0;
                 capReservedDayKey = reservedDayKey;
             }
@@ -366,7 +366,7 @@ namespace MidaRa.Services.LucidPush
                     // Cooldown + per-user count gates.
                     if (!bypassDedup)
                     {
-                        if (!_fireCounts.TryReserveFire(
+                        if (!_fireStore.TryReserveFire(
                                 rule.Id,
                                 userKey,
                                 rule.CooldownMinutes,
@@ -390,7 +390,7 @@ namespace MidaRa.Services.LucidPush
                             user,
                             title,
                             body,
-                            na.are.Ey() + rule.Id,
+                            StringConstants.RuleDispatchPrefix() + rule.Id,
                             rule.TargetDevices,
                             preferredSessionId,
                             rule.PopupTimeoutMs);
@@ -402,26 +402,26 @@ namespace MidaRa.Services.LucidPush
                             firedUsers++;
                             lastFiredUserName = user.Name;
                             RecordDelivery(rule.Id, rule.Name, user, title, delivered);
-                            _logger.Debug(na.are.EZ() + rule.Name + na.are.Ez() + user.Name + na.are.cN());
+                            _logger.Debug(StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + user.Name + StringConstants.FullStop());
                         }
                     }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.eA() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.DeliverThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                na.are.ET() + rule.Name + na.are.ea() + user.Name + na.are.Ew()
+                                StringConstants.RuleFailedLogPrefix() + rule.Name + StringConstants.RuleToUserLogMiddle() + user.Name + StringConstants.UserFailedLogMiddle()
                                 + ex.Message);
                     }
                     finally
                     {
                         if (fireReserved && delivered == 0)
                         {
-                            try { _fireCounts.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
+                            try { _fireStore.RefundFire(rule.Id, userKey, reservedPriorLastFire); }
                             catch (Exception ex)
                             {
-                                if (LogThrottle.ShouldLog(na.are.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                                if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                                     _logger.Warn(
-                                        na.are.eb() + rule.Name + na.are.eC()
+                                        StringConstants.RefundFailedLogPrefix() + rule.Name + StringConstants.RefundFailedLogMiddle()
                                         + ex.Message);
                             }
                         }
@@ -434,12 +434,12 @@ namespace MidaRa.Services.LucidPush
                 // attempt back on ANY exit.
                 if (capReservedDayKey != null && firedUsers == 0)
                 {
-                    try { _fireCounts.RefundDailySend(rule.Id, capReservedDayKey); }
+                    try { _fireStore.RefundDailySend(rule.Id, capReservedDayKey); }
                     catch (Exception ex)
                     {
-                        if (LogThrottle.ShouldLog(na.are.eB() + rule.Id, TimeSpan.FromMinutes(10)))
+                        if (LogThrottle.ShouldLog(StringConstants.RefundThrottleKeyPrefix() + rule.Id, TimeSpan.FromMinutes(10)))
                             _logger.Warn(
-                                na.are.eb() + rule.Name + na.are.eC()
+                                StringConstants.RefundFailedLogPrefix() + rule.Name + StringConstants.RefundFailedLogMiddle()
                                 + ex.Message);
                     }
                 }
@@ -449,8 +449,8 @@ namespace MidaRa.Services.LucidPush
             {
                 _logger.Info(
                     firedUsers == 1
-                        ? na.are.EZ() + rule.Name + na.are.Ez() + lastFiredUserName + na.are.cN()
-                        : na.are.EZ() + rule.Name + na.are.Ez() + firedUsers + na.are.ec());
+                        ? StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + lastFiredUserName + StringConstants.FullStop()
+                        : StringConstants.RuleFiredLogPrefix() + rule.Name + StringConstants.RuleFiredLogMiddle() + firedUsers + StringConstants.UsersLogEnd());
             }
             return totalDelivered;
         }
@@ -458,8 +458,8 @@ namespace MidaRa.Services.LucidPush
         // A rule restricted to devices matches only a context naming one of them.
         private static bool DeviceFilterMatches(List<string> targetDevices, IReadOnlyDictionary<string, object> ctx)
         {
-            ctx.TryGetValue(na.are.dE(), out object rawId);
-            ctx.TryGetValue(na.are.dc(), out object rawName);
+            ctx.TryGetValue(StringConstants.DeviceIdKey(), out object rawId);
+            ctx.TryGetValue(StringConstants.DeviceNameKey(), out object rawName);
             string deviceId = rawId != null ? rawId.ToString() : null;
             string deviceName = rawName != null ? rawName.ToString() : null;
             if (deviceId == null && deviceName == null)
@@ -505,7 +505,7 @@ namespace MidaRa.Services.LucidPush
             string preferredSessionId = null,
             int timeoutMs = 0)
         {
-            _logger.Debug(na.are.eD() + dispatchKind + na.are.ed() + user.Name + na.are.cN());
+            _logger.Debug(StringConstants.DispatchLogPrefix() + dispatchKind + StringConstants.DispatchLogArrow() + user.Name + StringConstants.FullStop());
             return DeliverToSessions(user, title, body, deviceFilter, preferredSessionId, timeoutMs);
         }
 
@@ -522,8 +522,7 @@ namespace MidaRa.Services.LucidPush
         {
             try
             {
-                ISessionManager sessionManager = _sessionManager;
-                List<SessionInfo> userSessions = sessionManager.Sessions
+                List<SessionInfo> userSessions = _sessionManager.Sessions
                     .Where(s => s.UserInternalId == user.InternalId && CanReceiveMessages(s))
                     .ToList();
 
@@ -564,17 +563,17 @@ namespace MidaRa.Services.LucidPush
                     try
                     {
                         string sessionId = session.Id;
-                        sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
+                        _sessionManager.SendMessageCommand(null, sessionId, command, CancellationToken.None)
                             .ContinueWith(
-                                t => _logger.Debug(na.are.eE() + sessionId
-                                                   + na.are.ee() + t.Exception?.GetBaseException().Message),
+                                t => _logger.Debug(StringConstants.SendFailedLogPrefix() + sessionId
+                                                   + StringConstants.SendFailedLogMiddle() + t.Exception?.GetBaseException().Message),
                                 TaskContinuationOptions.OnlyOnFaulted);
                         deliveredSessions++;
                     }
                     catch (Exception ex)
                     {
                         // A bad/unreachable session must not stop delivery to the rest.
-                        _logger.Debug(na.are.eE() + session.Id + na.are.ee() + ex.Message);
+                        _logger.Debug(StringConstants.SendFailedLogPrefix() + session.Id + StringConstants.SendFailedLogMiddle() + ex.Message);
                     }
                 }
                 return deliveredSessions;
@@ -583,7 +582,7 @@ namespace MidaRa.Services.LucidPush
             {
                 // ISessionManager.Sessions enumeration is not expected to fail, but a hot-path
                 // caller must never see it throw: log and deliver to zero sessions.
-                _logger.Debug(na.are.eF() + ex.Message);
+                _logger.Debug(StringConstants.SessionEnumerationFailedLog() + ex.Message);
                 return 0;
             }
         }
@@ -594,7 +593,7 @@ namespace MidaRa.Services.LucidPush
                    && session.SessionControllers.Any(c =>
                        c != null
                        && c.IsSessionActive
-                       && c.SupportsMessage(na.are.LB()));
+                       && c.SupportsMessage(PopupMessageName));
         }
 
         // === Audit counters + activity history ===
@@ -608,7 +607,7 @@ namespace MidaRa.Services.LucidPush
             string title,
             int sessionCount)
         {
-            _fireCounts.RecordDelivery(ruleId, ruleName, user.InternalId, user.Name, title, sessionCount);
+            _fireStore.RecordDelivery(ruleId, ruleName, user.InternalId, user.Name, title, sessionCount);
         }
     }
 }
