@@ -46,7 +46,7 @@ public static class Lang
     public const string UsersRecentlyWatched_TaskUserFailures = "; ";
     public const string UsersRecentlyWatched_TaskItemFailures = " users and ";
     public const string UsersRecentlyWatched_TaskFailures = " titles failed";
-    public const string UsersRecentlyWatched_TaskMode = ".";
+    public const string UsersRecentlyWatched_TaskFullStop = ".";
     public const string UsersRecentlyWatched_TaskFirstFailure = "Users Recently Watched: ";
     public const string UsersRecentlyWatched_TaskItemsError = " title lookups failed; first error: ";
     public const string UsersRecentlyWatched_TaskElapsedFormat = "F1";

@@ -206,11 +206,11 @@ public class UsersRecentlyWatchedTask : IScheduledTask, IConfigurableScheduledTa
             summary += Lang.UsersRecentlyWatched_TaskUserFailures + userFailures + Lang.UsersRecentlyWatched_TaskItemFailures + itemFailures + Lang.UsersRecentlyWatched_TaskFailures;
         }
 
-        _logger.Info(summary + Lang.UsersRecentlyWatched_TaskMode);
+        _logger.Info(summary + Lang.UsersRecentlyWatched_TaskFullStop);
 
         if (firstItemFailure != null)
         {
-            _logger.Debug(Lang.UsersRecentlyWatched_TaskFirstFailure + itemFailures + Lang.UsersRecentlyWatched_TaskItemsError + firstItemFailure + Lang.UsersRecentlyWatched_TaskMode);
+            _logger.Debug(Lang.UsersRecentlyWatched_TaskFirstFailure + itemFailures + Lang.UsersRecentlyWatched_TaskItemsError + firstItemFailure + Lang.UsersRecentlyWatched_TaskFullStop);
         }
 
         progress.Report(100);
