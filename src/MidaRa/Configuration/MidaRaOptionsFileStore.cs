@@ -177,7 +177,14 @@ namespace MidaRa.Configuration
 
             if (migrated || encrypted)
             {
-                SaveConfigurationToDisk();
+                try
+                {
+                    SaveConfigurationToDisk();
+                }
+                catch (Exception)
+                {
+                    // Already logged; the loaded configuration stays in memory and is saved with the next change.
+                }
             }
 
             if (migrated)
@@ -241,18 +248,15 @@ namespace MidaRa.Configuration
                 return false;
             }
 
-            if (!string.IsNullOrEmpty(lf.SeerrApiKey))
+            config.Seerr ??= new SeerrOptions();
+            if (string.IsNullOrEmpty(config.Seerr.BaseUrl))
             {
-                config.Seerr ??= new SeerrOptions();
-                if (string.IsNullOrEmpty(config.Seerr.BaseUrl))
-                {
-                    config.Seerr.BaseUrl = lf.SeerrUrl;
-                }
+                config.Seerr.BaseUrl = lf.SeerrUrl;
+            }
 
-                if (string.IsNullOrEmpty(config.Seerr.ApiKey))
-                {
-                    config.Seerr.ApiKey = lf.SeerrApiKey;
-                }
+            if (string.IsNullOrEmpty(config.Seerr.ApiKey))
+            {
+                config.Seerr.ApiKey = lf.SeerrApiKey;
             }
 
             lf.SeerrUrl = string.Empty;
