@@ -89,15 +89,12 @@ public static class TmdbImageCache
 
     public static void AddTmdbId(string itemId, string tmdbId)
     {
-        if (_cache.TryGetValue(itemId, out var existing))
+        _cache.AddOrUpdate(itemId, new TmdbImageInfo { TmdbId = tmdbId, LastAccessed = DateTime.UtcNow }, (key, existing) =>
         {
             existing.TmdbId = tmdbId;
             existing.LastAccessed = DateTime.UtcNow;
-        }
-        else
-        {
-            _cache[itemId] = new TmdbImageInfo { TmdbId = tmdbId, LastAccessed = DateTime.UtcNow };
-        }
+            return existing;
+        });
     }
 
     public static string? GetTmdbId(string itemId)

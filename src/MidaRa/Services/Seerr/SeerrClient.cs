@@ -385,7 +385,7 @@ public sealed class SeerrClient : IDisposable
                 return (false, $"Seerr user request failed: {(int)testResponse.StatusCode} - {testResponse.ReasonPhrase}");
             }
 
-            var jsonContent = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            var jsonContent = await testResponse.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
 
             if (string.IsNullOrWhiteSpace(jsonContent) || jsonContent.Length < 2)
             {
