@@ -193,7 +193,6 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
             {
                 var tasks = users.Select(ProcessUserAsync).ToList();
                 await Task.WhenAll(tasks).ConfigureAwait(false);
-                recommendationEngine.ReleaseRunCaches();
                 stopwatch.Stop();
                 var report = Localization.RecoTaskTimeReport(successCount, stopwatch.Elapsed.TotalSeconds, "0.00");
                 if (failCount > 0 || skippedUsers > 0)
@@ -208,10 +207,18 @@ public class RecommendationTask : IScheduledTask, IConfigurableScheduledTask
                 concurrencyLimiter?.Dispose();
             }
         }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             _logger.ErrorException($"{Localization.RecoTaskException} - ", ex);
             progress.Report(100);
+        }
+        finally
+        {
+            recommendationEngine.ReleaseRunCaches();
         }
     }
 }

@@ -277,6 +277,10 @@ namespace MidaRa.Tasks
 
                 progress.Report(100);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 _logger.ErrorException("[TmdbSectionTask] Execute failed", ex);

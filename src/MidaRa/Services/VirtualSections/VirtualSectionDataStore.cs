@@ -119,6 +119,7 @@ namespace MidaRa.Services.VirtualSections
             {
                 _cache.TryRemove(orphan, out _);
                 _lastRefreshUtc.TryRemove(orphan, out _);
+                _shownDays.TryRemove(orphan, out _);
                 DeleteSectionFromDb(orphan);
             }
 
@@ -192,24 +193,24 @@ namespace MidaRa.Services.VirtualSections
                 throw new ArgumentNullException(nameof(itemIds));
             }
 
-            _cache[key] = new List<long>(itemIds);
-
-            if (lastRefreshUtc.HasValue)
-            {
-                _lastRefreshUtc[key] = lastRefreshUtc.Value;
-            }
-
-            if (shownDays != null)
-            {
-                _shownDays[key] = new Dictionary<long, int>(shownDays);
-            }
-            else
-            {
-                _shownDays.TryRemove(key, out _);
-            }
-
             lock (_dbLock)
             {
+                _cache[key] = new List<long>(itemIds);
+
+                if (lastRefreshUtc.HasValue)
+                {
+                    _lastRefreshUtc[key] = lastRefreshUtc.Value;
+                }
+
+                if (shownDays != null)
+                {
+                    _shownDays[key] = new Dictionary<long, int>(shownDays);
+                }
+                else
+                {
+                    _shownDays.TryRemove(key, out _);
+                }
+
                 try
                 {
                     _db.BeginTrans();
