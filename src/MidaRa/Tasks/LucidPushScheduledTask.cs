@@ -103,7 +103,10 @@ public partial class LucidPushScheduledTask : IScheduledTask, IConfigurableSched
         }
         catch (Exception ex)
         {
+            // The window is not spent: the next run covers this run's slots again.
+            _lastRunLocal = windowStart;
             _logger.ErrorException("LucidPush scheduled task failed", ex);
+            throw;
         }
 
         progress.Report(100);
